@@ -1,0 +1,129 @@
+/// <summary>
+/// Routes messages by their exact static type to registered handlers, with a fallback handler for
+/// unregistered types.
+/// </summary>
+internal sealed class EventDispatcher : ICallbackRegistry
+{
+    private readonly System.Collections.Generic.Dictionary<System.Type, object> handlers = new System.Collections.Generic.Dictionary<System.Type, object>();
+    private readonly Utils.ILoggedUserContext userContext;
+    private readonly Utils.SmartTraceSource traceSource;
+    private LogLevel minimumLevel = LogLevel.nh;
+    private ElementHandler<Message> elementHandler;
+
+    public EventDispatcher(Utils.ILoggedUserContext loggedUserContext)
+    {
+        userContext = loggedUserContext;
+        traceSource = Utils.Logger.GetTraceSource(JalvoMex.SynchronizationConstants.SmartTraceName, userContext);
+    }
+
+    [System.Runtime.CompilerServices.SpecialName]
+    public LogLevel GetQueueHandler()
+    {
+        return minimumLevel;
+    }
+
+    [System.Runtime.CompilerServices.SpecialName]
+    public void SetQueueHandler(LogLevel level)
+    {
+        minimumLevel = level;
+    }
+
+    [System.Runtime.CompilerServices.SpecialName]
+    public ElementHandler<Message> GetElementHandler()
+    {
+        return elementHandler;
+    }
+
+    [System.Runtime.CompilerServices.SpecialName]
+    public void SetElementHandler(ElementHandler<Message> handler)
+    {
+        elementHandler = handler;
+    }
+
+    /// <summary>
+    /// Throws when nothing is registered for T rather than returning null.
+    /// </summary>
+    public ElementHandler<T> GetTypedHandler<T>() where T : Message
+    {
+        if (handlers.ContainsKey(typeof(T)))
+        {
+            return (ElementHandler<T>)handlers[typeof(T)];
+        }
+
+        throw new IBardCoreStructure.HighLevelLogic.Exceptions.UnknownErrorTypeException();
+    }
+
+    public void RegisterHandler<T>(ElementHandler<T> handler) where T : Message
+    {
+        this.EnsureNotNull<T>(handler);
+
+        if (handlers.ContainsKey(typeof(T)))
+        {
+            ElementHandler<T> existing = (ElementHandler<T>)handlers[typeof(T)];
+            // Handlers for the same type are combined into one multicast delegate; the new one is
+            // placed before those already registered.
+            handler += existing;
+        }
+
+        handlers[typeof(T)] = handler;
+    }
+
+    public void UnregisterHandler<T>(ElementHandler<T> handler) where T : Message
+    {
+        this.EnsureNotNull<T>(handler);
+
+        if (handlers.ContainsKey(typeof(T)))
+        {
+            ElementHandler<T> existing = (ElementHandler<T>)handlers[typeof(T)];
+            // Removing the last handler leaves a null delegate stored under the key, so the type
+            // still counts as registered.
+            existing -= handler;
+            handlers[typeof(T)] = existing;
+            return;
+        }
+
+        throw new IBardCoreStructure.HighLevelLogic.Exceptions.UnknownErrorTypeException();
+    }
+
+    public void ReplaceHandler<T>(ElementHandler<T> handler) where T : Message
+    {
+        ElementHandler<T> checkedHandler = handler;
+        this.EnsureNotNull<T>(checkedHandler);
+        // Overwrites any combined handlers for T instead of adding to them.
+        handlers[typeof(T)] = handler;
+    }
+
+    public void Dispatch<T>(T message) where T : Message
+    {
+        if (handlers.ContainsKey(typeof(T)))
+        {
+            // Messages below the minimum level are only traced, never handed to the handler.
+            if (message.sg() >= GetQueueHandler())
+            {
+                ElementHandler<T> handler = (ElementHandler<T>)handlers[typeof(T)];
+                handler(message);
+            }
+            else
+            {
+                traceSource.TraceEvent(System.Diagnostics.TraceEventType.Error, message.__n0f36e8a55760dd2ead4bad69());
+            }
+        }
+        else if (GetElementHandler() != null)
+        {
+            GetElementHandler()(message);
+        }
+        else
+        {
+            // With neither a typed nor a fallback handler, the message is raised as an exception.
+            throw new ProcessException(message, typeof(T).ToString());
+        }
+    }
+
+    private void EnsureNotNull<T>(ElementHandler<T> handler) where T : Message
+    {
+        if (handler == null)
+        {
+            throw new System.ArgumentException(StringLookup.vw(-1047985497));
+        }
+    }
+}

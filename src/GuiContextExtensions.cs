@@ -1,0 +1,13 @@
+using CymeVelCoreStructure.HighLevelLogic.GUI;
+using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore;
+
+
+static class GuiContextExtensions
+{
+    	public static GuiProviderContext GetGuiContext(this ITransferTaskRecoveryInfo aThis)
+	{
+	    // With no recovery info, the interactive interface is chosen.
+	    if(aThis==null)return GuiProviderContext.InteractiveGui;
+	    return aThis.GuiContext;
+	}
+}
