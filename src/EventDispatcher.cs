@@ -105,7 +105,7 @@ internal sealed class EventDispatcher : ICallbackRegistry
             }
             else
             {
-                traceSource.TraceEvent(System.Diagnostics.TraceEventType.Error, message.__n0f36e8a55760dd2ead4bad69());
+                traceSource.TraceEvent(System.Diagnostics.TraceEventType.Error, message.GetText());
             }
         }
         else if (GetElementHandler() != null)
@@ -123,7 +123,7 @@ internal sealed class EventDispatcher : ICallbackRegistry
     {
         if (handler == null)
         {
-            throw new System.ArgumentException(StringLookup.vw(-1047985497));
+            throw new System.ArgumentException(StringLookup.Get(-1047985497));
         }
     }
 }

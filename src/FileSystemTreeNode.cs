@@ -1,8 +1,8 @@
 using JalvoMex.PassiveObservers;
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.FunctionalSubsystems.WorkingCopies;
+using IBardCommon.Paths;
+using IBardCoreStructure.FunctionalSubsystems.WorkingCopies;
 using System.Collections.Generic;
-using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
 
 
 /// <summary>
@@ -10,7 +10,7 @@ using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
 /// </summary>
 internal sealed class FileSystemTreeNode : QuickFSTreeBase
 {
-	public FileSystemTreeNode (ISourceConnection dynamicProxy, CymeVelLocalPath path, object aExtra=null)
+	public FileSystemTreeNode (ISourceConnection dynamicProxy, IBardLocalPath path, object aExtra=null)
 	{
 		this.path = path;
 		this.dynamicProxy = dynamicProxy;
@@ -64,7 +64,7 @@ internal sealed class FileSystemTreeNode : QuickFSTreeBase
 		return path.FullPath;
 	}
 
-	private readonly CymeVelLocalPath path;
+	private readonly IBardLocalPath path;
 	private readonly ISourceConnection dynamicProxy;
 	private IEnumerable<IQuickFSTree> children;
 	private object extra;

@@ -212,7 +212,7 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
     /// <param name="path">The path.</param>
     /// <param name="doFlush">if set to <c>true</c> [do flush].</param>
     /// <returns></returns>
-    protected override ChangeMode EnsureWatcher(IBardLocalPath path, bool doFlush)
+    protected override ChangeMode OnItemAdded(IBardLocalPath path, bool doFlush)
     {
         SynchronizationSession tempPrefix;
 

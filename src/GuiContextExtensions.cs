@@ -1,5 +1,5 @@
-using CymeVelCoreStructure.HighLevelLogic.GUI;
-using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore;
+using IBardCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore;
 
 
 static class GuiContextExtensions

@@ -43,7 +43,7 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 
 		// A recovered process takes its tree and start time from the checkpoint rather than from
 		// the caller.
-		quickFSTree = sourceSynchronizationProcessRecoveryInfo.__ne2537a01e96d2444ccaa60e4();
+		quickFSTree = sourceSynchronizationProcessRecoveryInfo.GetFileTree();
 		_beginTimeMoment = sourceSynchronizationProcessRecoveryInfo.GetTimestamp();
 
 		smartTraceHandle.TraceEvent(TraceEventType.Verbose, @"Создается процесс синхронизации элемента источника {0}", quickFSTree.GetStringDescription());
@@ -84,7 +84,7 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 
 	public override TransferResult _StartNewTransferTask(ITransferToken token)
 	{
-		SynchronizationSession session = syncDatabase.vi(GetLocalPath());
+		SynchronizationSession session = syncDatabase.Resolve(GetLocalPath());
 		// A continuous session always reports NotCompleted, so the process stays alive for later
 		// passes.
 		if (session.GetSynchronizationType() == SynchronizationType.Continuous)
@@ -109,7 +109,7 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 
 	public override bool IsCancelled()
 	{
-		SynchronizationSession session = bgManager.om().vi(GetLocalPath());
+		SynchronizationSession session = bgManager.om().Resolve(GetLocalPath());
 		// A one-time session counts as cancelled once one transfer has succeeded.
 		if (session.GetSynchronizationType() == SynchronizationType.OneTime)
 		{
@@ -124,7 +124,7 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 
 	public override void SetTree(IQuickFSTree tree)
 	{
-		SynchronizationSession session = bgManager.om().vi(GetLocalPath());
+		SynchronizationSession session = bgManager.om().Resolve(GetLocalPath());
 		// Only continuous sessions merge the new tree into the current one; for other types this
 		// method does nothing.
 		if (session.GetSynchronizationType() == SynchronizationType.Continuous)

@@ -12,7 +12,7 @@ internal class JournalSyncItem : SyncRootAdapter
     {
         if (coordinator == null)
         {
-            throw new System.ArgumentNullException(StringLookup.vw(-1047982838));
+            throw new System.ArgumentNullException(StringLookup.Get(-1047982838));
         }
 
         remoteService = coordinator;

@@ -1,5 +1,5 @@
 using System;
-using CymeVelCommon.Paths;
+using IBardCommon.Paths;
 
 
 /// <summary>
@@ -8,15 +8,20 @@ using CymeVelCommon.Paths;
 /// </summary>
 internal sealed class LocalPathChangedEventArgs : EventArgs
 {
-	public CymeVelLocalPath GetLocalPath()
+	public LocalPathChangedEventArgs(IBardLocalPath aValue)
+	{
+	    SetLocalPath(aValue);
+	}
+
+	public IBardLocalPath GetLocalPath()
 	{
 	    return localPath;
 	}
 
-	private void SetLocalPath(CymeVelLocalPath aValue)
+	private void SetLocalPath(IBardLocalPath aValue)
 	{
 	    localPath = aValue;
 	}
 
-	private CymeVelLocalPath localPath;
+	private IBardLocalPath localPath;
 }

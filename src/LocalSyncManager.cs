@@ -15,26 +15,26 @@ internal sealed class LocalSyncManager : SyncRootHandle
         fileSystemInfoCache = fileSystemCache;
         if (transferTasksManager == null)
         {
-            throw new System.ArgumentNullException(StringLookup.vw(-1047982027));
+            throw new System.ArgumentNullException(StringLookup.Get(-1047982027));
         }
 
         userContext = loggedUserContext;
         traceSource = Utils.Logger.GetTraceSource(JalvoMex.SynchronizationConstants.SmartTraceName, userContext);
         trackingCoordinator = new UsnTrackingCoordinator(database, processFactory, userContext);
-        using (Utils.SmartTraceHandle traceHandle = traceSource.CreateTraceContext(this, contextId, StringLookup.vw(-1047986038), null))
+        using (Utils.SmartTraceHandle traceHandle = traceSource.CreateTraceContext(this, contextId, StringLookup.Get(-1047986038), null))
         {
             traceHandle.StartContext();
         }
     }
 
-    protected override ChangeMode __ncf72035be0761e6cdbe6229a(IBardCommon.Paths.IBardLocalPath path, bool force)
+    protected override ChangeMode OnItemAdded(IBardCommon.Paths.IBardLocalPath path, bool force)
     {
-        SynchronizationSession session = this.abf()[path];
+        SynchronizationSession session = this.GetItems()[path];
 
         // Nothing to track yet, so no volume is opened.
         if (!session.HasPendingTasks())
         {
-            return ChangeMode.xc;
+            return ChangeMode.Watched;
         }
 
         string root = System.IO.Path.GetPathRoot(path.FullPath);
@@ -52,7 +52,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
             {
                 traceSource.TraceException(exception);
                 ux(session);
-                return ChangeMode.xc;
+                return ChangeMode.Watched;
             }
 
             volumes.Add(root, volume);
@@ -84,10 +84,10 @@ internal sealed class LocalSyncManager : SyncRootHandle
         }, pendingItems);
 
         session.SetEnabled(true);
-        return ChangeMode.xc;
+        return ChangeMode.Watched;
     }
 
-    protected override void OnPathRemoved(IBardCommon.Paths.IBardLocalPath path)
+    protected override void OnItemRemoved(IBardCommon.Paths.IBardLocalPath path)
     {
     }
 
@@ -185,7 +185,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
         catch (System.Exception exception)
         {
             // Errors are dispatched as messages instead of propagating out of the sync.
-            abh().Dispatch(new d(exception));
+            GetCache().Dispatch(new d(exception));
         }
         finally
         {
@@ -195,7 +195,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
 
     public override void SyncNow(IBardCommon.Paths.IBardLocalPath path, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.SyncNowMode mode, IBardCoreStructure.HighLevelLogic.GUI.GuiProviderContext context)
     {
-        using (Utils.SmartTraceHandle traceHandle = this.traceSource.CreateTraceContext(this, contextId, StringLookup.vw(-1047986026), StringLookup.vw(-1047986005), path))
+        using (Utils.SmartTraceHandle traceHandle = this.traceSource.CreateTraceContext(this, contextId, StringLookup.Get(-1047986026), StringLookup.Get(-1047986005), path))
         {
             System.Collections.Generic.HashSet<JournalSyncItem> failedItems = new System.Collections.Generic.HashSet<JournalSyncItem>();
 
@@ -213,13 +213,13 @@ internal sealed class LocalSyncManager : SyncRootHandle
                     itemsByRoot[itemRoot].Add(syncItem);
                 };
                 // Sessions are read under the lock; volume work runs after it is released.
-                lock (this.aaw)
+                lock (this.syncLock)
                 {
-                    foreach (SynchronizationSession session in this.abf().Values)
+                    foreach (SynchronizationSession session in this.GetItems().Values)
                     {
                         if (!session.IsEnabled())
                         {
-                            traceHandle.TraceInformation(StringLookup.vw(-1047981968), session.GetLocalPath(), session.IsEnabled());
+                            traceHandle.TraceInformation(StringLookup.Get(-1047981968), session.GetLocalPath(), session.IsEnabled());
                             continue;
                         }
 
@@ -246,7 +246,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
                     {
                         // A root with no opened volume aborts the whole run; the error is then
                         // dispatched and positions are still updated.
-                        throw new System.Exception(StringLookup.vw(-1047982062) + root);
+                        throw new System.Exception(StringLookup.Get(-1047982062) + root);
                     }
 
                     VolumeHandle volume = this.volumes[root];
@@ -262,7 +262,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
         }
     }
 
-    protected override bool SupportsShadowCopy(SynchronizationSession session)
+    protected override bool AcceptsItem(SynchronizationSession session)
     {
         // Volumes are keyed by the untrimmed root while this lookup uses the trimmed form; mounted
         // paths fall back to the cache check.

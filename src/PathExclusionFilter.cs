@@ -8,23 +8,42 @@ internal sealed partial class PathExclusionFilter
 {
 	#region Data fields
 
-	private Dictionary<string, Filter> m_filters;
+	private Dictionary<string, MetadataDirectoryTag> m_filters;
 	private HashSet<string> m_ignoredNameExtensions;
-	private RetentionPolicyType? m_retentionPolicyType;
+	private JournalAccessRight? m_retentionPolicyType;
 	private long? m_retentionTimeLowerBound;
 	private long? m_retentionSpaceUpperBound;
 	private long? m_retentionSpaceLowerBound;
 
 	#endregion
 
+	/// <summary>
+	/// How a path rule matches: File (0) the exact path, Directory everything strictly below it.
+	/// </summary>
+	public enum MetadataDirectoryTag
+	{
+		File = 0,
+		Directory = 1
+	}
+
+	public PathExclusionFilter(Dictionary<string, MetadataDirectoryTag> filters, HashSet<string> ignoredNameExtensions, JournalAccessRight? reasonMask, long? maxRecords, long? startUsn, long? targetUsn)
+	{
+		SetFilters(filters);
+		SetIgnoredNameExtensions(ignoredNameExtensions);
+		SetRetentionPolicyType(reasonMask);
+		SetRetentionTimeLowerBound(maxRecords);
+		SetRetentionSpaceUpperBound(startUsn);
+		SetRetentionSpaceLowerBound(targetUsn);
+	}
+
 	#region Public methods
 
-	public Dictionary<string, Filter> GetPathRules()
+	public Dictionary<string, MetadataDirectoryTag> GetPathRules()
 	{
 		return m_filters;
 	}
 
-	private void SetFilters(Dictionary<string, Filter> _)
+	private void SetFilters(Dictionary<string, MetadataDirectoryTag> _)
 	{
 		m_filters = _;
 	}
@@ -39,12 +58,12 @@ internal sealed partial class PathExclusionFilter
 		m_ignoredNameExtensions = _;
 	}
 
-	public RetentionPolicyType? GetPendingState()
+	public JournalAccessRight? GetPendingState()
 	{
 		return m_retentionPolicyType;
 	}
 
-	private void SetRetentionPolicyType(RetentionPolicyType? _)
+	private void SetRetentionPolicyType(JournalAccessRight? _)
 	{
 		m_retentionPolicyType = _;
 	}
@@ -101,7 +120,7 @@ internal sealed partial class PathExclusionFilter
 					// A prefix rule matches only strictly below the key: the next character after
 					// the key must be a directory separator, so a key equal to the whole path, or
 					// a sibling like "data2" for key "data", is skipped.
-					if (m_filters[i] == Filter.SuffixByDefault && uniformName.StartsWith(i, StringComparison.InvariantCultureIgnoreCase))
+					if (m_filters[i] == MetadataDirectoryTag.Directory && uniformName.StartsWith(i, StringComparison.InvariantCultureIgnoreCase))
 					{
 						if (i.Length == uniformName.Length || uniformName[i.Length] != Path.DirectorySeparatorChar)
 						{

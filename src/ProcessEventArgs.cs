@@ -7,6 +7,11 @@ internal sealed class ProcessEventArgs : EventArgs
 {
     private ISynchronizationTask m_process;
 
+    public ProcessEventArgs(ISynchronizationTask process)
+    {
+        SetProcess(process);
+    }
+
     public ISynchronizationTask GetProcess()
     {
         return this.m_process;

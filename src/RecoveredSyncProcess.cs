@@ -33,7 +33,7 @@ internal sealed class RecoveredSyncProcess : SyncProcessBase<ISynchronizationPro
 	{
 	}
 
-	protected override void Finish()
+	protected void Finish()
 	{
 	}
 
@@ -45,7 +45,7 @@ internal sealed class RecoveredSyncProcess : SyncProcessBase<ISynchronizationPro
 	/// <summary>
 	/// Transfers all stored elements in one call and always reports result zero.
 	/// </summary>
-	public override TransferResult PerformOperation(ITransferToken transferToken)
+	public override TransferResult _StartNewTransferTask(ITransferToken transferToken)
 	{
 		bgManager.TransferElements(m_elements, syncDatabase.Resolve(GetLocalPath()), transferToken, GetTransferGroup());
 		return (TransferResult) 0;

@@ -21,11 +21,11 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
         : base(path, synchronizedPathsCache, crashRecoveryManager, processRecoveryInfoFactory, guiContext, settings, context)
     {
         if (settings == null)
-            throw new ArgumentNullException(StringLookup.vw(-1047982838));
+            throw new ArgumentNullException(StringLookup.Get(-1047982838));
         this.synchronizationProcess = synchronizationProcess;
         this.quickFSTree = new QuickFSTree();
         this.quickFSTree.AddRootedPath(path, QuickTreeAction.Recovery, (object)null);
-        context.TraceEvent(TraceEventType.Verbose, StringLookup.vw(-1047982825), new object[] { this.quickFSTree.GetStringDescription() });
+        context.TraceEvent(TraceEventType.Verbose, StringLookup.Get(-1047982825), new object[] { this.quickFSTree.GetStringDescription() });
     }
 
     /// <summary>
@@ -36,13 +36,13 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
         : base(synchronizedPathsCache, recoveryInfo, crashRecoveryInfoHandle, crashRecoveryManager, processRecoveryInfoFactory, uploadTasksStatistics, guiContext, settings, context)
     {
         if (settings == null)
-            throw new ArgumentNullException(StringLookup.vw(-1047982838));
+            throw new ArgumentNullException(StringLookup.Get(-1047982838));
         if (uploadTasksStatistics == null)
-            throw new ArgumentNullException(StringLookup.vw(-1047984551));
+            throw new ArgumentNullException(StringLookup.Get(-1047984551));
         this.synchronizationProcess = synchronizationProcess;
         this.quickFSTree = new QuickFSTree();
         this.quickFSTree.AddRootedPath(this.GetLocalPath(), QuickTreeAction.Recovery, (object)null);
-        context.TraceEvent(TraceEventType.Verbose, StringLookup.vw(-1047982825), new object[] { this.quickFSTree.GetStringDescription() });
+        context.TraceEvent(TraceEventType.Verbose, StringLookup.Get(-1047982825), new object[] { this.quickFSTree.GetStringDescription() });
     }
 
     /// <summary>
@@ -53,13 +53,13 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
         return this.recoveryInfoFactory.CreateProcessRecoveryInfo(this.GetLocalPath(), this.GetTransferGroup() != null ? this.GetTransferGroup().TransferGroupId : Guid.Empty, this.GetGuiContext());
     }
 
-    public override TransferResult __n81dabcc761153ad63847c42c(ITransferToken token)
+    public override TransferResult _StartNewTransferTask(ITransferToken token)
     {
         this.bgManager.pd(this.GetLocalPath(), this.GetTransferGroup());
         this.SetState(RecoveryState.BindedPending);
         // The state is set to BindedPending before the sync so that tasks queued while it runs are
         // judged against it.
-        using (SmartTraceHandle context = this.traceSource.CreateTraceContext((object)this, this.contextId, StringLookup.vw(-1047983571), (string)null, new object[0]))
+        using (SmartTraceHandle context = this.traceSource.CreateTraceContext((object)this, this.contextId, StringLookup.Get(-1047983571), (string)null, new object[0]))
         {
             try
             {
@@ -68,12 +68,12 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
             catch (Exception ex)
             {
                 context.TraceException(ex);
-                SynchronizationSession session = this.syncDatabase.vi(this.GetLocalPath());
+                SynchronizationSession session = this.syncDatabase.Resolve(this.GetLocalPath());
                 session.AddTask(this.bgManager.ok().CreateRecoveryProcess(this.GetLocalPath(), this.GetGuiContext()));
             }
         }
         this.SetState(RecoveryState.Completed);
-        return TransferResult.Success;
+        return TransferResult.Completed;
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
         RecoveryProcess other = task as RecoveryProcess;
         if (other == null)
             return false;
-        return (this.GetState() == RecoveryState.Binded || this.GetState() == RecoveryState.BindedNewlyRecovered)
+        return (this.GetState() == RecoveryState.Unbinded || this.GetState() == RecoveryState.BindedNewlyRecovered)
             && (other.GetLocalPath().Equals(this.GetLocalPath()) || this.GetLocalPath().IsAncestorOf(other.GetLocalPath()));
     }
 

@@ -51,6 +51,11 @@ internal sealed class RemoteFSTreeNode : QuickFSTreeBase
         get { return m_children ?? (m_children = EnumerateChildren()); }
     }
 
+    public override string GetFullPath(string rootDir = null)
+    {
+        return ((IBardPath)m_remotePath).FullPath;
+    }
+
     private IEnumerable<IQuickFSTree> EnumerateChildren()
     {
         // Children reuse the cached elements directly, avoiding a second lookup per child.

@@ -191,7 +191,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 		Guid _id;
 		// Path and group id come out of the saved record; an empty id means the process was saved
 		// before it was bound to a group.
-		SyncOptions.pf(recoveryInfo, out _localPath, out _id);
+		SyncOptions.GetPathInformation(recoveryInfo, out _localPath, out _id);
 
 		smartTraceHandle.TraceVerbose("Установлен следующий пусть {0} {1}", _id, _localPath);
 
@@ -200,7 +200,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 			// If the session for the path no longer exists, the lookup throws
 			// ElementNotFoundException and the process stays unbound instead of failing
 			// construction.
-			long? DBID = this.syncDatabase.vi(GetLocalPath()).GetSynchronizationRoot().DatabaseID;
+			long? DBID = this.syncDatabase.Resolve(GetLocalPath()).GetSynchronizationRoot().DatabaseID;
 
 			if (_id != Guid.Empty)
 			{

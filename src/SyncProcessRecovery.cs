@@ -59,7 +59,7 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 
 	#region ISynchronizationTask implementation
 
-	public override TransferResult PerformOperation(ITransferToken transferToken)
+	public override TransferResult _StartNewTransferTask(ITransferToken transferToken)
 	{
 		TransferResult result;
 		SynchronizationSession s = syncDatabase.Resolve(GetLocalPath());

@@ -74,9 +74,9 @@ internal class SyncRootAdapter : ISynchronizationContext
 	/// Callers that lock on this object share the lock with everyone using the wrapped session
 	/// directly.
 	/// </summary>
-	public object GetSyncLock()
+	public object GetLockObject()
 	{
-		return m_repository.GetSyncLock();
+		return m_repository.GetLockObject();
 	}
 
 	public SynchronizationType GetSynchronizationType()

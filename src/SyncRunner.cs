@@ -65,7 +65,7 @@ internal sealed class SyncRunner : SyncNodeBase
         return (session.GetSynchronizationType() == SynchronizationType.WorkingCopy);
     }
     
-    protected override ChangeMode GetStatusForElement(IBardLocalPath elementPath, bool deep)
+    protected override ChangeMode OnItemAdded(IBardLocalPath elementPath, bool deep)
     {
         // Element status is never reported by this synchronizer.
         return ChangeMode.None;
@@ -73,9 +73,9 @@ internal sealed class SyncRunner : SyncNodeBase
 
     #endregion
 
-    public override bool IsEnabled
+    public override bool IsEnabled()
     {
-        get { return true; }
+        return true;
     }
 
     public override void OnReset()
@@ -100,7 +100,7 @@ internal sealed class SyncRunner : SyncNodeBase
                                instanceGuid, 
                               "DatastreamSynchronizer.EnforceSingleSynchronization", "for path: {0}", subtreeToSync))
         {
-            SynchronizationSession session = this.sessionResolver.GetActionByLocalPath(subtreeToSync);
+            SynchronizationSession session = this.sessionResolver.Resolve(subtreeToSync);
             ISourceConnection connection = this.sourceAccessManager.CreateConnection(subtreeToSync);
             // The session and connection are resolved before the type check, so a path outside any
             // session fails in the resolver rather than returning here.

@@ -6,8 +6,13 @@ using System;
 /// </summary>
 internal class SynchronizationException : Exception
 {
+    public SynchronizationException(int errorCode, string operation)
+        : base(FormatMessage(errorCode, new System.ComponentModel.Win32Exception(errorCode).Message, operation))
+    {
+    }
+
     private static string FormatMessage(int errorCode, string details, string operation)
     {
-        return string.Format(StringLookup.vw(-1047981625), (object)operation, (object)errorCode, (object)details);
+        return string.Format(StringLookup.Get(-1047981625), (object)operation, (object)errorCode, (object)details);
     }
 }

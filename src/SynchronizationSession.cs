@@ -279,7 +279,7 @@ internal sealed class SynchronizationSession : ISynchronizationContext
         {
             foreach (ISynchronizationTask current in this.GetProcessesSnapshot())
             {
-                if (current.GetState() == RecoveryState.Binded && current.GetTree().Find(path) != null)
+                if (current.GetState() == RecoveryState.Unbinded && current.GetTree().Find(path) != null)
                     quickTreeActionSet.Add(current.GetTree().Find(path).QuickAction);
             }
         }

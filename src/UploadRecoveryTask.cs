@@ -29,14 +29,14 @@ internal sealed class UploadRecoveryTask : SyncProcessBase<IBardCoreStructure.Fu
 
             if (tempPath != null)
             {
-                quickFSTree.AddRootedPath(GetLocalPath(), IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.qj, null);
+                quickFSTree.AddRootedPath(tempPath, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.qj, null);
             }
 
             newPath = conflictedInfo.NewPath;
 
             if (newPath != null)
             {
-                quickFSTree.AddRootedPath(GetLocalPath(), IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.qj, null);
+                quickFSTree.AddRootedPath(newPath, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.qj, null);
             }
         }
     }
@@ -60,7 +60,7 @@ internal sealed class UploadRecoveryTask : SyncProcessBase<IBardCoreStructure.Fu
         return (IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore.IUploadTransferTaskRecoveryInfo)recoveryInfo;
     }
 
-    public override TransferResult __n81dabcc761153ad63847c42c(IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.ITransferToken token)
+    public override TransferResult _StartNewTransferTask(IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.ITransferToken token)
     {
         // A conflicted commit completes through its recovery handle; any other upload is re-issued
         // from the local path using the database entry for it.
@@ -71,10 +71,10 @@ internal sealed class UploadRecoveryTask : SyncProcessBase<IBardCoreStructure.Fu
         }
         else
         {
-            bgManager.pb(localPath, remotePath, syncDatabase.vi(localPath), token, GetTransferGroup());
+            bgManager.pb(localPath, remotePath, syncDatabase.Resolve(localPath), token, GetTransferGroup());
         }
 
-        return TransferResult.xr;
+        return TransferResult.Completed;
     }
 
     /// <summary>

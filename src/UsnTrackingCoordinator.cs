@@ -296,7 +296,7 @@ internal sealed class UsnTrackingCoordinator
             delegate(NativeFileRecord x)
             {
                 // May resolve to no branch; the later calls on tempTreeBranch assume it does.
-                var tempTreeBranch = cachedTreeUpdateAccessor.GetTreeByPath(IBardLocalPath.Wrap(x.GetPathByParent()));
+                var tempTreeBranch = cachedTreeUpdateAccessor.Find(IBardLocalPath.Wrap(x.GetPathByParent()));
 
                 // A path that still exists is marked as changed; one that is gone is marked
                 // removed only when the record says deleted or renamed away.

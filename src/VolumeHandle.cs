@@ -151,7 +151,7 @@ internal sealed class VolumeHandle : IDisposable
 				{
 					recordsCount++;
 					NativeFileRecord record = new NativeFileRecord(current, resolver);
-					NativeFiles.sk(ref current, (int)record.GetSecurityId());
+					NativeFiles.AdvancePtr(ref current, (int)record.GetSecurityId());
 
 					// The returned value is the first record's value, or long.MaxValue when no
 					// record was read.

@@ -74,7 +74,7 @@ internal interface ICallbackRegistry
 
     void UnregisterHandler<T>(ElementHandler<T> handler) where T : Message;
 
-    void DetachHandler<T>(ElementHandler<T> handler) where T : Message;
+    void ReplaceHandler<T>(ElementHandler<T> handler) where T : Message;
 
     void Dispatch<T>(T message) where T : Message;
 }
@@ -96,7 +96,7 @@ internal interface ISynchronizationSnapshot :
 {
     DateTime GetTimestamp();
 
-    IQuickFSTree GetTree();
+    IQuickFSTree GetFileTree();
 
     ICollection<ISynchronizationAttemptRequestForRecovery> GetAttemptRequests();
 }
@@ -195,7 +195,7 @@ internal interface IRevisionRecoveryInfo :
 
     IQuickFSTree GetRecoveryTree();
 
-    Guid GetRecoveryId();
+    Guid GetTransferGroupGuid();
 
     IBardLocalPath GetRootPath();
 
@@ -228,7 +228,7 @@ internal interface ISynchronizationContext
 
     void SetEnabled(bool enabled);
 
-    object GetSyncObject();
+    object GetLockObject();
 
     SynchronizationType GetSynchronizationType();
 

@@ -1,6 +1,6 @@
 using System;
 
-using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
 
 namespace JalvoMex
 {
@@ -11,11 +11,16 @@ namespace JalvoMex
     public class FileRevision : IFileRevision
     {
         /// <summary>
-        /// Both values are nullable and have private setters only, so outside serialization they
-        /// stay null unless set from within this class.
+        /// Both values are nullable and have private setters only; the constructor sets them.
         /// </summary>
         private long? _fileId;
         private int? _revision;
+
+        public FileRevision(long? fileId, int? revision)
+        {
+            FileId = fileId;
+            Revision = revision;
+        }
 
         /// <inheritdoc />
         public long? FileId

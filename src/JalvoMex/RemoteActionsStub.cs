@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using IBardCommon.Paths;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
 
 namespace JalvoMex {
     /// <summary>
@@ -10,19 +10,19 @@ namespace JalvoMex {
     /// logic itself. Null delegates are not checked here and only fail when used.
     /// </summary>
     public class RemoteActionsStub {
-        private readonly Func<CymeVelVisualRemotePath, IFileSystemHandle> fileSystemHandleProvider;
+        private readonly Func<IBardVisualRemotePath, IFileSystemHandle> fileSystemHandleProvider;
         private readonly Func<IFileRevision[], IFileRevision[]> fileRevisionDifferenceProvider;
-        private readonly Action<CymeVelVisualRemotePath, long> fileDeletionProvider;
-        private readonly Func<CymeVelVisualRemotePath, string> fileHashProvider;
+        private readonly Action<IBardVisualRemotePath, long> fileDeletionProvider;
+        private readonly Func<IBardVisualRemotePath, string> fileHashProvider;
 
-        public RemoteActionsStub(Func<CymeVelVisualRemotePath, IFileSystemHandle> fileSystemHandleProvider, Func<IFileRevision[], IFileRevision[]> fileRevisionDifferenceProvider, Action<CymeVelVisualRemotePath, long> fileDeletionProvider, Func<CymeVelVisualRemotePath, string> fileHashProvider) {
+        public RemoteActionsStub(Func<IBardVisualRemotePath, IFileSystemHandle> fileSystemHandleProvider, Func<IFileRevision[], IFileRevision[]> fileRevisionDifferenceProvider, Action<IBardVisualRemotePath, long> fileDeletionProvider, Func<IBardVisualRemotePath, string> fileHashProvider) {
             this.fileSystemHandleProvider = fileSystemHandleProvider;
             this.fileRevisionDifferenceProvider = fileRevisionDifferenceProvider;
             this.fileDeletionProvider = fileDeletionProvider;
             this.fileHashProvider = fileHashProvider;
         }
 
-        internal IFileSystemHandle GetFileSystemHandle(CymeVelVisualRemotePath remotePath) {
+        internal IFileSystemHandle GetFileSystemHandle(IBardVisualRemotePath remotePath) {
             return fileSystemHandleProvider(remotePath);
         }
 
@@ -35,11 +35,11 @@ namespace JalvoMex {
             return fileRevisionDifferenceProvider(fileId2AwaitedRevisionCache.Values.ToArray()).ToDictionary(t => t.FileId.Value, t => new FileRevision(t.FileId, t.Revision));
         }
 
-        internal void DeleteFile(CymeVelVisualRemotePath remotePath, long fileId) {
+        internal void DeleteFile(IBardVisualRemotePath remotePath, long fileId) {
             fileDeletionProvider(remotePath, fileId);
         }
 
-        internal string GetFileHash(CymeVelVisualRemotePath remotePath) {
+        internal string GetFileHash(IBardVisualRemotePath remotePath) {
             return fileHashProvider(remotePath);
         }
     }

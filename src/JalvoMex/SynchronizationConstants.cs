@@ -18,5 +18,11 @@ namespace JalvoMex {
         public static int TwoWayBothSynchroIntervalSec = 30;
 
         public static int ActivelyRotChange = 50;
+
+        public static string synchConfigSectionName = "synchronization";
+
+        public static string synchIncludeFileExtension = ".config";
+
+        public static string LogGroupPrefix = "[BG] ";
     }
 }

@@ -7,20 +7,20 @@ using System.Threading;
 using JalvoMex.Chronic;
 using JalvoMex.Configuration;
 using JalvoMex.CrashRecovery;
-using CymeVelCommon;
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure;
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.DataElements;
-using CymeVelCoreStructure.FunctionalSubsystems.CredentialsStore;
-using CymeVelCoreStructure.FunctionalSubsystems.Crypt;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
-using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement;
-using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore;
-using CymeVelCoreStructure.FunctionalSubsystems.WorkingCopies;
-using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
-using CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
+using IBardCommon;
+using IBardCommon.Paths;
+using IBardCoreStructure;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.DataElements;
+using IBardCoreStructure.FunctionalSubsystems.CredentialsStore;
+using IBardCoreStructure.FunctionalSubsystems.Crypt;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore;
+using IBardCoreStructure.FunctionalSubsystems.WorkingCopies;
+using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
 using Utils;
 using Utils.Chronic;
 
@@ -42,10 +42,10 @@ namespace JalvoMex
         readonly SynchronizationProcessRecoveryInfoFactory crashRecoveryFactory;
 		readonly SyncOptions phase1RequestsGate;
 		readonly ICallbackRegistry guiTransport;
-        readonly CymeVelCoreStructure.Configuration.ProfileConfiguration profileConfiguration;
+        readonly IBardCoreStructure.Configuration.ProfileConfiguration profileConfiguration;
 		readonly ItemResolver<SynchronizationSession> localPath2SynSyncTasks; // словарь сессий синхронизации по корневым путям
 		readonly ProcessFactory processFactory;
-        readonly CymeVelCoreStructure.FunctionalSubsystems.WorkingCopies.ISourceAccessManager sourceManager;
+        readonly IBardCoreStructure.FunctionalSubsystems.WorkingCopies.ISourceAccessManager sourceManager;
 		readonly ICredentialsStore credentialsStore;
 		readonly RemoteActionsStub actionsStub;
         readonly SmartTraceSource traceSource;
@@ -70,11 +70,11 @@ namespace JalvoMex
 		/// Конструктор объекта менеджера фоновой синхронизации
 		/// </summary>
 		public SynchronizationManager(
-			CymeVelCoreStructure.FunctionalSubsystems.WorkingCopies.ISourceAccessManager sourceManager, ICredentialsStore credentialsStore,
+			IBardCoreStructure.FunctionalSubsystems.WorkingCopies.ISourceAccessManager sourceManager, ICredentialsStore credentialsStore,
 			ISynchronizationDatabase synchronizationDatabase, ITransferTasksManager tasksManager, ITransferTasksFactory tasksFactory,
 			IUploadTasksStatistics statistics, ISynchronizationDatabaseHandlesManager synchronizationHandlesManager, IGuiDispatcher guiProvider,
 			ICrashRecoveryManager crashRecoveryManager, SynchronizationProcessRecoveryInfoFactory crashRecoveryFactory,
-			ChronMaster chronMaster, CymeVelCoreStructure.Configuration.ProfileConfiguration profileConfiguration,
+			ChronMaster chronMaster, IBardCoreStructure.Configuration.ProfileConfiguration profileConfiguration,
 			RemoteActionsStub remoteActionsStub, ILoggedUserContext loggedUserContext, IStreamDecoratorProviderFactory cryptingDecorator, IFileSystemInfoCache fileSystemInfoCache)
 		{
 			currentUser = loggedUserContext;
@@ -235,7 +235,7 @@ namespace JalvoMex
 		/// </summary>
 		/// <param name="localPathToElement">полный локальный путь к копии объекта синхронизации</param>
 		/// <param name="synchronizationType">тип синхронизации</param>
-		public void AddSynchronizationRoot (CymeVelLocalPath localPathToElement, bool userNewRoot, SynchronizationType synchronizationType)
+		public void AddSynchronizationRoot (IBardLocalPath localPathToElement, bool userNewRoot, SynchronizationType synchronizationType)
 		{
 			using (var trace = traceSource.CreateTraceContext (this, handle, "AddSynchronizationRoot", null, localPathToElement, userNewRoot, synchronizationType))
 			{
@@ -271,7 +271,7 @@ namespace JalvoMex
 		/// удаление задания фоновой синхронизации
 		/// </summary>
 		/// <param name="localPathToElement">полный локальный путь к копии объекта синхронизации</param>
-		public void RemoveSynchronizationRoot (CymeVelLocalPath localPathToElement, bool onlyFromThisObserver = false)
+		public void RemoveSynchronizationRoot (IBardLocalPath localPathToElement, bool onlyFromThisObserver = false)
 		{
 			using (var trace = traceSource.CreateTraceContext (this, handle, "RemoveSynchronizationRoot", null, localPathToElement, onlyFromThisObserver))
 			{
@@ -292,13 +292,13 @@ namespace JalvoMex
 		/// session lock. Finished processes are disposed and removed only at the end, after the
 		/// snapshot loops are done.
 		/// </summary>
-		private void RecoverSynchronizationProcess(CymeVelLocalPath localPath, SynchronizationSession session, ITransferGroup transferGroup, ITransferToken transferToken, Type[] types, SmartTraceHandle trace)
+		private void RecoverSynchronizationProcess(IBardLocalPath localPath, SynchronizationSession session, ITransferGroup transferGroup, ITransferToken transferToken, Type[] types, SmartTraceHandle trace)
 		{
 			var finishedProcesses = new HashSet<ISynchronizationTask>();
 
 			var startedProcesses = new HashSet<ISynchronizationTask>();
 
-			lock (session.GetSyncLock())
+			lock (session.GetLockObject())
 			{
 				trace.TraceVerbose("(RemoveRoot) Cancel all spawned events, tree: {0}, subnodes count: {1}", localPath.FullPath, session.GetProcessesSnapshot().Count);
 
@@ -309,7 +309,7 @@ namespace JalvoMex
 					// With a transfer group, a process that is still starting is attached to that
 					// group with its own preparing handle and run in this pass instead of being
 					// left running alone.
-					if (transferGroup != null && p.GetState() == RecoveryState.ReadyProcessStarting)
+					if (transferGroup != null && p.GetState() == RecoveryState.Unbinded)
 					{
 						trace.TraceVerbose("(RemoveRoot) Spawned process, type: {0}, tree: {1}. Skipped because PState.ReadyProcessStarting and transferGroup != null. Neccesssary to cancel AFTER the end of transfer",
 							p.GetType().Name, localPath.FullPath);
@@ -370,7 +370,7 @@ namespace JalvoMex
 			foreach(var p in finishedProcesses)
 			{
 				p.Dispose();
-				session.RemoveProcess(p);
+				session.RemoveTask(p);
 			}
 		}
 
@@ -381,7 +381,7 @@ namespace JalvoMex
         /// <param name="localPath"></param>
         /// <param name="transferGroup"></param>
         /// <param name="mode"></param>
-        void BaseSynchronizationNow(GuiProviderContext guiCtx, CymeVelLocalPath localPath, ITransferGroup transferGroup, SyncNowMode mode)
+        void BaseSynchronizationNow(GuiProviderContext guiCtx, IBardLocalPath localPath, ITransferGroup transferGroup, SyncNowMode mode)
         {
                 ITransferGroupPreparingHandle preparingHandle = null;
                 using (var trace = traceSource.CreateTraceContext(this, handle, "SynchronizeNow", null, localPath, transferGroup == null ? Guid.Empty : transferGroup.TransferGroupId))
@@ -491,7 +491,7 @@ namespace JalvoMex
         /// is also raised when the method returns early or throws, because it sits in the outer
         /// finally.
         /// </summary>
-        public void SynchronizeNow(GuiProviderContext guiCtx, CymeVelLocalPath localPath, SyncNowMode mode = SyncNowMode.Normal)
+        public void SynchronizeNow(GuiProviderContext guiCtx, IBardLocalPath localPath, SyncNowMode mode = SyncNowMode.Normal)
         {
             bool started = false;
             try
@@ -581,12 +581,12 @@ namespace JalvoMex
 				// в группе может быть только элементы одной задачи, => достаточно посмотреть путь к корню ОДНОГО элемента
 				string baseRootPath = e.Current.LocalPath.GetRoot().FullPath;
 				// формирование набора новых корней задач СИ
-				var newRoots = new Dictionary<CymeVelLocalPath, ISynchronizationSnapshot>();
+				var newRoots = new Dictionary<IBardLocalPath, ISynchronizationSnapshot>();
 				// Each node path is mapped to the session that owns it; nodes with no owning root
 				// are skipped, and returning true keeps the search going.
-				crashInfo.GetChangesTree().BreadthFirstSearch((node) => 
+				crashInfo.GetFileTree().BreadthFirstSearch((node) => 
 				{
-					CymeVelLocalPath path = CymeVelLocalPath.Wrap(node.GetFullPath(baseRootPath));
+					IBardLocalPath path = IBardLocalPath.Wrap(node.GetFullPath(baseRootPath));
 
 					var synchronizationTask = localPath2SynSyncTasks.Find(path);
 					if (synchronizationTask == null)
@@ -598,7 +598,7 @@ namespace JalvoMex
 									 crashRecoveryFactory.CreateChangesTreeRecoveryInfo(
 										 synchronizationTask.GetLocalPath(), Guid.Empty, new UsnJorunalReader.Exceptions.QuickFSTree(),
 										 crashInfo.GetTimestamp(), crashInfo.GuiContext));
-					newRoots[synchronizationTask.GetLocalPath()].GetChangesTree().AddUnrootedPath(node.GetFullPath(null), QuickTreeAction.IndirectOpening, null);
+					newRoots[synchronizationTask.GetLocalPath()].GetFileTree().AddUnrootedPath(node.GetFullPath(null), QuickTreeAction.IndirectOpening, null);
 					return true;
 				});
 				foreach (var localPath in newRoots.Keys)
@@ -609,7 +609,7 @@ namespace JalvoMex
             }
             else
             {
-				CymeVelLocalPath localPath;
+				IBardLocalPath localPath;
 				Guid processId;
 				SyncOptions.GetPathInformation(crashInfo, out localPath, out processId);
                 SynchronizationSession sTask = localPath2SynSyncTasks.Find(localPath);
@@ -894,7 +894,7 @@ namespace JalvoMex
         /// Each affected transfer group logs the user cancellation once, however many of its
         /// processes are cancelled; a process is completed, not disposed, here.
         /// </summary>
-        static void CancelBindedProcesses(Dictionary<CymeVelLocalPath, SynchronizationSession> roots)
+        static void CancelBindedProcesses(Dictionary<IBardLocalPath, SynchronizationSession> roots)
         {
             var processes = new List<ISynchronizationTask>();
             var groups = new HashSet<ITransferGroup>();
@@ -962,7 +962,7 @@ namespace JalvoMex
         /// Временно приостанавливает трансфер по курсору
         /// </summary>
         /// <param name="localPath">Локальный путь</param>
-		public void StartIgnoringFile(CymeVelLocalPath localPath)
+		public void StartIgnoringFile(IBardLocalPath localPath)
 		{
 			using (var trace = traceSource.CreateTraceContext(this, handle, "StartIgnoringFile", null, localPath))
 			{
@@ -973,7 +973,7 @@ namespace JalvoMex
 					var task = localPath2SynSyncTasks.Find(localPath);
 					if (task == null)
 						return;
-					lock (task.GetSyncLock())
+					lock (task.GetLockObject())
 						task.GetTree().AddRootedPath(localPath, QuickTreeAction.IndirectCancellationRoot, null);
 				}
 			}
@@ -982,7 +982,7 @@ namespace JalvoMex
 		/// Восстанавливает ранее приостановленный трансфер по курсору
 		/// </summary>
 		/// <param name="localPath">Локальный путь</param>
-		public void StopIgnoringFile(CymeVelLocalPath localPath)
+		public void StopIgnoringFile(IBardLocalPath localPath)
 		{
 			using (var trace = traceSource.CreateTraceContext(this, handle, "StopIgnoringFile", null, localPath))
 			{
@@ -991,14 +991,14 @@ namespace JalvoMex
 					var task = localPath2SynSyncTasks.Find(localPath);
 					if (task== null)
 						return;
-					lock (task.GetSyncLock())
+					lock (task.GetLockObject())
 					{
 						IQuickFSTree element = task.GetTree().Find(localPath);
 						// A path that was never ignored, or is no longer in the tree, is left
 						// unchanged.
 						if (element == null)
 							return;
-						element.QuickAction = QuickTreeAction.NoChanges;
+						element.QuickAction = QuickTreeAction.NoAction;
 					}
 				}
 			}
@@ -1017,7 +1017,7 @@ namespace JalvoMex
 		/// инициализирует фоновую синхронизацию для переданного пути
 		/// </summary>
 		/// <param name="localPathToElement">Полный локальный путь к задаче синхронизации</param>
-		public void SynchronizeNowActively(CymeVelLocalPath localPathToElement)
+		public void SynchronizeNowActively(IBardLocalPath localPathToElement)
 		{
 			traceSource.TraceInformation("SynchronizationManager.SynchronizeNowActively({0}) - запуск инициализации синхронизации", localPathToElement.FullPath);
 			var task = localPath2SynSyncTasks.Find(localPathToElement);

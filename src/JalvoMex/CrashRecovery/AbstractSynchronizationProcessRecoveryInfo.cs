@@ -15,6 +15,11 @@ namespace JalvoMex.CrashRecovery
         private ISynchronizationManager m_manager;
         private GuiProviderContext m_guiContext;
 
+        protected AbstractSynchronizationProcessRecoveryInfo(GuiProviderContext guiContext)
+        {
+            SetGuiContext(guiContext);
+        }
+
         public abstract BehaviourAfterRecovery Recover(ICrashRecoveryInfoHandle handle);
 
         protected ISynchronizationManager Manager
@@ -29,8 +34,7 @@ namespace JalvoMex.CrashRecovery
             m_manager = manager;
         }
         /// <summary>
-        /// Nothing in this class assigns the context, so it stays at its default unless a subclass
-        /// calls SetGuiContext.
+        /// The context given to the constructor.
         /// </summary>
         public GuiProviderContext GuiContext
         {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCoreStructure.HighLevelLogic.GUI;
 
 namespace JalvoMex.CrashRecovery
 {
@@ -90,7 +90,7 @@ namespace JalvoMex.CrashRecovery
         {
             // The manager resumes the run. STOP_PROCCESSING is returned whatever TryRecover does,
             // so no further handling of this record follows it.
-            SynchronizationManager.TryRecover(this, handle);
+            Manager.TryRecover(this, handle);
             return BehaviourAfterRecovery.STOP_PROCCESSING;
         }
 

@@ -1,7 +1,7 @@
 using System;
 
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.CrashRecovery;
+using IBardCommon.Paths;
+using IBardCoreStructure.CrashRecovery;
 
 using Utils;
 
@@ -15,11 +15,17 @@ namespace JalvoMex.CrashRecovery
     internal sealed class SynchronizationProcessRecoveryInfo : AbstractSynchronizationProcessRecoveryInfo, IPathRecoveryInfo
     {
         /// <summary>
-        /// These fields are set through the setters, not by a constructor, so they keep their
-        /// defaults until SetLocalPath and SetTransferGroupGuid are called.
+        /// Set by the constructor, and later through SetLocalPath and SetTransferGroupGuid.
         /// </summary>
-        private CymeVelLocalPath _localPath;
+        private IBardLocalPath _localPath;
         private Guid _transferGroupGuid;
+
+        public SynchronizationProcessRecoveryInfo(IBardLocalPath localPath, Guid transferGroupGuid, IBardCoreStructure.HighLevelLogic.GUI.GuiProviderContext guiContext)
+            : base(guiContext)
+        {
+            SetLocalPath(localPath);
+            SetTransferGroupGuid(transferGroupGuid);
+        }
 
         /// <summary>
         /// The comparer delegate is created on the first Equals call and cached for the type. Two
@@ -29,7 +35,7 @@ namespace JalvoMex.CrashRecovery
             _EqualsObj;
 
         /// <inheritdoc />
-        public CymeVelLocalPath GetElementPath()
+        public IBardLocalPath GetElementPath()
         {
             return _localPath;
         }
@@ -38,7 +44,7 @@ namespace JalvoMex.CrashRecovery
         /// Sets the local path.
         /// </summary>
         /// <param name="localPath">The local path.</param>
-        public void SetLocalPath(CymeVelLocalPath localPath)
+        public void SetLocalPath(IBardLocalPath localPath)
         {
             _localPath = localPath;
         }
@@ -61,7 +67,7 @@ namespace JalvoMex.CrashRecovery
         /// <inheritdoc />
         public override BehaviourAfterRecovery Recover(ICrashRecoveryInfoHandle handle)
         {
-            SynchronizationManager.TryRecover(this, handle);
+            Manager.TryRecover(this, handle);
             return BehaviourAfterRecovery.STOP_PROCCESSING;
         }
 

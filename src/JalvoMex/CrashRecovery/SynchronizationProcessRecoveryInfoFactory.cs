@@ -3,11 +3,11 @@ using System.Collections.Generic;
 
 using JalvoMex.ObserversCommon;
 
-using CymeVelCommon.Paths;
+using IBardCommon.Paths;
 
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCoreStructure.HighLevelLogic.GUI;
 
 namespace JalvoMex.CrashRecovery
 {
@@ -51,10 +51,8 @@ namespace JalvoMex.CrashRecovery
         /// Transfer group identifier.
         /// </param>
         /// <param name="guiProgProvider">The Gui Provider used with this recovery info.</param>
-        internal IPathRecoveryInfo CreateProcessRecoveryInfo(CymeVelLocalPath localPath, Guid transferGroupGuid, GuiProviderContext guiProgProvider)
+        internal IPathRecoveryInfo CreateProcessRecoveryInfo(IBardLocalPath localPath, Guid transferGroupGuid, GuiProviderContext guiProgProvider)
         {
-            // This relies on a three-argument constructor of SynchronizationProcessRecoveryInfo
-            // that matches the path, group and GUI context passed in.
             return new SynchronizationProcessRecoveryInfo(localPath, transferGroupGuid, guiProgProvider);
         }
 
@@ -78,7 +76,7 @@ namespace JalvoMex.CrashRecovery
         /// </param>
         /// <param name="info">The Gui Provider used with this recovery info.</param>
         internal ISynchronizationSnapshot CreateChangesTreeRecoveryInfo(
-            CymeVelLocalPath localPath, Guid transferGroupGuid, IQuickFSTree quickFSTree, DateTime synchronizationTime, GuiProviderContext info)
+            IBardLocalPath localPath, Guid transferGroupGuid, IQuickFSTree quickFSTree, DateTime synchronizationTime, GuiProviderContext info)
         {
             // The constructor here throws ArgumentNullException when localPath is null, so a null
             // path fails before any record is built.
@@ -112,7 +110,7 @@ namespace JalvoMex.CrashRecovery
         /// </param>
         /// <param name="info">The Gui Provider used with this recovery info.</param>
         internal IRevisionRecoveryInfo CreateTwoWayUpdateRecoveryInfo(
-            CymeVelLocalPath localPath, Guid transferGroupGuid, IQuickFSTree quickFSTree, DateTime synchronizationTime,
+            IBardLocalPath localPath, Guid transferGroupGuid, IQuickFSTree quickFSTree, DateTime synchronizationTime,
             IDictionary<long, FileRevision> fileRevisions, GuiProviderContext info)
         {
             return new TwoWayUpdateChangesTreeCrashRecoveryInfo(quickFSTree, localPath, transferGroupGuid, synchronizationTime, fileRevisions, info);

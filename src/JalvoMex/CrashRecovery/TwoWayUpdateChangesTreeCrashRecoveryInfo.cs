@@ -3,12 +3,12 @@ using System.Collections.Generic;
 
 using JalvoMex.ObserversCommon;
 
-using CymeVelCommon.Paths;
+using IBardCommon.Paths;
 
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem;
-using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCoreStructure.HighLevelLogic.GUI;
 
 using Utils;
 
@@ -27,7 +27,7 @@ namespace JalvoMex.CrashRecovery
         /// </summary>
         private readonly IQuickFSTree _fsTree;
         private readonly DateTime _synchronizationTime;
-        private readonly CymeVelLocalPath _localPath;
+        private readonly IBardLocalPath _localPath;
         private readonly Guid _transferGroupGuid;
         private readonly IDictionary<long, FileRevision> _revisions;
 
@@ -47,7 +47,7 @@ namespace JalvoMex.CrashRecovery
         /// <param name="revisions">The <see cref="FileRevision" /> objects.</param>
         /// <param name="guiProviderContext">The context used to obtain GUI Providers</param>
         public TwoWayUpdateChangesTreeCrashRecoveryInfo(
-            IQuickFSTree fsTree, CymeVelLocalPath localPath, Guid transferGroupGuid, DateTime synchronizationTime, IDictionary<long, FileRevision> revisions, GuiProviderContext guiProviderContext)
+            IQuickFSTree fsTree, IBardLocalPath localPath, Guid transferGroupGuid, DateTime synchronizationTime, IDictionary<long, FileRevision> revisions, GuiProviderContext guiProviderContext)
             : base(guiProviderContext)
         {
             _fsTree = fsTree;
@@ -81,7 +81,7 @@ namespace JalvoMex.CrashRecovery
         /// Returns the local file system path that needs to be synchronized.
         /// </summary>
         /// <returns>The local file system path.</returns>
-        public CymeVelLocalPath GetRootPath()
+        public IBardLocalPath GetRootPath()
         {
             return _localPath;
         }
@@ -107,7 +107,7 @@ namespace JalvoMex.CrashRecovery
         /// <inheritdoc />
         public override BehaviourAfterRecovery Recover(ICrashRecoveryInfoHandle handle)
         {
-            SynchronizationManager.TryRecover(this, handle);
+            Manager.TryRecover(this, handle);
             // Recovery is left to the manager. Processing always stops after this record.
             return BehaviourAfterRecovery.STOP_PROCCESSING;
         }

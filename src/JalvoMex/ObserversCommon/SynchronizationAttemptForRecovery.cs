@@ -1,7 +1,7 @@
 using System;
 
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCommon.Paths;
+using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
 
 namespace JalvoMex.ObserversCommon
 {
@@ -21,7 +21,7 @@ namespace JalvoMex.ObserversCommon
         /// <summary>
         /// The local path.
         /// </summary>
-        private readonly CymeVelLocalPath _localPath;
+        private readonly IBardLocalPath _localPath;
         #endregion Fields
 
         #region Constructors (1)
@@ -29,7 +29,7 @@ namespace JalvoMex.ObserversCommon
         /// <summary>Creates a synchronization attempt request.</summary>
         /// <param name="transferGroupGuid">The transfer group identifier.</param>
         /// <param name="localPath">The local path.</param>
-        public SynchronizationAttemptForRecovery(Guid transferGroupGuid, CymeVelLocalPath localPath)
+        public SynchronizationAttemptForRecovery(Guid transferGroupGuid, IBardLocalPath localPath)
         {
             // The path is required, but an empty Guid is accepted for the transfer group.
             if (localPath == null)
@@ -48,7 +48,7 @@ namespace JalvoMex.ObserversCommon
 
         /// <summary>Returns the local path.</summary>
         /// <value>The local path.</value>
-        public CymeVelLocalPath LocalPath
+        public IBardLocalPath LocalPath
         {
             get { return _localPath; }
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCommon.Paths;
+using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
 
 namespace JalvoMex.PassiveObservers {
     /// <summary>
@@ -19,7 +19,7 @@ namespace JalvoMex.PassiveObservers {
             get {
                 int amount = 0;
                 BreadthFirstSearch(t => {
-                    if(t.QuickAction != QuickTreeAction.None)
+                    if(t.QuickAction != QuickTreeAction.NoAction)
                         amount++;
                     return true;
                 });
@@ -34,7 +34,7 @@ namespace JalvoMex.PassiveObservers {
         public bool HasAtLeast(int minimumIncludedChildren) {
             int amount = 0;
             BreadthFirstSearch(t => {
-                if(t.QuickAction != QuickTreeAction.None)
+                if(t.QuickAction != QuickTreeAction.NoAction)
                     amount++;
                 if(amount >= minimumIncludedChildren)
                     return false;
@@ -121,7 +121,7 @@ namespace JalvoMex.PassiveObservers {
         /// Returns null as soon as any segment is missing; a path with no segments returns this
         /// node.
         /// </summary>
-        public IQuickFSTree Find(CymeVelPath path) {
+        public IQuickFSTree Find(IBardPath path) {
             string[] dirs = path.Split();
             IQuickFSTree cur = this;
             for(int i = 0; i < dirs.Length; i++) {
@@ -141,7 +141,7 @@ namespace JalvoMex.PassiveObservers {
         /// an override.
         /// </summary>
         public virtual QuickTreeAction QuickAction {
-            get { return QuickTreeAction.None; }
+            get { return QuickTreeAction.NoAction; }
             set { throw new NotSupportedException(); }
         }
 
@@ -151,7 +151,7 @@ namespace JalvoMex.PassiveObservers {
             throw new NotSupportedException();
         }
 
-        public virtual IQuickFSTree AddChild(string name, QuickTreeAction action = QuickTreeAction.None, object extra = null) {
+        public virtual IQuickFSTree AddChild(string name, QuickTreeAction action = QuickTreeAction.NoAction, object extra = null) {
             throw new NotSupportedException();
         }
 
@@ -159,7 +159,7 @@ namespace JalvoMex.PassiveObservers {
             throw new NotSupportedException();
         }
 
-        public virtual void AddRootedPath(CymeVelLocalPath path, QuickTreeAction action, object extra = null) {
+        public virtual void AddRootedPath(IBardLocalPath path, QuickTreeAction action, object extra = null) {
             throw new NotSupportedException();
         }
 
