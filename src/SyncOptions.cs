@@ -498,9 +498,19 @@ internal sealed class SyncOptions
             this.traceSource = traceSource;
         }
 
+        /// <summary>
+        /// A stopped queue takes no more work: the action is traced and dropped.
+        /// </summary>
         public void Add(Action action)
         {
-            actions.Add(action);
+            try
+            {
+                actions.Add(action);
+            }
+            catch (InvalidOperationException e)
+            {
+                traceSource.TraceException(e);
+            }
         }
 
         public void Start()
