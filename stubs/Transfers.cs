@@ -211,7 +211,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
 
         public ITransferGroup CreateTransferGroup(Guid id, ISourceConnection connection, GuiProviderContext guiContext)
         {
-            return Add(new TransferGroup(id, null, connection, guiContext));
+            return Find(id) ?? Add(new TransferGroup(id, null, connection, guiContext));
         }
 
         public ITransferGroup CreateFilesTransferGroup(long archiveId, ISourceConnection connection, GuiProviderContext guiContext)
@@ -219,9 +219,10 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
             return Add(new TransferGroup(Guid.NewGuid(), archiveId, connection, guiContext));
         }
 
+        /// <summary>A group rebuilt with a saved id: the open group of that id, else a new one.</summary>
         public ITransferGroup CreateFilesTransferGroup(Guid id, long archiveId, ISourceConnection connection, GuiProviderContext guiContext)
         {
-            return Add(new TransferGroup(id, archiveId, connection, guiContext));
+            return Find(id) ?? Add(new TransferGroup(id, archiveId, connection, guiContext));
         }
 
         public ITransferGroup FindFileTransferGroup(long archiveId, out ITransferGroupPreparingHandle preparingHandle)
@@ -231,6 +232,12 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
                 found = groups.LastOrDefault(g => g.ArchiveId == archiveId && !g.IsObsolete);
             preparingHandle = found == null ? null : found.CreatePreparingHandle();
             return found;
+        }
+
+        private ITransferGroup Find(Guid id)
+        {
+            lock (groups)
+                return groups.FirstOrDefault(g => g.TransferGroupId == id && !g.IsObsolete);
         }
 
         private ITransferGroup Add(TransferGroup group)

@@ -52,7 +52,6 @@ public class ArchiveRootTests
             var manager = h.CreateManager();
             int ended = 0;
             manager.SynchronizeNowEnded += (s, e) => ended++;
-            h.Profile.AutoRestartBackups = false;
             manager.Start();
             manager.AddSynchronizationRoot(unknown, true, SynchronizationType.Archive);
 

@@ -26,7 +26,7 @@ internal sealed class Harness : IDisposable
     public readonly CrashRecoveryManager CrashRecovery = new CrashRecoveryManager();
     public readonly UploadTasksStatistics Statistics = new UploadTasksStatistics();
     public readonly ChronMaster ChronMaster = new ChronMaster();
-    public readonly ProfileConfiguration Profile = new ProfileConfiguration { AutoRestartBackups = true, SynchronizationVersion = 2 };
+    public readonly ProfileConfiguration Profile = new ProfileConfiguration { AutoRestartBackups = false, SynchronizationVersion = 2 };
     public readonly ArchiveServer Archive;
     public SynchronizationProcessRecoveryInfoFactory RecoveryFactory;
 
