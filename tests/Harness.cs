@@ -87,3 +87,14 @@ internal sealed class Harness : IDisposable
             Directory.Delete(Folder, true);
     }
 }
+
+internal static class ManagerInternals
+{
+    /// <summary>The session that holds a root inside the manager.</summary>
+    public static SynchronizationSession Session(JalvoMex.SynchronizationManager manager, IBardLocalPath root)
+    {
+        var sessions = (ItemResolver<SynchronizationSession>)typeof(JalvoMex.SynchronizationManager)
+            .GetField("localPath2SynSyncTasks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager);
+        return sessions.Find(root);
+    }
+}
