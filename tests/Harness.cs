@@ -93,8 +93,11 @@ internal static class ManagerInternals
     /// <summary>The session that holds a root inside the manager.</summary>
     public static SynchronizationSession Session(JalvoMex.SynchronizationManager manager, IBardLocalPath root)
     {
-        var sessions = (ItemResolver<SynchronizationSession>)typeof(JalvoMex.SynchronizationManager)
-            .GetField("localPath2SynSyncTasks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager);
-        return sessions.Find(root);
+        return Field<ItemResolver<SynchronizationSession>>(manager, "localPath2SynSyncTasks").Find(root);
+    }
+
+    public static T Field<T>(JalvoMex.SynchronizationManager manager, string name)
+    {
+        return (T)typeof(JalvoMex.SynchronizationManager).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager);
     }
 }

@@ -150,8 +150,7 @@ public class NtfsRuleTests
             manager.Start();
             manager.AddSynchronizationRoot(root, true, SynchronizationType.Archive);
             manager.Stop();
-            Func<string, SyncNodeBase> node = name => (SyncNodeBase)typeof(SynchronizationManager)
-                .GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(manager);
+            Func<string, SyncNodeBase> node = name => ManagerInternals.Field<SyncNodeBase>(manager, name);
             Assert.True(node("synchronizationProcess").GetItems().ContainsKey(root));
             Assert.Empty(node("fileSystemWatchManager").GetItems());
             Assert.Empty(node("localSyncManager").GetItems());
