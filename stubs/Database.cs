@@ -231,7 +231,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
         private readonly Dictionary<IBardLocalPath, SynchronizedElement> elements = new Dictionary<IBardLocalPath, SynchronizedElement>();
         private readonly List<DeferredSynchronizationData> deferred = new List<DeferredSynchronizationData>();
         private readonly List<USNJournalTrackingData> tracking = new List<USNJournalTrackingData>();
-        private readonly Dictionary<long, FileFilter> filters = new Dictionary<long, FileFilter>();
         private readonly FileFilter defaultFilter = new FileFilter(0);
         private readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
 
@@ -241,12 +240,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
             lock (syncRoot)
                 roots.Add(root);
             return root;
-        }
-
-        public void AddFilter(long id)
-        {
-            lock (syncRoot)
-                filters[id] = new FileFilter(id);
         }
 
         public void AddDeferredSynchronization(DeferredSynchronizationData data)
@@ -272,15 +265,10 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
             return defaultFilter;
         }
 
+        /// <summary>The profile's filter of the root's filter id.</summary>
         public IFileFilter GetFilter(ISynchronizationRoot root)
         {
-            lock (syncRoot)
-            {
-                FileFilter filter;
-                if (!filters.TryGetValue(root.FilterID, out filter))
-                    throw new ElementNotFoundException("filter " + root.FilterID);
-                return filter;
-            }
+            return new FileFilter(root.FilterID);
         }
 
         public IElementsCache GetAllElementBelowCached(IBardVisualRemotePath remotePath, bool bypassCache)

@@ -46,6 +46,8 @@ public class CrashRecoveryTests
             pushed.AddRootedPath(fourth.Combine("w.txt"), QuickTreeAction.Push);
             h.CrashRecovery.Register(h.RecoveryFactory.CreateTwoWayUpdateRecoveryInfo(fourth, Guid.Empty, pushed, DateTime.Now, new Dictionary<long, FileRevision>(), GuiProviderContext.InteractiveGui));
             h.CrashRecovery.Register(new UploadTransferTaskRecoveryInfo(first.Combine("up.txt"), h.Remote("r1/kept/up.txt"), TransferAction.Upload, Guid.Empty, GuiProviderContext.InteractiveGui));
+            Harness.Write(first, "c.tmp", "committed");
+            h.CrashRecovery.Register(new CommitConflictedTransferTaskRecoveryInfo(first.Combine("c.txt"), h.Remote("r1/c.txt"), Guid.Empty, GuiProviderContext.InteractiveGui, first.Combine("c.tmp"), first.Combine("c.txt")));
             var goneRecord = h.RecoveryFactory.CreateProcessRecoveryInfo(IBardLocalPath.Wrap(Path.Combine(h.Folder, "local", "gone")), Guid.Empty, GuiProviderContext.InteractiveGui);
             h.CrashRecovery.Register(goneRecord);
             int records = h.CrashRecovery.GetRecords().Count;
@@ -65,6 +67,7 @@ public class CrashRecoveryTests
             Assert.Equal("up", h.ArchiveText("r1/kept/up.txt"));
             Assert.Equal("b", h.ArchiveText("r2/b.txt"));
             Assert.Equal("c", h.ArchiveText("r3/c.txt"));
+            Assert.Equal("committed", File.ReadAllText(Path.Combine(first.FullPath, "c.txt")));
             Assert.Equal("w", File.ReadAllText(Path.Combine(fourth.FullPath, "w.txt")));
             Assert.Empty(h.CrashRecovery.GetRecords());
         }

@@ -37,6 +37,27 @@ public class StartStopTests
     }
 
     [Fact]
+    public void DeferredSynchronizationsOfGoneElementsAreDeletedAndTheOthersRecoveredOnceTheirSessionExists()
+    {
+        using (Harness h = new Harness())
+        {
+            IBardLocalPath root = h.AddRoot("docs");
+            h.Database.SaveElement(root, h.Remote("docs"), true, 1, 1);
+            h.Database.AddDeferredSynchronization(new IBardCoreStructure.FunctionalSubsystems.LocalDBManagement.DeferredSynchronizationData(h.Remote("docs")));
+            h.Database.AddDeferredSynchronization(new IBardCoreStructure.FunctionalSubsystems.LocalDBManagement.DeferredSynchronizationData(h.Remote("gone")));
+            var manager = h.CreateManager();
+            manager.Start();
+            manager.Stop();
+            Assert.Equal(new[] { h.Remote("docs") }, h.Database.GetAllDeferredSynchronizations().Select(d => d.RemotePath));
+            Assert.Empty(h.CrashRecovery.GetRecords());
+
+            manager.Start();
+            manager.Stop();
+            Assert.Equal(root, h.CrashRecovery.GetRecords().Cast<SynchronizationProcessRecoveryInfo>().Single().GetElementPath());
+        }
+    }
+
+    [Fact]
     public void TheVersionMigrationGivesEveryRootARecoveryProcessOnce()
     {
         using (Harness h = new Harness())
