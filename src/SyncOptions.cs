@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using JalvoMex;
-using JalvoMex.CrashRecovery;
 using IBardCommon.Paths;
 using IBardCoreStructure.CrashRecovery;
 using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
