@@ -5,10 +5,12 @@ using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
 
 /// <summary>
 /// Maps root paths to their items; a path belongs to the item of its nearest registered root.
+/// Modify publishes a changed copy, so a lookup never waits for GetSyncRoot(), which a whole
+/// pass holds while it takes a session's lock.
 /// </summary>
 internal sealed class ItemResolver<T> where T : class
 {
-    private readonly Dictionary<IBardLocalPath, T> items;
+    private volatile Dictionary<IBardLocalPath, T> items;
     private readonly object syncRoot = new object();
 
     public ItemResolver() : this(new Dictionary<IBardLocalPath, T>())
@@ -30,16 +32,14 @@ internal sealed class ItemResolver<T> where T : class
     /// </summary>
     public T Find(IBardLocalPath path)
     {
-        lock (syncRoot)
+        Dictionary<IBardLocalPath, T> published = items;
+        for (IBardLocalPath current = path; current != null; current = current.GetParent())
         {
-            for (IBardLocalPath current = path; current != null; current = current.GetParent())
-            {
-                T item;
-                if (items.TryGetValue(current, out item))
-                    return item;
-            }
-            return null;
+            T item;
+            if (published.TryGetValue(current, out item))
+                return item;
         }
+        return null;
     }
 
     /// <summary>
@@ -57,7 +57,9 @@ internal sealed class ItemResolver<T> where T : class
     {
         lock (syncRoot)
         {
-            action(items);
+            Dictionary<IBardLocalPath, T> copy = new Dictionary<IBardLocalPath, T>(items, items.Comparer);
+            action(copy);
+            items = copy;
         }
     }
 }

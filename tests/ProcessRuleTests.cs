@@ -243,4 +243,34 @@ public class ProcessRuleTests
             Assert.Equal(SyncOptions.bm.Incomplete, options.pm(session, drive, current, connection, Gui, later));
         }
     }
+
+    [Fact]
+    public void ARecordIsQueuedOnItsSessionWhileAPassHoldsTheResolver()
+    {
+        using (Harness h = new Harness())
+        {
+            IBardLocalPath root = h.AddRoot("docs");
+            Harness.Write(root, "a.txt", "a");
+            var manager = h.CreateManager();
+            manager.Start();
+            manager.AddSynchronizationRoot(root, false, SynchronizationType.Archive);
+            var session = ManagerInternals.Session(manager, root);
+            var resolver = ManagerInternals.Field<ItemResolver<SynchronizationSession>>(manager, "localPath2SynSyncTasks");
+            QuickFSTree changes = new QuickFSTree();
+            changes.AddRootedPath(root.Combine("a.txt"), QuickTreeAction.Update);
+            var record = new ChangesTreeRecoveryInfo(changes, new List<ISynchronizationAttemptRequestForRecovery>
+            {
+                new SynchronizationAttemptForRecovery(Guid.Empty, root)
+            }, DateTime.Now, Gui);
+
+            lock (resolver.GetSyncRoot())
+            {
+                var recovering = new System.Threading.Thread(() => manager.TryRecover(record, h.CrashRecovery.Register(record))) { IsBackground = true };
+                recovering.Start();
+                Assert.True(recovering.Join(TimeSpan.FromSeconds(5)));
+            }
+            Assert.IsType<InitialSyncProcess>(Assert.Single(session.GetProcessesSnapshot()));
+            manager.Stop();
+        }
+    }
 }
