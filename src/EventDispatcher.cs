@@ -75,10 +75,13 @@ internal sealed class EventDispatcher : ICallbackRegistry
         if (handlers.ContainsKey(typeof(T)))
         {
             ElementHandler<T> existing = (ElementHandler<T>)handlers[typeof(T)];
-            // Removing the last handler leaves a null delegate stored under the key, so the type
-            // still counts as registered.
+            // Removing the last handler removes the key, so the type falls back to the element
+            // handler again.
             existing -= handler;
-            handlers[typeof(T)] = existing;
+            if (existing != null)
+                handlers[typeof(T)] = existing;
+            else
+                handlers.Remove(typeof(T));
             return;
         }
 

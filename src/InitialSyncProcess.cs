@@ -96,13 +96,14 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 		try
 		{
 			bgManager.pw(session, GetLocalPath().GetRoot(), quickFSTree, GetTransferGroup(), token);
-			// The flag is set only when pw returns normally; any exception leaves it false and the
-			// result NotCompleted.
+			// The flag is set only when pw returns normally; any exception is traced and leaves it
+			// false and the result NotCompleted.
 			m_SynchronizationPerformed = true;
 			return TransferResult.Completed;
 		}
-		catch (Exception)
+		catch (Exception exception)
 		{
+			traceSource.TraceException(exception);
 			return TransferResult.NotCompleted;
 		}
 	}

@@ -46,9 +46,8 @@ internal sealed class RemoteFSTreeNode : QuickFSTreeBase
 
     public override IEnumerable<IQuickFSTree> Children
     {
-        // Children are built once and cached, but the sequence is lazy, so each enumeration
-        // creates new child nodes and queries the cache again.
-        get { return m_children ?? (m_children = EnumerateChildren()); }
+        // Children are built once and cached, so every enumeration sees the same child nodes.
+        get { return m_children ?? (m_children = new List<IQuickFSTree>(EnumerateChildren())); }
     }
 
     public override string GetFullPath(string rootDir = null)

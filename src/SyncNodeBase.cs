@@ -97,18 +97,21 @@ internal abstract class SyncNodeBase
     }
 
     /// <summary>
-    /// The acceptance and duplicate checks run outside the lock, so two concurrent adds of one path
-    /// can reach Dictionary.Add and throw.
+    /// The duplicate check and the add run under one lock, so of two concurrent adds of one path
+    /// only the first is added here; the other goes to the parent.
     /// </summary>
     public void AddItem(SynchronizationSession item, bool flag)
     {
-        if (AcceptsItem(item) && !m_items.ContainsKey(item.GetLocalPath()))
+        bool added = false;
+        if (AcceptsItem(item))
         {
             lock (syncLock)
             {
-                m_items.Add(item.GetLocalPath(), item);
+                added = m_items.TryAdd(item.GetLocalPath(), item);
             }
-
+        }
+        if (added)
+        {
             // A default ChangeMode from OnItemAdded means the change was not consumed here, so the
             // parent receives it too.
             ChangeMode mode = OnItemAdded(item.GetLocalPath(), flag);

@@ -458,6 +458,8 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 			}
 
 			ReleasePreparingHandle();
+			if (_TransferGroup != null)
+				_TransferGroup.GroupObsoleted -= OnGroupObsoleted;
 
 			m_Objective = RecoveryState.Disposed;
 			TraceSorce.TraceInformation(@"Процесс синхронизации обнуляется");
@@ -511,8 +513,8 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 			{
 				TraceSorce.TraceInformation("Группа загрузки устарела, процесс синхронизации завершается");
 				SetState(RecoveryState.Completed);
-				// The handler is removed after SetState, and _TransferGroup stays set because the
-				// completed path does not go through Complete.
+				// Dispose in SetState has already removed the handler; _TransferGroup stays set
+				// because the completed path does not go through Complete.
 				_TransferGroup.GroupObsoleted -= OnGroupObsoleted;
 			}
 			else

@@ -101,7 +101,7 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982376), new object[0]);
 				return false;
 			}
-			if ((int) GetState() != 0 && GetState() != RecoveryState.BindedNewlyRecovered)
+			if ((int) _2.GetState() != 0 && _2.GetState() != RecoveryState.BindedNewlyRecovered)
 			{
 				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982351), new object[0]);
 				return false;

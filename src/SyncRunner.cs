@@ -161,12 +161,12 @@ internal sealed class SyncRunner : SyncNodeBase
                     fileRevision.FileId.Value,
                     fileRevision.Revision.HasValue ? fileRevision.Revision.Value : -1);
                 // A null revision means the folder is no longer available remotely (unmounted);
-                // the whole requested subtree is then queued for deletion, not only that folder.
+                // that folder is then queued for deletion.
                 if (fileRevision.Revision == null)
                 {
                     //Odmontowano, usuń z drzewa do przetworzenia.
 
-                    quickTree.AddRootedPath(subtreeToSync, QuickTreeAction.Delete, null);
+                    quickTree.AddRootedPath(idPathMap[(int)fileRevision.FileId.Value], QuickTreeAction.Delete, null);
                     continue;
                 }
 

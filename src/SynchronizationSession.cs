@@ -275,7 +275,7 @@ internal sealed class SynchronizationSession : ISynchronizationContext
     public HashSet<QuickTreeAction> GetActionSet(IBardLocalPath path)
     {
         HashSet<QuickTreeAction> quickTreeActionSet = new HashSet<QuickTreeAction>();
-        lock (this.synchronizedPathTasks)
+        lock (this.lockObject)
         {
             foreach (ISynchronizationTask current in this.GetProcessesSnapshot())
             {

@@ -8,8 +8,11 @@ namespace Utils.Chronic
 {
     public enum ChronType
     {
-        /// <summary>One run at a time.</summary>
-        Once
+        /// <summary>A single run at the first time.</summary>
+        Once,
+
+        /// <summary>A run at the first time, then every interval.</summary>
+        Periodic
     }
 
     public enum ServantRestDelayStrategy
@@ -24,6 +27,7 @@ namespace Utils.Chronic
         {
             FirstRunUtc = firstRunUtc;
             Interval = interval;
+            Type = type;
             Name = name;
         }
 
@@ -31,13 +35,16 @@ namespace Utils.Chronic
 
         public TimeSpan Interval { get; private set; }
 
+        public ChronType Type { get; private set; }
+
         public string Name { get; private set; }
 
         public abstract void Serve();
     }
 
     /// <summary>
-    /// Runs each registered servant at its first time, then every interval, one run at a time.
+    /// Runs each registered servant at its first time, then (a periodic one) every interval, one run
+    /// at a time.
     /// </summary>
     public sealed class ChronMaster
     {
@@ -63,7 +70,7 @@ namespace Utils.Chronic
                 {
                     Monitor.Exit(running);
                 }
-            }, null, due < TimeSpan.Zero ? TimeSpan.Zero : due, servant.Interval);
+            }, null, due < TimeSpan.Zero ? TimeSpan.Zero : due, servant.Type == ChronType.Once ? Timeout.InfiniteTimeSpan : servant.Interval);
             lock (timers)
                 timers.Add(servant, timer);
         }

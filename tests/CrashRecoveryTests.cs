@@ -70,6 +70,10 @@ public class CrashRecoveryTests
             Assert.Equal("committed", File.ReadAllText(Path.Combine(first.FullPath, "c.txt")));
             Assert.Equal("w", File.ReadAllText(Path.Combine(fourth.FullPath, "w.txt")));
             Assert.Empty(h.CrashRecovery.GetRecords());
+
+            manager.Start();
+            manager.Stop();
+            Assert.Empty(h.CrashRecovery.GetRecords());
         }
     }
 }

@@ -133,11 +133,13 @@ public class NtfsRuleTests
         dispatcher.Dispatch(new d(new Exception("z")));
         dispatcher.ReplaceHandler(second);
         dispatcher.Dispatch(new d(new Exception("w")));
+        dispatcher.UnregisterHandler(second);
+        dispatcher.Dispatch(new d(new Exception("v")));
         dispatcher.RegisterHandler<Message>(m => seen.Add("typed " + m.GetText()));
         dispatcher.SetQueueHandler(LogLevel.Error);
         dispatcher.Dispatch(new Message(LogLevel.nh, "low"));
         dispatcher.Dispatch(new Message(LogLevel.Error, "high"));
-        Assert.Equal(new[] { "second x", "first x", "fallback y", "first z", "second w", "typed high" }, seen);
+        Assert.Equal(new[] { "second x", "first x", "fallback y", "first z", "second w", "fallback v", "typed high" }, seen);
     }
 
     [Fact]

@@ -94,6 +94,10 @@ public class ProcessRuleTests
 
             Assert.Equal(TransferResult.NotCompleted, pending.CreateTransfer(null));
             Assert.Equal(RecoveryState.BindedPending, pending.GetState());
+            SyncProcessRecovery fresh = factory.CreateRevisionProcess(root, tree, DateTime.Now, new Dictionary<long, FileRevision>(), Gui);
+            Assert.True(pending.IsRelatedTo(fresh));
+            Assert.False(fresh.IsRelatedTo(pending));
+            fresh.Dispose();
             group.CheckGroupObsoletion();
             Assert.Equal(RecoveryState.Unbinded, pending.GetState());
             Assert.Null(pending.GetTransferGroup());

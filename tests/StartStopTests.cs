@@ -37,7 +37,7 @@ public class StartStopTests
     }
 
     [Fact]
-    public void DeferredSynchronizationsOfGoneElementsAreDeletedAndTheOthersRecoveredOnceTheirSessionExists()
+    public void DeferredSynchronizationsOfGoneElementsAreDeletedAndTheOthersRecoveredAtStart()
     {
         using (Harness h = new Harness())
         {
@@ -49,10 +49,6 @@ public class StartStopTests
             manager.Start();
             manager.Stop();
             Assert.Equal(new[] { h.Remote("docs") }, h.Database.GetAllDeferredSynchronizations().Select(d => d.RemotePath));
-            Assert.Empty(h.CrashRecovery.GetRecords());
-
-            manager.Start();
-            manager.Stop();
             Assert.Equal(root, h.CrashRecovery.GetRecords().Cast<SynchronizationProcessRecoveryInfo>().Single().GetElementPath());
         }
     }
@@ -137,12 +133,16 @@ public class StartStopTests
                 for (int i = 0; i < 100 && h.ArchiveText("local/l.txt") == null; i++)
                     Thread.Sleep(100);
                 Assert.Equal("l", h.ArchiveText("local/l.txt"));
+                Harness.Write(local, "l.txt", "l2");
+                for (int i = 0; i < 100 && h.ArchiveText("local/l.txt") == "l"; i++)
+                    Thread.Sleep(100);
+                Assert.Equal("l2", h.ArchiveText("local/l.txt"));
 
                 manager.Stop();
                 Assert.Equal(0, h.ChronMaster.ServantCount);
                 Harness.Write(local, "l.txt", "after stop");
                 Thread.Sleep(2500);
-                Assert.Equal("l", h.ArchiveText("local/l.txt"));
+                Assert.Equal("l2", h.ArchiveText("local/l.txt"));
 
                 File.WriteAllText(config, "<configuration><configSections><section name=\"synchronization\" type=\"JalvoMex.Configuration.SynchronizationConfig, JalvoMex\"/></configSections><synchronization twoWayAutoBackup=\"false\"/></configuration>");
                 var unscheduled = h.CreateManager();

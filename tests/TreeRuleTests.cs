@@ -52,6 +52,13 @@ public class TreeRuleTests
         Assert.True(paired[S + "a"]);
         Assert.False(paired[S + "a" + S + "b"]);
         Assert.False(paired[S + "d"]);
+
+        SynchronizationDatabase database = new SynchronizationDatabase();
+        database.SaveElement(IBardLocalPath.Wrap(S + "a"), IBardVisualRemotePath.Wrap("/a"), true, 1, 1);
+        database.SaveElement(IBardLocalPath.Wrap(S + Path.Combine("a", "b")), IBardVisualRemotePath.Wrap("/a/b"), true, 2, 1);
+        RemoteFSTreeNode known = new RemoteFSTreeNode(IBardVisualRemotePath.Wrap("/a"), database.GetAllElementBelowCached(IBardVisualRemotePath.Wrap("/a"), false));
+        known.Children.Single().Extra = "seen";
+        Assert.Equal("seen", known.Children.Single().Extra);
     }
 
     [Fact]

@@ -57,7 +57,12 @@ public class WorkingCopyRootTests
             manager.SynchronizeNow(GuiProviderContext.InteractiveGui, root, SyncNowMode.AlwaysTakeVersion);
             Assert.Null(Read(root, "a/later.txt"));
             Harness.Sync(manager, root);
+            h.Archive.Delete(h.Remote("wc/c"), 0);
+            Harness.Sync(manager, root);
             manager.Stop();
+
+            Assert.False(Directory.Exists(Path.Combine(root.FullPath, "c")));
+            Assert.Equal("x", Read(root, "a/x.txt"));
 
             Assert.Equal("mine", Read(root, "b/y.txt"));
             Assert.Equal("later", Read(root, "a/later.txt"));

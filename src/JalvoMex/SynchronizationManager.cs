@@ -527,9 +527,11 @@ namespace JalvoMex
                     finally
                     {
                         // Released after the passes so a reused files group stays prepared for the
-                        // whole run.
+                        // whole run; a connection that no group took is closed.
                         if (guiPrepHandle != null)
                             guiPrepHandle.ReleaseHandle();
+                        if (guiReadyTransferGroup == null || guiReadyTransferGroup.SourceConnection != guiReadySourceConnection)
+                            guiReadySourceConnection.Dispose();
                     }
 
                     traceSource.Flush();
@@ -771,6 +773,7 @@ namespace JalvoMex
 				{
 					TryRecover(recovPair.Key, recovPair.Value);
 				}
+				recoveryInfos.Clear();
 			}
             // When automatic restart is off, recovered processes waiting for a connection are
             // completed and their groups log a user cancellation; otherwise all roots are
@@ -794,12 +797,20 @@ namespace JalvoMex
 		}
 
         /// <summary>
-        /// Deferred syncs whose element is no longer in the database are deleted under a write
-        /// lock; the others get a recovery process if their session is present. After that, every
-        /// root stored in the database is registered as two-way or archive.
+        /// Every root stored in the database is registered as two-way or archive. After that,
+        /// deferred syncs whose element is no longer in the database are deleted under a write
+        /// lock; the others get a recovery process if their session is present.
         /// </summary>
         private void initAutoRestartFilters()
         {
+            // Инициализация синхронизации задач каталогов (AS-227)
+            var localSynchronizationRoots = backupDatabase.GetRootElements();
+            foreach (var synchronizationRoot in localSynchronizationRoots)
+            {
+                // userNewRoot is false, so restored roots get no initial recovery process from
+                // AddSynchronizationRoot.
+                AddSynchronizationRoot(synchronizationRoot.LocalPath, false, synchronizationRoot.TwoWaySync ? SynchronizationType.TwoWay : SynchronizationType.Archive);            
+            }
             var deferredSyncs = backupDatabase.GetAllDeferredSynchronizations();
             foreach (DeferredSynchronizationData deferredSync in deferredSyncs)
             {
@@ -818,22 +829,14 @@ namespace JalvoMex
                     }
                     continue;
                 }
-                // Roots are registered only after this loop, so this finds only sessions that
-                // already exist; deferred syncs without one are skipped and not deleted.
+                // The stored roots are registered above; a deferred sync whose root is not one of
+                // them is skipped and not deleted.
                 var session = localPath2SynSyncTasks.Find(object4Synch.LocalPath);
                 if (session == null)
                 {
                     continue;
                 }
                 session.AddTask(processFactory.CreateRecoveryProcess(object4Synch.LocalPath, GuiProviderContext.InteractiveGui));
-            }
-            // Инициализация синхронизации задач каталогов (AS-227)
-            var localSynchronizationRoots = backupDatabase.GetRootElements();
-            foreach (var synchronizationRoot in localSynchronizationRoots)
-            {
-                // userNewRoot is false, so restored roots get no initial recovery process from
-                // AddSynchronizationRoot.
-                AddSynchronizationRoot(synchronizationRoot.LocalPath, false, synchronizationRoot.TwoWaySync ? SynchronizationType.TwoWay : SynchronizationType.Archive);            
             }
             // The version migration runs once: nodes are notified with the old version, then the
             // stored version is set to 2, so later starts skip this block.

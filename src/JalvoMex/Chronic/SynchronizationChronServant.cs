@@ -18,7 +18,7 @@ namespace JalvoMex.Chronic
             base(
                 DateTime.UtcNow + TimeSpan.FromSeconds(SynchronizationConstants.TwoWayLocalSynchroIntervalSec), 
                 TimeSpan.FromSeconds(SynchronizationConstants.TwoWayLocalSynchroIntervalSec),
-                ChronType.Once,
+                ChronType.Periodic,
                 ServantRestDelayStrategy.IgnoreIfLate,
                 "Local-local synchronization chron servant")
         {
