@@ -97,6 +97,8 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
         newWatcher.Error += new ErrorEventHandler(OnError);
         newWatcher.Changed += new FileSystemEventHandler(OnChanged);
         newWatcher.Created += new FileSystemEventHandler(OnCreated);
+        // A deleted path is marked like a changed one; the pass finds it gone locally.
+        newWatcher.Deleted += new FileSystemEventHandler(OnChanged);
         newWatcher.Renamed += new RenamedEventHandler(OnRenamed);
 
         // Turned on last, after the handlers are attached, so no event arrives without a handler
@@ -144,9 +146,14 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
             }
         }
 
-        // Events are turned off while Path changes and then turned back on.
+        // Events are turned off while Path changes and the watcher is mapped to it, then turned
+        // back on.
         tempWatcher.EnableRaisingEvents = false;
         tempWatcher.Path = newPath.FullPath;
+        lock (this.watchingLock)
+        {
+            this.filesListForWatchers[tempWatcher] = newPath;
+        }
         tempWatcher.EnableRaisingEvents = true;
 
         this.PrivateInitializeWatcher(updatableBranches);
@@ -196,12 +203,13 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
                     }
                 }
 
-                // Stops events before the map entries are removed, since handlers index
-                // quickTreesForWatchers by watcher and would throw on a missing key.
+                // Stops events before the map entries are removed; a handler already running finds
+                // no tree for the watcher and records nothing.
                 relevantWatcher.EnableRaisingEvents = false;
 
                 this.filesListForWatchers.Remove(relevantWatcher);
                 this.quickTreesForWatchers.Remove(relevantWatcher);
+                relevantWatcher.Dispose();
             }
         }
     }
@@ -324,7 +332,9 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
     {
         lock (this.treesLock)
         {
-            quickTreesForWatchers[source].AddRootedPath(IBardLocalPath.Wrap(e.FullPath), QuickTreeAction.Update, null);
+            UsnJorunalReader.Exceptions.QuickFSTree tree;
+            if (quickTreesForWatchers.TryGetValue(source, out tree))
+                tree.AddRootedPath(IBardLocalPath.Wrap(e.FullPath), QuickTreeAction.Update, null);
         }
     }
 
@@ -337,7 +347,9 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
     {
         lock (this.treesLock)
         {
-            quickTreesForWatchers[source].AddRootedPath(IBardLocalPath.Wrap(e.FullPath), QuickTreeAction.Update, null);
+            UsnJorunalReader.Exceptions.QuickFSTree tree;
+            if (quickTreesForWatchers.TryGetValue(source, out tree))
+                tree.AddRootedPath(IBardLocalPath.Wrap(e.FullPath), QuickTreeAction.Update, null);
         }
     }
 
@@ -350,7 +362,12 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
     {
         lock (this.treesLock)
         {
-            quickTreesForWatchers[source].AddRootedPath(IBardLocalPath.Wrap(e.FullPath), QuickTreeAction.Update, null);
+            UsnJorunalReader.Exceptions.QuickFSTree tree;
+            if (quickTreesForWatchers.TryGetValue(source, out tree))
+            {
+                tree.AddRootedPath(IBardLocalPath.Wrap(e.OldFullPath), QuickTreeAction.Update, null);
+                tree.AddRootedPath(IBardLocalPath.Wrap(e.FullPath), QuickTreeAction.Update, null);
+            }
         }
     }
 
@@ -403,9 +420,9 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
 
             lock (this.watchingLock)
             {
-                // Throws if the watcher was removed from filesListForWatchers after its error was
-                // queued.
-                tempPath = this.filesListForWatchers[irrelevantWatcher];
+                // A watcher removed after its error was queued has no branch left to rebuild.
+                if (!this.filesListForWatchers.TryGetValue(irrelevantWatcher, out tempPath))
+                    continue;
             }
 
             lock (this.syncLock)
@@ -435,7 +452,9 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
 
             lock (this.watchingLock)
             {
-                tempPath = this.filesListForWatchers[watcherDumper];
+                // A watcher removed after the swap has no branch left to take its tree.
+                if (!this.filesListForWatchers.TryGetValue(watcherDumper, out tempPath))
+                    continue;
             }
 
             UsnJorunalReader.Exceptions.QuickFSTree tempTree = dumpedCachedTrees[watcherDumper];

@@ -57,6 +57,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
 
             volumes.Add(root, volume);
         }
+        volume = volumes[root];
 
         UsnJournalTracker rootItem = new UsnJournalTracker(session, trackingCoordinator);
         System.Collections.Generic.HashSet<UsnJournalTracker> pendingItems = new System.Collections.Generic.HashSet<UsnJournalTracker>();
@@ -264,9 +265,8 @@ internal sealed class LocalSyncManager : SyncRootHandle
 
     protected override bool AcceptsItem(SynchronizationSession session)
     {
-        // Volumes are keyed by the untrimmed root while this lookup uses the trimmed form; mounted
-        // paths fall back to the cache check.
-        if (this.volumes.ContainsKey(UsnTrackingCoordinator.GetTrimmedPathRoot(session.GetLocalPath().FullPath)))
+        // Volumes are keyed by the untrimmed root; mounted paths fall back to the cache check.
+        if (this.volumes.ContainsKey(UsnTrackingCoordinator.GetPathRoot(session.GetLocalPath().FullPath)))
         {
             return true;
         }

@@ -99,6 +99,9 @@ internal sealed class PathNameResolver : IDisposable
 					pathCache.Add (aFileId, null);
 					idsWithLinks.Add (aFileId, 1);
 					aResult = null;
+					Marshal.FreeHGlobal (fileIdBufferPointer);
+					Marshal.FreeHGlobal (pNameInfo);
+					Marshal.FreeHGlobal (pOa);
 					return;
 				}
 
@@ -113,6 +116,10 @@ internal sealed class PathNameResolver : IDisposable
 					pathCache.Add (aFileId, null);
 					idsWithLinks.Add (aFileId, 1);
 					aResult = null;
+					Marshal.FreeHGlobal (fileIdBufferPointer);
+					Marshal.FreeHGlobal (pNameInfo);
+					Marshal.FreeHGlobal (pOa);
+					NativeFiles.NtCloseProxy (fileHandleStd);
 					return;
 				}
 

@@ -66,12 +66,13 @@ internal sealed class VolumeHandle : IDisposable
 
 		try
 		{
-			// Checks the journal at open; a dq error is passed on, while other synchronization
-			// errors are ignored so a volume without a journal can still be opened.
+			// Checks the journal at open; a dq error closes the handle and is passed on, while other
+			// synchronization errors are ignored so a volume without a journal can still be opened.
 			QueryJournal();
 		}
 		catch (dq)
 		{
+			Dispose();
 			throw;
 		}
 		catch (SynchronizationException)

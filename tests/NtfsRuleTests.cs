@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using IBardCommon.Paths;
@@ -140,6 +141,39 @@ public class NtfsRuleTests
         dispatcher.Dispatch(new Message(LogLevel.nh, "low"));
         dispatcher.Dispatch(new Message(LogLevel.Error, "high"));
         Assert.Equal(new[] { "second x", "first x", "fallback y", "first z", "second w", "fallback v", "typed high" }, seen);
+    }
+
+    [Fact]
+    public void TheWatcherMarksDeletionsAndBothNamesOfARenameFollowsItsMoveAndOutlivesItsRemoval()
+    {
+        using (Harness h = new Harness())
+        {
+            IBardLocalPath root = h.AddRoot("docs");
+            Harness.Write(root, "sub/a.txt", "a");
+            Harness.Write(root, "sub/b.txt", "b");
+            var watch = (FileSystemWatchManager)ManagerInternals.Field<SyncNodeBase>(h.CreateManager(), "fileSystemWatchManager");
+            Func<string, object[], object> call = (name, args) => typeof(FileSystemWatchManager).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(watch, args);
+            Func<string, object> field = name => typeof(FileSystemWatchManager).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(watch);
+            call("InitializeWatcher", new object[] { root.Combine("sub") });
+            call("UpdateWatcher", new object[] { root.Combine("sub"), root });
+            var watched = (Dictionary<object, IBardLocalPath>)field("filesListForWatchers");
+            Assert.Equal(root, Assert.Single(watched.Values));
+
+            File.Delete(Path.Combine(root.FullPath, "sub", "a.txt"));
+            File.Move(Path.Combine(root.FullPath, "sub", "b.txt"), Path.Combine(root.FullPath, "sub", "c.txt"));
+            Func<IBardLocalPath, bool> marked = path => { lock (field("treesLock")) return ((Dictionary<object, UsnJorunalReader.Exceptions.QuickFSTree>)field("quickTreesForWatchers")).Values.Single().Find(path) != null; };
+            for (int i = 0; i < 50 && !(marked(root.Combine("sub").Combine("a.txt")) && marked(root.Combine("sub").Combine("b.txt"))); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.True(marked(root.Combine("sub").Combine("a.txt")));
+            Assert.True(marked(root.Combine("sub").Combine("b.txt")));
+
+            object watcher = watched.Keys.Single();
+            call("OnError", new object[] { watcher, new ErrorEventArgs(new IOException("overflow")) });
+            call("OnItemRemoved", new object[] { root });
+            Assert.Empty(watched);
+            call("OnChanged", new object[] { watcher, new FileSystemEventArgs(WatcherChangeTypes.Changed, root.FullPath, "late.txt") });
+            call("FlushFileSystemTrees", new object[0]);
+        }
     }
 
     [Fact]
