@@ -89,15 +89,15 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 		// passes.
 		if (session.GetSynchronizationType() == SynchronizationType.Continuous)
 		{
-			bgManager.po(session, GetLocalPath().GetRoot(), quickFSTree, GetTransferGroup(), token);
+			bgManager.UploadContinuousTree(session, GetLocalPath().GetRoot(), quickFSTree, GetTransferGroup(), token);
 			return TransferResult.NotCompleted;
 		}
 
 		try
 		{
-			bgManager.pw(session, GetLocalPath().GetRoot(), quickFSTree, GetTransferGroup(), token);
-			// The flag is set only when pw returns normally; any exception is traced and leaves it
-			// false and the result NotCompleted.
+			bgManager.UploadTree(session, GetLocalPath().GetRoot(), quickFSTree, GetTransferGroup(), token);
+			// The flag is set only when UploadTree returns normally; any exception is traced and
+			// leaves it false and the result NotCompleted.
 			m_SynchronizationPerformed = true;
 			return TransferResult.Completed;
 		}
@@ -110,7 +110,7 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 
 	public override bool IsCancelled()
 	{
-		SynchronizationSession session = bgManager.om().Resolve(GetLocalPath());
+		SynchronizationSession session = bgManager.GetSessions().Resolve(GetLocalPath());
 		// A one-time session counts as cancelled once one transfer has succeeded.
 		if (session.GetSynchronizationType() == SynchronizationType.OneTime)
 		{
@@ -119,18 +119,18 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 
 		// Uses the transfer group without a null check, so this branch needs the process to be
 		// bound.
-		return SyncOptions.bm.Cancelled == bgManager.pm(session, GetLocalPath().GetRoot(), quickFSTree,
+		return SyncOptions.TreeState.Cancelled == bgManager.CheckTree(session, GetLocalPath().GetRoot(), quickFSTree,
 			GetTransferGroup().SourceConnection, GetTransferGroup().GuiContext, _beginTimeMoment);
 	}
 
 	public override void SetTree(IQuickFSTree tree)
 	{
-		SynchronizationSession session = bgManager.om().Resolve(GetLocalPath());
+		SynchronizationSession session = bgManager.GetSessions().Resolve(GetLocalPath());
 		// Only continuous sessions merge the new tree into the current one; for other types this
 		// method does nothing.
 		if (session.GetSynchronizationType() == SynchronizationType.Continuous)
 		{
-			bgManager.pq(tree, GetTree());
+			bgManager.MergeTree(tree, GetTree());
 		}
 	}
 	#endregion

@@ -154,6 +154,6 @@ internal sealed class ProcessFactory
     /// </summary>
     public SynchronizationSession CreateSession(IBardLocalPath path, SynchronizationType synchronizationType)
     {
-        return new SynchronizationSession(this.m_synchronizedDatabase, path, synchronizationType, this.m_constants.os());
+        return new SynchronizationSession(this.m_synchronizedDatabase, path, synchronizationType, this.m_constants.GetUserContext());
     }
 }

@@ -55,7 +55,7 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
 
     public override TransferResult _StartNewTransferTask(ITransferToken token)
     {
-        this.bgManager.pd(this.GetLocalPath(), this.GetTransferGroup());
+        this.bgManager.EnsureRemoteFolder(this.GetLocalPath(), this.GetTransferGroup());
         this.SetState(RecoveryState.BindedPending);
         // The state is set to BindedPending before the sync so that tasks queued while it runs are
         // judged against it.
@@ -69,7 +69,7 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
             {
                 context.TraceException(ex);
                 SynchronizationSession session = this.syncDatabase.Resolve(this.GetLocalPath());
-                session.AddTask(this.bgManager.ok().CreateRecoveryProcess(this.GetLocalPath(), this.GetGuiContext()));
+                session.AddTask(this.bgManager.GetProcessFactory().CreateRecoveryProcess(this.GetLocalPath(), this.GetGuiContext()));
             }
         }
         this.SetState(RecoveryState.Completed);

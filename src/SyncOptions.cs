@@ -55,9 +55,9 @@ internal sealed class SyncOptions
     }
 
     /// <summary>
-    /// What pm found: Cancelled when nothing of the tree is left to transfer.
+    /// What CheckTree found: Cancelled when nothing of the tree is left to transfer.
     /// </summary>
-    public enum bm
+    public enum TreeState
     {
         Cancelled,
         Incomplete
@@ -65,17 +65,17 @@ internal sealed class SyncOptions
 
     public event EventHandler<ProcessEventArgs> ProcessCreated;
 
-    public ILoggedUserContext os()
+    public ILoggedUserContext GetUserContext()
     {
         return userContext;
     }
 
-    public ProcessFactory ok()
+    public ProcessFactory GetProcessFactory()
     {
         return processFactory;
     }
 
-    public ItemResolver<SynchronizationSession> om()
+    public ItemResolver<SynchronizationSession> GetSessions()
     {
         return sessions;
     }
@@ -184,7 +184,7 @@ internal sealed class SyncOptions
     /// <summary>
     /// Merges the marks of the new tree into the current one.
     /// </summary>
-    public void pq(IQuickFSTree newTree, IQuickFSTree currentTree)
+    public void MergeTree(IQuickFSTree newTree, IQuickFSTree currentTree)
     {
         newTree.BreadthFirstSearch(node =>
         {
@@ -198,7 +198,7 @@ internal sealed class SyncOptions
     /// Cancelled when no marked path of the tree, unchanged since beginTime, is still left to
     /// transfer.
     /// </summary>
-    public bm pm(SynchronizationSession session, IBardLocalPath root, IQuickFSTree tree, ISourceConnection connection, GuiProviderContext guiContext, DateTime beginTime)
+    public TreeState CheckTree(SynchronizationSession session, IBardLocalPath root, IQuickFSTree tree, ISourceConnection connection, GuiProviderContext guiContext, DateTime beginTime)
     {
         bool pending = false;
         tree.BreadthFirstSearch(node =>
@@ -217,7 +217,7 @@ internal sealed class SyncOptions
                 pending = connection.GetStatus(path) != LocalElementStatus.Synchronized;
             return !pending;
         });
-        return pending ? bm.Incomplete : bm.Cancelled;
+        return pending ? TreeState.Incomplete : TreeState.Cancelled;
     }
     #endregion
 
@@ -225,7 +225,7 @@ internal sealed class SyncOptions
     /// <summary>
     /// The remote folder of the path, and its database element, exist afterwards.
     /// </summary>
-    public void pd(IBardLocalPath path, ITransferGroup group)
+    public void EnsureRemoteFolder(IBardLocalPath path, ITransferGroup group)
     {
         SynchronizationSession session = sessions.Resolve(path);
         IBardLocalPath folder = Directory.Exists(path.FullPath) ? path : path.GetParent();
@@ -248,16 +248,16 @@ internal sealed class SyncOptions
     /// from the archive what is gone locally. Ignored paths are skipped; a failed transfer throws
     /// after the rest is done.
     /// </summary>
-    public void pw(SynchronizationSession session, IBardLocalPath root, IQuickFSTree tree, ITransferGroup group, ITransferToken token)
+    public void UploadTree(SynchronizationSession session, IBardLocalPath root, IQuickFSTree tree, ITransferGroup group, ITransferToken token)
     {
         ApplyLocalTree(session, root, tree, group, token, false);
     }
 
     /// <summary>
-    /// As pw, for a continuous session whose process lives on between passes: what was applied
-    /// is unmarked.
+    /// As UploadTree, for a continuous session whose process lives on between passes: what was
+    /// applied is unmarked.
     /// </summary>
-    public void po(SynchronizationSession session, IBardLocalPath root, IQuickFSTree tree, ITransferGroup group, ITransferToken token)
+    public void UploadContinuousTree(SynchronizationSession session, IBardLocalPath root, IQuickFSTree tree, ITransferGroup group, ITransferToken token)
     {
         ApplyLocalTree(session, root, tree, group, token, true);
     }
@@ -265,7 +265,7 @@ internal sealed class SyncOptions
     /// <summary>
     /// Uploads the one file again.
     /// </summary>
-    public void pb(IBardLocalPath localPath, IBardVisualRemotePath remotePath, SynchronizationSession session, ITransferToken token, ITransferGroup group)
+    public void UploadFile(IBardLocalPath localPath, IBardVisualRemotePath remotePath, SynchronizationSession session, ITransferToken token, ITransferGroup group)
     {
         tasksFactory.CreateUploadTask(localPath, remotePath, group).Run(token);
     }

@@ -131,7 +131,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 		_GuiProviderContext = GuiProviderContext;
 		this.bgManager = bgManager;
 		contextId = smartTraceHandle.ContextId;
-		traceSource = Utils.Logger.GetTraceSource(SynchronizationConstants.SmartTraceName, this.bgManager.os());
+		traceSource = Utils.Logger.GetTraceSource(SynchronizationConstants.SmartTraceName, this.bgManager.GetUserContext());
 		// The trace context is started only after every field is assigned, so a failed argument
 		// check never starts it.
 		smartTraceHandle.StartContext();

@@ -71,7 +71,7 @@ internal sealed class UploadRecoveryTask : SyncProcessBase<IBardCoreStructure.Fu
         }
         else
         {
-            bgManager.pb(localPath, remotePath, syncDatabase.Resolve(localPath), token, GetTransferGroup());
+            bgManager.UploadFile(localPath, remotePath, syncDatabase.Resolve(localPath), token, GetTransferGroup());
         }
 
         return TransferResult.Completed;

@@ -235,16 +235,16 @@ public class ProcessRuleTests
             QuickFSTree current = new QuickFSTree();
             QuickFSTree added = new QuickFSTree();
             added.AddRootedPath(root.Combine("a.txt"), QuickTreeAction.Update);
-            options.pq(added, current);
+            options.MergeTree(added, current);
             Assert.Equal(QuickTreeAction.Update, current.Find(root.Combine("a.txt")).QuickAction);
 
             DateTime later = DateTime.Now.AddMinutes(1);
-            Assert.Equal(SyncOptions.bm.Incomplete, options.pm(session, drive, current, connection, Gui, later));
-            Assert.Equal(SyncOptions.bm.Cancelled, options.pm(session, drive, current, connection, Gui, DateTime.Now.AddMinutes(-1)));
+            Assert.Equal(SyncOptions.TreeState.Incomplete, options.CheckTree(session, drive, current, connection, Gui, later));
+            Assert.Equal(SyncOptions.TreeState.Cancelled, options.CheckTree(session, drive, current, connection, Gui, DateTime.Now.AddMinutes(-1)));
             h.Database.SaveElement(root.Combine("a.txt"), h.Remote("docs/a.txt"), false, null, 1);
-            Assert.Equal(SyncOptions.bm.Cancelled, options.pm(session, drive, current, connection, Gui, later));
+            Assert.Equal(SyncOptions.TreeState.Cancelled, options.CheckTree(session, drive, current, connection, Gui, later));
             File.Delete(Path.Combine(root.FullPath, "a.txt"));
-            Assert.Equal(SyncOptions.bm.Incomplete, options.pm(session, drive, current, connection, Gui, later));
+            Assert.Equal(SyncOptions.TreeState.Incomplete, options.CheckTree(session, drive, current, connection, Gui, later));
         }
     }
 
