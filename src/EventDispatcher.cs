@@ -7,7 +7,7 @@ internal sealed class EventDispatcher : ICallbackRegistry
     private readonly System.Collections.Generic.Dictionary<System.Type, object> handlers = new System.Collections.Generic.Dictionary<System.Type, object>();
     private readonly Utils.ILoggedUserContext userContext;
     private readonly Utils.SmartTraceSource traceSource;
-    private LogLevel minimumLevel = LogLevel.nh;
+    private LogLevel minimumLevel = LogLevel.Information;
     private ElementHandler<Message> elementHandler;
 
     public EventDispatcher(Utils.ILoggedUserContext loggedUserContext)
@@ -101,7 +101,7 @@ internal sealed class EventDispatcher : ICallbackRegistry
         if (handlers.ContainsKey(typeof(T)))
         {
             // Messages below the minimum level are only traced, never handed to the handler.
-            if (message.sg() >= GetQueueHandler())
+            if (message.GetLevel() >= GetQueueHandler())
             {
                 ElementHandler<T> handler = (ElementHandler<T>)handlers[typeof(T)];
                 handler(message);

@@ -51,7 +51,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
             catch (SynchronizationException exception)
             {
                 traceSource.TraceException(exception);
-                ux(session);
+                ReleaseRoot(session);
                 return ChangeMode.Watched;
             }
 
@@ -123,7 +123,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
         {
             // Each item is handled first; journal errors for one item only send that item to the
             // failure path and do not stop the loop.
-            ut(item);
+            ResyncBranch(item);
             try
             {
                 string root = System.IO.Path.GetPathRoot(item.GetLocalPath().FullPath);
@@ -137,7 +137,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
             catch (System.Exception exception)
             {
                 this.traceSource.TraceException(exception);
-                this.ux(item.GetInnerElement());
+                this.ReleaseRoot(item.GetInnerElement());
             }
         }
     }
@@ -159,7 +159,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
         {
             action();
         }
-        catch (k exception)
+        catch (JournalNotActiveException exception)
         {
             traceSource.TraceException(exception);
             TryCreateJournal(volume);
@@ -186,7 +186,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
         catch (System.Exception exception)
         {
             // Errors are dispatched as messages instead of propagating out of the sync.
-            GetCache().Dispatch(new d(exception));
+            GetCache().Dispatch(new JournalFailure(exception));
         }
         finally
         {

@@ -1,11 +1,11 @@
 using System;
 
 /// <summary>
-/// Levels of the messages dispatched through ICallbackRegistry; nh is the lowest.
+/// Levels of the messages dispatched through ICallbackRegistry; Information is the lowest.
 /// </summary>
 internal enum LogLevel
 {
-    nh = 0,
+    Information = 0,
     Error = 1
 }
 
@@ -28,7 +28,7 @@ internal class Message
         return text;
     }
 
-    public LogLevel sg()
+    public LogLevel GetLevel()
     {
         return level;
     }
@@ -37,9 +37,9 @@ internal class Message
 /// <summary>
 /// Message for a failure caught while the journal of a volume was processed.
 /// </summary>
-internal sealed class d : FailedProcessBase
+internal sealed class JournalFailure : FailedProcessBase
 {
-    public d(Exception failure) : base(LogLevel.Error, failure, failure.Message)
+    public JournalFailure(Exception failure) : base(LogLevel.Error, failure, failure.Message)
     {
     }
 }

@@ -21,7 +21,7 @@ internal enum JournalAccessRight : uint
 /// <summary>
 /// Creation dispositions of CreateFile.
 /// </summary>
-internal enum bu : uint
+internal enum CreationDisposition : uint
 {
     OpenExisting = 3
 }
@@ -32,10 +32,10 @@ internal enum bu : uint
 internal static class NativeFiles
 {
     [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
-    internal static extern IntPtr so(string fileName, FileAccess desiredAccess, FileShare shareMode, IntPtr securityAttributes, bu creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
+    internal static extern IntPtr CreateFile(string fileName, FileAccess desiredAccess, FileShare shareMode, IntPtr securityAttributes, CreationDisposition creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
 
     [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
-    internal static extern bool sp(IntPtr handle);
+    internal static extern bool CloseHandle(IntPtr handle);
 
     [DllImport("kernel32.dll", EntryPoint = "DeviceIoControl", SetLastError = true)]
     private static extern bool DeviceIoControl(IntPtr device, uint controlCode, IntPtr inBuffer, int inBufferSize, IntPtr outBuffer, int outBufferSize, out int bytesReturned, IntPtr overlapped);
@@ -53,23 +53,23 @@ internal static class NativeFiles
     /// DeviceIoControl with the read structure as input into a caller's buffer; returns 0 or the
     /// system error code.
     /// </summary>
-    internal static int sr(IntPtr device, uint controlCode, VolumeDataBuffer input, IntPtr outBuffer, int outBufferSize, out int bytesReturned)
+    internal static int ReadUsnJournal(IntPtr device, uint controlCode, VolumeDataBuffer input, IntPtr outBuffer, int outBufferSize, out int bytesReturned)
     {
-        return ss(device, controlCode, input, outBuffer, outBufferSize, out bytesReturned);
+        return DeviceIoControl(device, controlCode, input, outBuffer, outBufferSize, out bytesReturned);
     }
 
     /// <summary>
     /// DeviceIoControl with an optional structure as input and an optional boxed structure as
     /// output, written back into output; returns 0 or the system error code.
     /// </summary>
-    internal static int ss(IntPtr device, uint controlCode, object input, ref object output)
+    internal static int DeviceIoControl(IntPtr device, uint controlCode, object input, ref object output)
     {
         int outSize = output == null ? 0 : Marshal.SizeOf(output);
         IntPtr outBuffer = outSize == 0 ? IntPtr.Zero : Marshal.AllocHGlobal(outSize);
         try
         {
             int bytesReturned;
-            int error = ss(device, controlCode, input, outBuffer, outSize, out bytesReturned);
+            int error = DeviceIoControl(device, controlCode, input, outBuffer, outSize, out bytesReturned);
             if (error == 0 && output != null)
                 output = Marshal.PtrToStructure(outBuffer, output.GetType());
             return error;
@@ -81,7 +81,7 @@ internal static class NativeFiles
         }
     }
 
-    private static int ss(IntPtr device, uint controlCode, object input, IntPtr outBuffer, int outSize, out int bytesReturned)
+    private static int DeviceIoControl(IntPtr device, uint controlCode, object input, IntPtr outBuffer, int outSize, out int bytesReturned)
     {
         int inSize = input == null ? 0 : Marshal.SizeOf(input);
         IntPtr inBuffer = inSize == 0 ? IntPtr.Zero : Marshal.AllocHGlobal(inSize);
@@ -101,7 +101,7 @@ internal static class NativeFiles
     /// <summary>
     /// Moves the pointer past one value of the given type.
     /// </summary>
-    internal static void sj(ref IntPtr pointer, Type type)
+    internal static void AdvancePtr(ref IntPtr pointer, Type type)
     {
         AdvancePtr(ref pointer, Marshal.SizeOf(type));
     }

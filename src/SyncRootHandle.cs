@@ -20,7 +20,7 @@ internal abstract class SyncRootHandle : SyncNodeBase
     /// <summary>
     /// The item's branch is resynchronized in full.
     /// </summary>
-    protected void ut(JournalSyncItem item)
+    protected void ResyncBranch(JournalSyncItem item)
     {
         EventHandler<LocalPathChangedEventArgs> handler = LocalPathChanged;
         if (handler != null)
@@ -30,7 +30,7 @@ internal abstract class SyncRootHandle : SyncNodeBase
     /// <summary>
     /// The session's root goes back to the node that holds every root.
     /// </summary>
-    protected void ux(SynchronizationSession session)
+    protected void ReleaseRoot(SynchronizationSession session)
     {
         EventHandler<RootEventArgs> handler = RootReleased;
         if (handler != null)

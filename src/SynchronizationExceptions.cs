@@ -1,45 +1,45 @@
 using System;
 
 /// <summary>Access to the volume was denied.</summary>
-internal sealed class w : SynchronizationException
+internal sealed class VolumeAccessDeniedException : SynchronizationException
 {
-    public w(int errorCode, string operation) : base(errorCode, operation) { }
+    public VolumeAccessDeniedException(int errorCode, string operation) : base(errorCode, operation) { }
 }
 
 /// <summary>The volume was not found.</summary>
-internal sealed class ef : SynchronizationException
+internal sealed class VolumeNotFoundException : SynchronizationException
 {
-    public ef(int errorCode, string operation) : base(errorCode, operation) { }
+    public VolumeNotFoundException(int errorCode, string operation) : base(errorCode, operation) { }
 }
 
 /// <summary>Any other system error.</summary>
-internal sealed class n : SynchronizationException
+internal sealed class SystemErrorException : SynchronizationException
 {
-    public n(int errorCode, string operation) : base(errorCode, operation) { }
+    public SystemErrorException(int errorCode, string operation) : base(errorCode, operation) { }
 }
 
 /// <summary>Invalid function: the volume has no change journal.</summary>
-internal sealed class dq : SynchronizationException
+internal sealed class JournalUnsupportedException : SynchronizationException
 {
-    public dq(int errorCode, string operation) : base(errorCode, operation) { }
+    public JournalUnsupportedException(int errorCode, string operation) : base(errorCode, operation) { }
 }
 
 /// <summary>The change journal is being deleted.</summary>
-internal sealed class co : SynchronizationException
+internal sealed class JournalDeletingException : SynchronizationException
 {
-    public co(int errorCode, string operation) : base(errorCode, operation) { }
+    public JournalDeletingException(int errorCode, string operation) : base(errorCode, operation) { }
 }
 
 /// <summary>The change journal is not active.</summary>
-internal sealed class k : SynchronizationException
+internal sealed class JournalNotActiveException : SynchronizationException
 {
-    public k(int errorCode, string operation) : base(errorCode, operation) { }
+    public JournalNotActiveException(int errorCode, string operation) : base(errorCode, operation) { }
 }
 
 /// <summary>Reading the change journal failed.</summary>
-internal sealed class an : SynchronizationException
+internal sealed class JournalReadException : SynchronizationException
 {
-    public an(int errorCode, string operation) : base(errorCode, operation) { }
+    public JournalReadException(int errorCode, string operation) : base(errorCode, operation) { }
 }
 
 /// <summary>A journal record's path could not be resolved.</summary>

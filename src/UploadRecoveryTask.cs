@@ -19,7 +19,7 @@ internal sealed class UploadRecoveryTask : SyncProcessBase<IBardCoreStructure.Fu
         quickFSTree = new UsnJorunalReader.Exceptions.QuickFSTree();
         // The tree always holds the local path; temp and new paths add further entries only when
         // the conflicted info supplies them.
-        quickFSTree.AddRootedPath(GetLocalPath(), IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.qe, null);
+        quickFSTree.AddRootedPath(GetLocalPath(), IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.UploadRecovery, null);
 
         IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore.ICommitConflictedTransferTaskRecoveryInfo conflictedInfo = uploadRecoveryInfo as IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore.ICommitConflictedTransferTaskRecoveryInfo;
 
@@ -29,14 +29,14 @@ internal sealed class UploadRecoveryTask : SyncProcessBase<IBardCoreStructure.Fu
 
             if (tempPath != null)
             {
-                quickFSTree.AddRootedPath(tempPath, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.qj, null);
+                quickFSTree.AddRootedPath(tempPath, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.CommitConflict, null);
             }
 
             newPath = conflictedInfo.NewPath;
 
             if (newPath != null)
             {
-                quickFSTree.AddRootedPath(newPath, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.qj, null);
+                quickFSTree.AddRootedPath(newPath, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.CommitConflict, null);
             }
         }
     }

@@ -48,7 +48,7 @@ internal sealed class VolumeHandle : IDisposable
 	#region Открытие и закрытие тома
 	private void Open(string volumePath)
 	{
-		_handle = NativeFiles.so(volumePath, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, bu.OpenExisting, 0u, IntPtr.Zero);
+		_handle = NativeFiles.CreateFile(volumePath, FileAccess.ReadWrite, FileShare.ReadWrite, IntPtr.Zero, CreationDisposition.OpenExisting, 0u, IntPtr.Zero);
 		// A negative handle value is treated as a failed open; the field is reset so Dispose does
 		// not close it.
 		if (_handle.ToInt64() < 0L)
@@ -58,19 +58,20 @@ internal sealed class VolumeHandle : IDisposable
 			// Access-denied, not-found and invalid-name codes each map to their own exception
 			// type; any other code uses the general one.
 			if (errorCode == 5)
-				throw new w(errorCode, "Не удалось открыть том");
+				throw new VolumeAccessDeniedException(errorCode, "Не удалось открыть том");
 			if (errorCode == 2 || errorCode == 3 || errorCode == 123)
-				throw new ef(errorCode, "Не удалось открыть том");
-			throw new n(errorCode, "Не удалось открыть том");
+				throw new VolumeNotFoundException(errorCode, "Не удалось открыть том");
+			throw new SystemErrorException(errorCode, "Не удалось открыть том");
 		}
 
 		try
 		{
-			// Checks the journal at open; a dq error closes the handle and is passed on, while other
-			// synchronization errors are ignored so a volume without a journal can still be opened.
+			// Checks the journal at open; an unsupported journal closes the handle and is passed on,
+			// while other synchronization errors are ignored so a volume without a journal can still
+			// be opened.
 			QueryJournal();
 		}
-		catch (dq)
+		catch (JournalUnsupportedException)
 		{
 			Dispose();
 			throw;
@@ -83,7 +84,7 @@ internal sealed class VolumeHandle : IDisposable
 	public void Dispose()
 	{
 		if (_handle != IntPtr.Zero)
-			NativeFiles.sp(_handle);
+			NativeFiles.CloseHandle(_handle);
 	}
 	#endregion
 
@@ -133,18 +134,18 @@ internal sealed class VolumeHandle : IDisposable
 			{
 				readData.Offset = startUsn;
 				int bytesReturned;
-				int errorCode = NativeFiles.sr(_handle, FsctlReadUsnJournal, readData, buffer, BufferSize, out bytesReturned);
+				int errorCode = NativeFiles.ReadUsnJournal(_handle, FsctlReadUsnJournal, readData, buffer, BufferSize, out bytesReturned);
 				// State counts the total bytes returned over all reads, including the read that
 				// then fails.
 				state.SetNextRecord(state.GetNextRecord() + bytesReturned);
 				if (errorCode != 0)
-					throw new an(errorCode, "Ошибка при работе с журналом изменений тома");
+					throw new JournalReadException(errorCode, "Ошибка при работе с журналом изменений тома");
 
 				IntPtr current = buffer;
 				// Each output buffer begins with the USN to continue from, followed by the
 				// records.
 				startUsn = Marshal.ReadInt64(current);
-				NativeFiles.sj(ref current, typeof(ulong));
+				NativeFiles.AdvancePtr(ref current, typeof(ulong));
 
 				// Reads records while more bytes remain than one record header; record length
 				// advances the pointer.
@@ -190,12 +191,12 @@ internal sealed class VolumeHandle : IDisposable
 		if (errorCode == 0)
 			return;
 		if (errorCode == 1)
-			throw new dq(errorCode, message);
+			throw new JournalUnsupportedException(errorCode, message);
 		if (errorCode == 1178)
-			throw new co(errorCode, message);
+			throw new JournalDeletingException(errorCode, message);
 		if (errorCode == 1179)
-			throw new k(errorCode, message);
-		throw new n(errorCode, message);
+			throw new JournalNotActiveException(errorCode, message);
+		throw new SystemErrorException(errorCode, message);
 	}
 
 	public FileInfoSnapshot CreateJournal(ulong maximumSize, ulong allocationDelta)
@@ -205,7 +206,7 @@ internal sealed class VolumeHandle : IDisposable
 		createData.First = maximumSize * Megabyte;
 		createData.Second = allocationDelta * Megabyte;
 		object output = null;
-		int errorCode = NativeFiles.ss(_handle, FsctlCreateUsnJournal, createData, ref output);
+		int errorCode = NativeFiles.DeviceIoControl(_handle, FsctlCreateUsnJournal, createData, ref output);
 		ThrowOnError(errorCode, "Ошибка при работе с журналом изменений тома");
 		return QueryJournal();
 	}
@@ -216,7 +217,7 @@ internal sealed class VolumeHandle : IDisposable
 		deleteData.ReferenceNumber = journal.GetFileIndex();
 		deleteData.SequenceNumber = 3u;
 		object output = null;
-		int errorCode = NativeFiles.ss(_handle, FsctlDeleteUsnJournal, deleteData, ref output);
+		int errorCode = NativeFiles.DeviceIoControl(_handle, FsctlDeleteUsnJournal, deleteData, ref output);
 		ThrowOnError(errorCode, "Ошибка при работе с журналом изменений тома");
 	}
 
@@ -224,7 +225,7 @@ internal sealed class VolumeHandle : IDisposable
 	{
 		// Boxed so the native call can write the output structure back through the ref argument.
 		object journalData = default(UsnJournalData);
-		int errorCode = NativeFiles.ss(_handle, FsctlQueryUsnJournal, null, ref journalData);
+		int errorCode = NativeFiles.DeviceIoControl(_handle, FsctlQueryUsnJournal, null, ref journalData);
 		ThrowOnError(errorCode, "Ошибка при работе с журналом изменений тома");
 		return new FileInfoSnapshot((UsnJournalData)journalData);
 	}

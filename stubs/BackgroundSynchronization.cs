@@ -20,8 +20,8 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
         Remove,
         IndirectCancellationRoot,
         IndirectOpening,
-        qe,
-        qj
+        UploadRecovery,
+        CommitConflict
     }
 
     [Flags]

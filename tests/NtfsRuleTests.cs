@@ -120,25 +120,25 @@ public class NtfsRuleTests
     {
         EventDispatcher dispatcher = new EventDispatcher(null);
         List<string> seen = new List<string>();
-        ElementHandler<d> first = m => seen.Add("first " + m.GetText());
-        ElementHandler<d> second = m => seen.Add("second " + m.GetText());
+        ElementHandler<JournalFailure> first = m => seen.Add("first " + m.GetText());
+        ElementHandler<JournalFailure> second = m => seen.Add("second " + m.GetText());
         Assert.Throws<ProcessException>(() => dispatcher.Dispatch(new Message(LogLevel.Error, "lost")));
-        Assert.Throws<UnknownErrorTypeException>(() => dispatcher.GetTypedHandler<d>());
+        Assert.Throws<UnknownErrorTypeException>(() => dispatcher.GetTypedHandler<JournalFailure>());
 
         dispatcher.SetElementHandler(m => seen.Add("fallback " + m.GetText()));
         dispatcher.RegisterHandler(first);
         dispatcher.RegisterHandler(second);
-        dispatcher.Dispatch(new d(new Exception("x")));
+        dispatcher.Dispatch(new JournalFailure(new Exception("x")));
         dispatcher.Dispatch(new Message(LogLevel.Error, "y"));
         dispatcher.UnregisterHandler(second);
-        dispatcher.Dispatch(new d(new Exception("z")));
+        dispatcher.Dispatch(new JournalFailure(new Exception("z")));
         dispatcher.ReplaceHandler(second);
-        dispatcher.Dispatch(new d(new Exception("w")));
+        dispatcher.Dispatch(new JournalFailure(new Exception("w")));
         dispatcher.UnregisterHandler(second);
-        dispatcher.Dispatch(new d(new Exception("v")));
+        dispatcher.Dispatch(new JournalFailure(new Exception("v")));
         dispatcher.RegisterHandler<Message>(m => seen.Add("typed " + m.GetText()));
         dispatcher.SetQueueHandler(LogLevel.Error);
-        dispatcher.Dispatch(new Message(LogLevel.nh, "low"));
+        dispatcher.Dispatch(new Message(LogLevel.Information, "low"));
         dispatcher.Dispatch(new Message(LogLevel.Error, "high"));
         Assert.Equal(new[] { "second x", "first x", "fallback y", "first z", "second w", "fallback v", "typed high" }, seen);
     }
