@@ -10,37 +10,37 @@ internal sealed class FileInfoSnapshot
         journalData = data;
     }
 
-    public long GetCreationTime()
+    public long GetAllocationDelta()
     {
         return journalData.AllocationDelta;
     }
 
-    public long GetLastAccessTime()
+    public long GetFirstUsn()
     {
         return journalData.FirstUsn;
     }
 
-    public long GetLastWriteTime()
+    public long GetLowestValidUsn()
     {
         return journalData.LowestValidUsn;
     }
 
-    public long GetChangeTime()
+    public long GetMaximumSize()
     {
         return journalData.MaximumSize;
     }
 
-    public long GetAllocationSize()
+    public long GetNextUsn()
     {
         return journalData.NextUsn;
     }
 
-    public long GetEndOfFile()
+    public long GetMaxUsn()
     {
         return journalData.MaxUsn;
     }
 
-    public ulong GetFileIndex()
+    public ulong GetJournalId()
     {
         return journalData.JournalId;
     }

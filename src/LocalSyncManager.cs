@@ -131,7 +131,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
                 {
                     FileInfoSnapshot journalData = this.volumes[root].QueryJournal();
                     // The returned pair is the journal's next position and its journal id.
-                    item.UpdateJournalPosition(journalData.GetAllocationSize(), journalData.GetFileIndex());
+                    item.UpdateJournalPosition(journalData.GetNextUsn(), journalData.GetJournalId());
                 }
             }
             catch (System.Exception exception)

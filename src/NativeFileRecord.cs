@@ -17,27 +17,27 @@ internal sealed class NativeFileRecord
         resolver = pathResolver;
     }
 
-    public uint GetFlags()
+    public uint GetFileAttributes()
     {
         return record.FileAttributes;
     }
 
-    public ulong GetParentReference()
+    public ulong GetFileReferenceNumber()
     {
         return record.FileReferenceNumber;
     }
 
-    public ulong GetFileReference()
+    public ulong GetParentReferenceNumber()
     {
         return record.ParentReferenceNumber;
     }
 
-    public uint GetNameLength()
+    public uint GetSecurityId()
     {
         return record.SecurityId;
     }
 
-    public uint GetNameOffset()
+    public uint GetSourceInfo()
     {
         return record.SourceInfo;
     }
@@ -47,27 +47,27 @@ internal sealed class NativeFileRecord
         return record.TimeStamp;
     }
 
-    public long GetLastWriteTime()
+    public long GetUsn()
     {
         return record.Usn;
     }
 
-    public ushort GetNameCount()
+    public ushort GetMinorVersion()
     {
         return record.MinorVersion;
     }
 
-    public ushort GetRecordLength()
+    public ushort GetMajorVersion()
     {
         return record.MajorVersion;
     }
 
-    public string GetDisplayName()
+    public string GetFileName()
     {
         return fileName;
     }
 
-    public uint GetSequence()
+    public uint GetReason()
     {
         return record.Reason;
     }
@@ -89,15 +89,15 @@ internal sealed class NativeFileRecord
 
     public string GetPathByReference()
     {
-        return BuildPath(GetFileReference(), resolver.AppendName);
+        return BuildPath(GetParentReferenceNumber(), resolver.AppendName);
     }
 
     public string GetPathByParent()
     {
-        return BuildPath(GetFileReference(), resolver.AppendPrefixedName);
+        return BuildPath(GetParentReferenceNumber(), resolver.AppendPrefixedName);
     }
 
-    internal uint GetSecurityId()
+    internal uint GetRecordLength()
     {
         return record.RecordLength;
     }

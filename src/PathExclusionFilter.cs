@@ -10,10 +10,10 @@ internal sealed partial class PathExclusionFilter
 
 	private Dictionary<string, MetadataDirectoryTag> m_filters;
 	private HashSet<string> m_ignoredNameExtensions;
-	private JournalAccessRight? m_retentionPolicyType;
-	private long? m_retentionTimeLowerBound;
-	private long? m_retentionSpaceUpperBound;
-	private long? m_retentionSpaceLowerBound;
+	private JournalAccessRight? m_reasonMask;
+	private long? m_maxRecords;
+	private long? m_startUsn;
+	private long? m_targetUsn;
 
 	#endregion
 
@@ -30,10 +30,10 @@ internal sealed partial class PathExclusionFilter
 	{
 		SetFilters(filters);
 		SetIgnoredNameExtensions(ignoredNameExtensions);
-		SetRetentionPolicyType(reasonMask);
-		SetRetentionTimeLowerBound(maxRecords);
-		SetRetentionSpaceUpperBound(startUsn);
-		SetRetentionSpaceLowerBound(targetUsn);
+		SetReasonMask(reasonMask);
+		SetMaxRecords(maxRecords);
+		SetStartUsn(startUsn);
+		SetTargetUsn(targetUsn);
 	}
 
 	#region Public methods
@@ -43,9 +43,9 @@ internal sealed partial class PathExclusionFilter
 		return m_filters;
 	}
 
-	private void SetFilters(Dictionary<string, MetadataDirectoryTag> _)
+	private void SetFilters(Dictionary<string, MetadataDirectoryTag> value)
 	{
-		m_filters = _;
+		m_filters = value;
 	}
 
 	public HashSet<string> GetSuffixExclusions()
@@ -53,56 +53,56 @@ internal sealed partial class PathExclusionFilter
 		return m_ignoredNameExtensions;
 	}
 
-	private void SetIgnoredNameExtensions(HashSet<string> _)
+	private void SetIgnoredNameExtensions(HashSet<string> value)
 	{
-		m_ignoredNameExtensions = _;
+		m_ignoredNameExtensions = value;
 	}
 
-	public JournalAccessRight? GetPendingState()
+	public JournalAccessRight? GetReasonMask()
 	{
-		return m_retentionPolicyType;
+		return m_reasonMask;
 	}
 
-	private void SetRetentionPolicyType(JournalAccessRight? _)
+	private void SetReasonMask(JournalAccessRight? value)
 	{
-		m_retentionPolicyType = _;
+		m_reasonMask = value;
 	}
 
-	public long? GetFirstUsn()
+	public long? GetMaxRecords()
 	{
-		return m_retentionTimeLowerBound;
+		return m_maxRecords;
 	}
 
-	private void SetRetentionTimeLowerBound(long? _)
+	private void SetMaxRecords(long? value)
 	{
-		m_retentionTimeLowerBound = _;
+		m_maxRecords = value;
 	}
 
-	public long? GetLastUsn()
+	public long? GetStartUsn()
 	{
-		return m_retentionSpaceUpperBound;
+		return m_startUsn;
 	}
 
-	private void SetRetentionSpaceUpperBound(long? _)
+	private void SetStartUsn(long? value)
 	{
-		m_retentionSpaceUpperBound = _;
+		m_startUsn = value;
 	}
 
 	public long? GetTargetUsn()
 	{
-		return m_retentionSpaceLowerBound;
+		return m_targetUsn;
 	}
 
-	private void SetRetentionSpaceLowerBound(long? _)
+	private void SetTargetUsn(long? value)
 	{
-		m_retentionSpaceLowerBound = _;
+		m_targetUsn = value;
 	}
 
 	/// <summary>
 	/// Returns true when the path should be synchronized: with no rules every path passes,
 	/// otherwise a rule must match and no ignored suffix may end the display name.
 	/// </summary>
-	public bool IsPathExcluded(NativeFileRecord fileInfo)
+	public bool IsPathIncluded(NativeFileRecord fileInfo)
 	{
 		try
 		{
@@ -129,9 +129,9 @@ internal sealed partial class PathExclusionFilter
 						matched = true;
 						break;
 					}
-					// Rule value zero matches the exact path only, compared case-sensitively,
+					// A File rule matches the exact path only, compared case-sensitively,
 					// unlike the prefix rule.
-					if ((int) m_filters[i] == 0 && uniformName.Equals(i))
+					if (m_filters[i] == MetadataDirectoryTag.File && uniformName.Equals(i))
 					{
 						matched = true;
 						break;
@@ -148,7 +148,7 @@ internal sealed partial class PathExclusionFilter
 			{
 				foreach (string ext in m_ignoredNameExtensions)
 				{
-					if (fileInfo.GetDisplayName().EndsWith(ext))
+					if (fileInfo.GetFileName().EndsWith(ext))
 					{
 						return false;
 					}

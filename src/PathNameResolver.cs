@@ -51,9 +51,9 @@ internal sealed class PathNameResolver : IDisposable
 				Marshal.WriteInt64 (fileIdBufferPointer, (Int64)aFileId);
 
 				var p = new JournalHeader ();
-				p.MajorVersion = fileIdBufferLength;
-				p.MinorVersion = fileIdBufferLength;
-				p.DataLength = fileIdBufferPointer;
+				p.Length = fileIdBufferLength;
+				p.MaximumLength = fileIdBufferLength;
+				p.Buffer = fileIdBufferPointer;
 
 				//[sysInteraction]
 				IntPtr pNameInfo = Marshal.AllocHGlobal (Marshal.SizeOf (p));
@@ -62,13 +62,13 @@ internal sealed class PathNameResolver : IDisposable
 				Marshal.StructureToPtr (p, pNameInfo, true);
 
 				var oa = new NativeBufferInfo ();
-				oa.Status = Marshal.SizeOf (oa);
-				oa.Buffer = mAttributeQueryHandle;
+				oa.Length = Marshal.SizeOf (oa);
+				oa.RootDirectory = mAttributeQueryHandle;
 				// 0x40 requests case-insensitive name matching when the handle is opened.
-				oa.Flags = 0x40u;
-				oa.BufferLength = pNameInfo;
-				oa.Handle = IntPtr.Zero;
-				oa.Reserved = IntPtr.Zero;
+				oa.Attributes = 0x40u;
+				oa.ObjectName = pNameInfo;
+				oa.SecurityDescriptor = IntPtr.Zero;
+				oa.SecurityQualityOfService = IntPtr.Zero;
 
 				//[sysInteraction]
 				IntPtr pOa = Marshal.AllocHGlobal (Marshal.SizeOf (oa));

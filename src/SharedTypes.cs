@@ -47,15 +47,15 @@ internal enum SearchContinuation
 
 internal struct UsnFileKey
 {
-    public ulong ReferenceNumber;
-    public uint SequenceNumber;
+    public ulong UsnJournalId;
+    public uint DeleteFlags;
 }
 
 internal struct JournalHeader
 {
-    public ushort MajorVersion;
-    public ushort MinorVersion;
-    public IntPtr DataLength;
+    public ushort Length;
+    public ushort MaximumLength;
+    public IntPtr Buffer;
 }
 
 internal interface ICallbackRegistry
@@ -108,8 +108,8 @@ internal interface ISynchronizationSnapshot :
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 internal struct UsnRecordHeader
 {
-    public uint RecordLength;
-    public ulong FileReference;
+    public uint Status;
+    public ulong Information;
 }
 
 /// <summary>
@@ -131,8 +131,8 @@ internal struct UsnJournalData
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 internal struct ExtentPair
 {
-    public ulong First;
-    public ulong Second;
+    public ulong MaximumSize;
+    public ulong AllocationDelta;
 }
 
 internal delegate OperationResult<T> SynchronizationOperation<T>(
@@ -178,12 +178,12 @@ internal interface ISynchronizationTask : IDisposable
 /// </summary>
 internal struct NativeBufferInfo
 {
-    public int Status;
-    public IntPtr Buffer;
-    public IntPtr BufferLength;
-    public uint Flags;
-    public IntPtr Handle;
-    public IntPtr Reserved;
+    public int Length;
+    public IntPtr RootDirectory;
+    public IntPtr ObjectName;
+    public uint Attributes;
+    public IntPtr SecurityDescriptor;
+    public IntPtr SecurityQualityOfService;
 }
 
 internal interface IRevisionRecoveryInfo :
@@ -248,12 +248,12 @@ internal interface ISynchronizationContext
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 internal struct VolumeDataBuffer
 {
-    public long Offset;
-    public uint Sectors;
-    public uint BytesPerSector;
-    public ulong TotalClusters;
-    public ulong FreeClusters;
-    public ulong ReservedClusters;
+    public long StartUsn;
+    public uint ReasonMask;
+    public uint ReturnOnlyOnClose;
+    public ulong Timeout;
+    public ulong BytesToWaitFor;
+    public ulong UsnJournalId;
 }
 
 /// <summary>

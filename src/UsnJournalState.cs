@@ -1,29 +1,29 @@
 /// <summary>
-/// Holds a journal position and journal ID; both start at zero until set.
+/// Counts the bytes and the records a journal read returned; both start at zero.
 /// </summary>
 internal sealed class UsnJournalState
 {
-    private long nextUSNRecord;
+    private long bytesRead;
 
-    private long journalID;
+    private long recordCount;
 
-    public long GetNextRecord()
+    public long GetBytesRead()
     {
-        return this.nextUSNRecord;
+        return this.bytesRead;
     }
 
-    internal void SetNextRecord(long value)
+    internal void SetBytesRead(long value)
     {
-        nextUSNRecord = value;
+        bytesRead = value;
     }
 
-    public long GetJournalId()
+    public long GetRecordCount()
     {
-        return this.journalID;
+        return this.recordCount;
     }
 
-    internal void SetJournalId(long value)
+    internal void SetRecordCount(long value)
     {
-        journalID = value;
+        recordCount = value;
     }
 }

@@ -201,7 +201,7 @@ internal sealed class UsnTrackingCoordinator
         long journalID = long.MaxValue;
         // The upper bound of the scan, taken before reading; it becomes the saved position of
         // every branch after a successful pass.
-        long newestUSNRecord = journalSnapshot.GetAllocationSize();
+        long newestUSNRecord = journalSnapshot.GetNextUsn();
 
         ItemResolver<TBranch> cachedTreeUpdateAccessor = null;
 
@@ -241,8 +241,8 @@ internal sealed class UsnTrackingCoordinator
         {
             // A branch needs a full resync when its saved position is older than the oldest record
             // the journal still keeps, or when the journal itself has a different ID.
-            if ((branch.GetTrackingData().NextUSNRecord < journalSnapshot.GetLastAccessTime()) ||
-                    (branch.GetTrackingData().JournalID != journalSnapshot.GetFileIndex()))
+            if ((branch.GetTrackingData().NextUSNRecord < journalSnapshot.GetFirstUsn()) ||
+                    (branch.GetTrackingData().JournalID != journalSnapshot.GetJournalId()))
             {
                 updatedBranches.Add(branch);
 
@@ -304,28 +304,28 @@ internal sealed class UsnTrackingCoordinator
                 {
                     // Only directories are added to the tree; for files, only a log line is
                     // written.
-                    if (HasFlag(x.GetSequence(), JournalAccessRight.FILE_ATTRIBUTE_DIRECTORY))
+                    if (HasFlag(x.GetReason(), JournalAccessRight.FILE_ATTRIBUTE_DIRECTORY))
                     {
-                        if (HasFlag(x.GetSequence(), JournalAccessRight.USN_REASON_DATA_EXTEND) ||
-                            HasFlag(x.GetSequence(), JournalAccessRight.USN_REASON_DATA_OVERWRITE) ||
-                            HasFlag(x.GetSequence(), JournalAccessRight.USN_REASON_DATA_TRUNCATION) ||
-                            HasFlag(x.GetSequence(), JournalAccessRight.USN_REASON_FILE_CREATE) ||
-                            HasFlag(x.GetSequence(), JournalAccessRight.FILE_ATTRIBUTE_DIRECTORY) ||
-                            HasFlag(x.GetSequence(), JournalAccessRight.USN_REASON_RENAME_NEW_NAME))
+                        if (HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_DATA_EXTEND) ||
+                            HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_DATA_OVERWRITE) ||
+                            HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_DATA_TRUNCATION) ||
+                            HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_FILE_CREATE) ||
+                            HasFlag(x.GetReason(), JournalAccessRight.FILE_ATTRIBUTE_DIRECTORY) ||
+                            HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_RENAME_NEW_NAME))
                         {
-                            Logger.WriteText(this.loggedUser, "Synch mark modifed [dir] metadata: {0}, {1}", x.GetPathByParent(), x.GetSequence());
+                            Logger.WriteText(this.loggedUser, "Synch mark modifed [dir] metadata: {0}, {1}", x.GetPathByParent(), x.GetReason());
                             tempTreeBranch.GetQuickTree().AddUnrootedPath(x.GetPathByReference(), QuickTreeAction.Update, null);
                         }
                     }
                     else
                     {
-                        Logger.WriteText(this.loggedUser, "Synch mark modifed [file] metadata: {0}, {1}", x.GetPathByParent(), x.GetSequence());
+                        Logger.WriteText(this.loggedUser, "Synch mark modifed [file] metadata: {0}, {1}", x.GetPathByParent(), x.GetReason());
                     }
                 }
                 else
                 {
-                    if (HasFlag(x.GetSequence(), JournalAccessRight.USN_REASON_FILE_DELETE) ||
-                        HasFlag(x.GetSequence(), JournalAccessRight.USN_REASON_RENAME_OLD_NAME))
+                    if (HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_FILE_DELETE) ||
+                        HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_RENAME_OLD_NAME))
                     {
                         tempTreeBranch.GetQuickTree().AddUnrootedPath(x.GetPathByReference(), QuickTreeAction.Remove, null);
                     }
@@ -333,7 +333,7 @@ internal sealed class UsnTrackingCoordinator
 
                 // Runs whatever the existence check found, so a new name is also queued for a
                 // recovery process.
-                if (HasFlag(x.GetSequence(), JournalAccessRight.USN_REASON_RENAME_NEW_NAME))
+                if (HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_RENAME_NEW_NAME))
                 {
                     tempTreeBranch.GetQuickTree().AddUnrootedPath(x.GetPathByReference(), QuickTreeAction.Update, null);
                     tempTreeBranch.AddTask(this.changeTracking.CreateRecoveryProcess(IBardLocalPath.Wrap(x.GetPathByParent()), GuiProviderContext.InteractiveGui));
@@ -350,7 +350,7 @@ internal sealed class UsnTrackingCoordinator
             journalSnapshot = volume.QueryJournal();
 
             //check if changes occured
-            if (journalSnapshot.GetLastAccessTime() > journalID)
+            if (journalSnapshot.GetFirstUsn() > journalID)
             {
                 flushBranches();
                 disposeLocks();
@@ -368,7 +368,7 @@ internal sealed class UsnTrackingCoordinator
 
             // Saves the end position taken before the scan, so records written during the scan are
             // read again next time rather than lost.
-            reportProgress(newestUSNRecord, journalSnapshot.GetFileIndex());
+            reportProgress(newestUSNRecord, journalSnapshot.GetJournalId());
         }
         catch(SynchronizationException)
         {

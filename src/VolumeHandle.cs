@@ -111,33 +111,33 @@ internal sealed class VolumeHandle : IDisposable
 		{
 			// Without a last USN set in the filter, reading starts from the value the journal
 			// query returns.
-			long startUsn = filter.GetLastUsn().HasValue ? filter.GetLastUsn().Value : journal.GetLastAccessTime();
+			long startUsn = filter.GetStartUsn().HasValue ? filter.GetStartUsn().Value : journal.GetFirstUsn();
 			long processedCount = 0L;
-			long maxCount = filter.GetFirstUsn().HasValue ? filter.GetFirstUsn().Value : long.MaxValue;
-			uint reasonMask = filter.GetPendingState().HasValue ? (uint)filter.GetPendingState().Value : uint.MaxValue;
+			long maxCount = filter.GetMaxRecords().HasValue ? filter.GetMaxRecords().Value : long.MaxValue;
+			uint reasonMask = filter.GetReasonMask().HasValue ? (uint)filter.GetReasonMask().Value : uint.MaxValue;
 			long? firstRecordUsn = null;
 
 			VolumeDataBuffer readData = new VolumeDataBuffer();
-			readData.Sectors = reasonMask;
-			readData.BytesPerSector = 0u;
-			readData.TotalClusters = 0ul;
-			readData.FreeClusters = 0ul;
-			readData.Offset = startUsn;
-			readData.ReservedClusters = journal.GetFileIndex();
+			readData.ReasonMask = reasonMask;
+			readData.ReturnOnlyOnClose = 0u;
+			readData.Timeout = 0ul;
+			readData.BytesToWaitFor = 0ul;
+			readData.StartUsn = startUsn;
+			readData.UsnJournalId = journal.GetJournalId();
 
 			PathNameResolver resolver = new PathNameResolver(_handle, _volumeName);
 			long recordsCount = 0L;
 
 			// Stops at the journal bound or once the filter's limit of accepted records is
 			// reached.
-			while (startUsn < journal.GetAllocationSize() && processedCount < maxCount)
+			while (startUsn < journal.GetNextUsn() && processedCount < maxCount)
 			{
-				readData.Offset = startUsn;
+				readData.StartUsn = startUsn;
 				int bytesReturned;
 				int errorCode = NativeFiles.ReadUsnJournal(_handle, FsctlReadUsnJournal, readData, buffer, BufferSize, out bytesReturned);
 				// State counts the total bytes returned over all reads, including the read that
 				// then fails.
-				state.SetNextRecord(state.GetNextRecord() + bytesReturned);
+				state.SetBytesRead(state.GetBytesRead() + bytesReturned);
 				if (errorCode != 0)
 					throw new JournalReadException(errorCode, "Ошибка при работе с журналом изменений тома");
 
@@ -153,19 +153,19 @@ internal sealed class VolumeHandle : IDisposable
 				{
 					recordsCount++;
 					NativeFileRecord record = new NativeFileRecord(current, resolver);
-					NativeFiles.AdvancePtr(ref current, (int)record.GetSecurityId());
+					NativeFiles.AdvancePtr(ref current, (int)record.GetRecordLength());
 
 					// The returned value is the first record's value, or long.MaxValue when no
 					// record was read.
 					if (!firstRecordUsn.HasValue)
-						firstRecordUsn = record.GetLastWriteTime();
+						firstRecordUsn = record.GetUsn();
 
-					if (filter.IsPathExcluded(record) && processedCount < maxCount)
+					if (filter.IsPathIncluded(record) && processedCount < maxCount)
 					{
 						long? targetUsn = filter.GetTargetUsn();
 						// Records are passed on only when the filter has a target USN and the
 						// record is at or below it.
-						if (targetUsn.HasValue && record.GetLastWriteTime() <= targetUsn.Value)
+						if (targetUsn.HasValue && record.GetUsn() <= targetUsn.Value)
 						{
 							callback(record);
 							processedCount++;
@@ -174,7 +174,7 @@ internal sealed class VolumeHandle : IDisposable
 				}
 			}
 
-			state.SetJournalId(recordsCount);
+			state.SetRecordCount(recordsCount);
 			result = firstRecordUsn.HasValue ? firstRecordUsn.Value : long.MaxValue;
 		}
 		finally
@@ -203,8 +203,8 @@ internal sealed class VolumeHandle : IDisposable
 	{
 		ExtentPair createData = new ExtentPair();
 		// Sizes are given in megabytes; for example 32 becomes 33554432 bytes.
-		createData.First = maximumSize * Megabyte;
-		createData.Second = allocationDelta * Megabyte;
+		createData.MaximumSize = maximumSize * Megabyte;
+		createData.AllocationDelta = allocationDelta * Megabyte;
 		object output = null;
 		int errorCode = NativeFiles.DeviceIoControl(_handle, FsctlCreateUsnJournal, createData, ref output);
 		ThrowOnError(errorCode, "Ошибка при работе с журналом изменений тома");
@@ -214,8 +214,8 @@ internal sealed class VolumeHandle : IDisposable
 	public void DeleteJournal(FileInfoSnapshot journal)
 	{
 		UsnFileKey deleteData = new UsnFileKey();
-		deleteData.ReferenceNumber = journal.GetFileIndex();
-		deleteData.SequenceNumber = 3u;
+		deleteData.UsnJournalId = journal.GetJournalId();
+		deleteData.DeleteFlags = 3u;
 		object output = null;
 		int errorCode = NativeFiles.DeviceIoControl(_handle, FsctlDeleteUsnJournal, deleteData, ref output);
 		ThrowOnError(errorCode, "Ошибка при работе с журналом изменений тома");

@@ -54,12 +54,12 @@ public class NtfsRuleTests
     {
         PathNameResolver resolver = Resolver(new Dictionary<ulong, string> { { 5, S + "data" } });
         NativeFileRecord record = Record(resolver, "report.doc", 5, 0x100);
-        Assert.Equal("report.doc", record.GetDisplayName());
-        Assert.Equal(0x100u, record.GetSequence());
-        Assert.Equal(1234, record.GetLastWriteTime());
-        Assert.Equal(0x20u, record.GetFlags());
-        Assert.Equal(7ul, record.GetParentReference());
-        Assert.Equal(5ul, record.GetFileReference());
+        Assert.Equal("report.doc", record.GetFileName());
+        Assert.Equal(0x100u, record.GetReason());
+        Assert.Equal(1234, record.GetUsn());
+        Assert.Equal(0x20u, record.GetFileAttributes());
+        Assert.Equal(7ul, record.GetFileReferenceNumber());
+        Assert.Equal(5ul, record.GetParentReferenceNumber());
         Assert.Equal(S + "data" + S + "report.doc", record.GetPathByReference());
         Assert.Equal("C:" + S + "data" + S + "report.doc", record.GetPathByParent());
     }
@@ -74,13 +74,13 @@ public class NtfsRuleTests
             { S + "other" + S + "only.txt", PathExclusionFilter.MetadataDirectoryTag.File }
         };
         PathExclusionFilter filter = new PathExclusionFilter(rules, new HashSet<string> { ".tmp" }, null, null, null, null);
-        Assert.True(filter.IsPathExcluded(Record(resolver, "a.txt", 1, 0)));
-        Assert.False(filter.IsPathExcluded(Record(resolver, "a.txt", 2, 0)));
-        Assert.True(filter.IsPathExcluded(Record(resolver, "only.txt", 3, 0)));
-        Assert.False(filter.IsPathExcluded(Record(resolver, "ONLY.txt", 3, 0)));
-        Assert.False(filter.IsPathExcluded(Record(resolver, "a.tmp", 1, 0)));
-        Assert.False(filter.IsPathExcluded(Record(resolver, "a.txt", 4, 0)));
-        Assert.True(new PathExclusionFilter(null, null, null, null, null, null).IsPathExcluded(Record(resolver, "a.txt", 4, 0)));
+        Assert.True(filter.IsPathIncluded(Record(resolver, "a.txt", 1, 0)));
+        Assert.False(filter.IsPathIncluded(Record(resolver, "a.txt", 2, 0)));
+        Assert.True(filter.IsPathIncluded(Record(resolver, "only.txt", 3, 0)));
+        Assert.False(filter.IsPathIncluded(Record(resolver, "ONLY.txt", 3, 0)));
+        Assert.False(filter.IsPathIncluded(Record(resolver, "a.tmp", 1, 0)));
+        Assert.False(filter.IsPathIncluded(Record(resolver, "a.txt", 4, 0)));
+        Assert.True(new PathExclusionFilter(null, null, null, null, null, null).IsPathIncluded(Record(resolver, "a.txt", 4, 0)));
     }
 
     [Fact]
