@@ -11,7 +11,7 @@ using IBardCoreStructure.HighLevelLogic.GUI;
 #region Private types
 
 /// <summary>
-/// Replays a fixed list of elements; the tree marks each element path with action 1 and is set once
+/// Replays a fixed list of elements; the tree marks each element path with Update and is set once
 /// in the constructor.
 /// </summary>
 internal sealed class RecoveredSyncProcess : SyncProcessBase<ISynchronizationProcessRecoveryInfo>
@@ -25,7 +25,7 @@ internal sealed class RecoveredSyncProcess : SyncProcessBase<ISynchronizationPro
 		quickFSTree = new UsnJorunalReader.Exceptions.QuickFSTree();
 		foreach (ISynchronizedElement element in elements)
 		{
-			quickFSTree.AddRootedPath(element.LocalPath, (QuickTreeAction) 1, null);
+			quickFSTree.AddRootedPath(element.LocalPath, QuickTreeAction.Update, null);
 		}
 	}
 
@@ -43,12 +43,12 @@ internal sealed class RecoveredSyncProcess : SyncProcessBase<ISynchronizationPro
 	}
 
 	/// <summary>
-	/// Transfers all stored elements in one call and always reports result zero.
+	/// Transfers all stored elements in one call and always reports NotCompleted.
 	/// </summary>
 	public override TransferResult _StartNewTransferTask(ITransferToken transferToken)
 	{
 		bgManager.TransferElements(m_elements, syncDatabase.Resolve(GetLocalPath()), transferToken, GetTransferGroup());
-		return (TransferResult) 0;
+		return TransferResult.NotCompleted;
 	}
 
 	/// <summary>

@@ -70,13 +70,13 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 			bgManager.ApplyTree(quickFSTree, GetLocalPath().GetRoot(), s, GetTransferGroup(), transferToken, m_clientRevisions);
 			m_hasAnyAppliableChanges = true;
 			// If committing throws after the tree was applied, the flag stays true while the
-			// result is zero.
+			// result is NotCompleted.
 			bgManager.CommitRevisions(m_clientRevisions);
-			result = (TransferResult) 1;
+			result = TransferResult.Completed;
 		}
 		catch (System.Exception)
 		{
-			result = (TransferResult) 0;
+			result = TransferResult.NotCompleted;
 		}
 		return result;
 	}
@@ -87,7 +87,7 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 	}
 
 	/// <summary>
-	/// Related only to another recovery process in state zero or BindedNewlyRecovered whose every
+	/// Related only to another recovery process in state Unbinded or BindedNewlyRecovered whose every
 	/// revision key also exists here with an equal revision, so an empty other set always counts as
 	/// related.
 	/// </summary>
@@ -101,7 +101,7 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982376), new object[0]);
 				return false;
 			}
-			if ((int) _2.GetState() != 0 && _2.GetState() != RecoveryState.BindedNewlyRecovered)
+			if (_2.GetState() != RecoveryState.Unbinded && _2.GetState() != RecoveryState.BindedNewlyRecovered)
 			{
 				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982351), new object[0]);
 				return false;

@@ -109,11 +109,11 @@ internal sealed class SynchronizationProcess : SyncNodeBase
 			}
 			else if (elementSession.GetLocalPath() == localPath)
 			{
-				tree.AddRootedPath(element.LocalPath, (QuickTreeAction) 1, null);
+				tree.AddRootedPath(element.LocalPath, QuickTreeAction.Update, null);
 			}
 			else if (element.LocalPath == localPath)
 			{
-				tree.AddRootedPath(element.LocalPath, (QuickTreeAction) 1, null);
+				tree.AddRootedPath(element.LocalPath, QuickTreeAction.Update, null);
 			}
 		}
 		if (tree.HasAtLeast(1))
@@ -135,9 +135,9 @@ internal sealed class SynchronizationProcess : SyncNodeBase
 		}
 		using (ISourceConnection connection = m_sourceAccessManager.CreateConnection(localPath, credentials))
 		{
-			// Type 1 builds a full sync tree and then also retries failed elements; other types
-			// build only an update tree.
-			if (session.GetSynchronizationType() == (SynchronizationType) 1)
+			// An Archive root builds a full sync tree and then also retries failed elements; other
+			// types build only an update tree.
+			if (session.GetSynchronizationType() == SynchronizationType.Archive)
 			{
 				IQuickFSTree tree = GetStateStore().BuildSyncTree(session, localPath, null, new FileSystemTreeNode(connection, localPath, null), connection, guiContext);
 				session.AddTask(m_processFactory.CreateTreeProcess(localPath, tree, DateTime.Now, guiContext));

@@ -839,16 +839,16 @@ namespace JalvoMex
                 session.AddTask(processFactory.CreateRecoveryProcess(object4Synch.LocalPath, GuiProviderContext.InteractiveGui));
             }
             // The version migration runs once: nodes are notified with the old version, then the
-            // stored version is set to 2, so later starts skip this block.
-            if (profileConfiguration.SynchronizationVersion != 2)
+            // stored version is set to the current one, so later starts skip this block.
+            if (profileConfiguration.SynchronizationVersion != SynchronizationConstants.SynchronizationVersion)
             {
                 // отказываемся от VSS ShadowCopy для старых версий на системах не выше Windows XP (AS-988)
-                if (profileConfiguration.SynchronizationVersion < 2 && !WindowsVersioning.IsSystemHigherThanWindowsXP())
+                if (profileConfiguration.SynchronizationVersion < SynchronizationConstants.SynchronizationVersion && !WindowsVersioning.IsSystemHigherThanWindowsXP())
                 {
                     profileConfiguration.ForceVSSByDefault = false;
                 }
                 rootNode.NotifyUp(profileConfiguration.SynchronizationVersion);
-                profileConfiguration.SynchronizationVersion = 2;
+                profileConfiguration.SynchronizationVersion = SynchronizationConstants.SynchronizationVersion;
             }
         }
 		/// <summary>
