@@ -20,41 +20,39 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 	private readonly IDictionary<long, FileRevision> m_clientRevisions;
 	private bool m_hasAnyAppliableChanges;
 
-	public SyncProcessRecovery(IBardLocalPath _, SyncOptions __, IQuickFSTree ___, DateTime ____, IDictionary<long, FileRevision> _____, ItemResolver<SynchronizationSession> ______, ICrashRecoveryManager _______, SynchronizationProcessRecoveryInfoFactory ________, GuiProviderContext _________, SmartTraceHandle __________) : base(_, ______, _______, ________, _________, __, __________)
+	public SyncProcessRecovery(IBardLocalPath localPath, SyncOptions options, IQuickFSTree tree, DateTime currentnessMoment, IDictionary<long, FileRevision> clientRevisions, ItemResolver<SynchronizationSession> itemResolver, ICrashRecoveryManager crashRecoveryManager, SynchronizationProcessRecoveryInfoFactory recoveryInfoFactory, GuiProviderContext guiContext, SmartTraceHandle smartTraceHandle) : base(localPath, itemResolver, crashRecoveryManager, recoveryInfoFactory, guiContext, options, smartTraceHandle)
 	{
-		quickFSTree = ___;
-		m_currentnessMoment = ____;
-		m_clientRevisions = _____;
-		__________.TraceEvent(System.Diagnostics.TraceEventType.Verbose, "RecoveryInfo: CM", new object[]{quickFSTree.GetStringDescription()});
+		quickFSTree = tree;
+		m_currentnessMoment = currentnessMoment;
+		m_clientRevisions = clientRevisions;
+		smartTraceHandle.TraceEvent(System.Diagnostics.TraceEventType.Verbose, "RecoveryInfo: CM", quickFSTree.GetStringDescription());
 	}
 
 	/// <summary>
 	/// Restores the tree, recovery time and revisions from saved recovery info instead of receiving
 	/// them directly.
 	/// </summary>
-	public SyncProcessRecovery(ItemResolver<SynchronizationSession> _, IRevisionRecoveryInfo __, ICrashRecoveryInfoHandle ___, ICrashRecoveryManager ____, SynchronizationProcessRecoveryInfoFactory _____, IUploadTasksStatistics ______, SyncOptions _______, GuiProviderContext ________, SmartTraceHandle _________) : base(_, __, ___, ____, _____, ______, ________, _______, _________)
+	public SyncProcessRecovery(ItemResolver<SynchronizationSession> itemResolver, IRevisionRecoveryInfo recoveryInfo, ICrashRecoveryInfoHandle recoveryInfoHandle, ICrashRecoveryManager crashRecoveryManager, SynchronizationProcessRecoveryInfoFactory recoveryInfoFactory, IUploadTasksStatistics uploadTasksStatistics, SyncOptions options, GuiProviderContext guiContext, SmartTraceHandle smartTraceHandle) : base(itemResolver, recoveryInfo, recoveryInfoHandle, crashRecoveryManager, recoveryInfoFactory, uploadTasksStatistics, guiContext, options, smartTraceHandle)
 	{
-		quickFSTree = __.GetRecoveryTree();
-		m_currentnessMoment = __.GetRecoveryTime();
-		m_clientRevisions = __.GetRevisions();
-		_________.TraceEvent(System.Diagnostics.TraceEventType.Verbose, "RecoveryInfo: CM", new object[]{quickFSTree.GetStringDescription()});
+		quickFSTree = recoveryInfo.GetRecoveryTree();
+		m_currentnessMoment = recoveryInfo.GetRecoveryTime();
+		m_clientRevisions = recoveryInfo.GetRevisions();
+		smartTraceHandle.TraceEvent(System.Diagnostics.TraceEventType.Verbose, "RecoveryInfo: CM", quickFSTree.GetStringDescription());
 	}
 
 	protected override IRevisionRecoveryInfo CreateRecoveryInfo()
 	{
-		SynchronizationProcessRecoveryInfoFactory _ = recoveryInfoFactory;
-		IBardLocalPath j4 = GetLocalPath();
-		Guid __;
+		Guid transferGroupId;
 		if (GetTransferGroup() != null)
 		{
-			__ = GetTransferGroup().TransferGroupId;
+			transferGroupId = GetTransferGroup().TransferGroupId;
 		}
 		else
 		{
 			// Guid.Empty stands for "no transfer group" in the saved recovery info.
-			__ = Guid.Empty;
+			transferGroupId = Guid.Empty;
 		}
-		return _.CreateTwoWayUpdateRecoveryInfo(j4, __, quickFSTree, m_currentnessMoment, m_clientRevisions, GetGuiContext());
+		return recoveryInfoFactory.CreateTwoWayUpdateRecoveryInfo(GetLocalPath(), transferGroupId, quickFSTree, m_currentnessMoment, m_clientRevisions, GetGuiContext());
 	}
 
 	#region ISynchronizationTask implementation
@@ -62,12 +60,12 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 	public override TransferResult _StartNewTransferTask(ITransferToken transferToken)
 	{
 		TransferResult result;
-		SynchronizationSession s = syncDatabase.Resolve(GetLocalPath());
+		SynchronizationSession session = syncDatabase.Resolve(GetLocalPath());
 		try
 		{
 			// The flag is set only after ApplyTree returns, so a throwing apply leaves IsCancelled
 			// false.
-			bgManager.ApplyTree(quickFSTree, GetLocalPath().GetRoot(), s, GetTransferGroup(), transferToken, m_clientRevisions);
+			bgManager.ApplyTree(quickFSTree, GetLocalPath().GetRoot(), session, GetTransferGroup(), transferToken, m_clientRevisions);
 			m_hasAnyAppliableChanges = true;
 			// If committing throws after the tree was applied, the flag stays true while the
 			// result is NotCompleted.
@@ -91,37 +89,37 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 	/// revision key also exists here with an equal revision, so an empty other set always counts as
 	/// related.
 	/// </summary>
-	public override bool IsRelatedTo(ISynchronizationTask _)
+	public override bool IsRelatedTo(ISynchronizationTask task)
 	{
-		using (SmartTraceHandle smartTraceHandle = traceSource.CreateTraceContext((object) this, contextId, StringLookup.Get(-1047982396), (string) null, new object[0]))
+		using (SmartTraceHandle smartTraceHandle = traceSource.CreateTraceContext(this, contextId, StringLookup.Get(-1047982396), null))
 		{
-			SyncProcessRecovery _2 = _ as SyncProcessRecovery;
-			if (_2 == null)
+			SyncProcessRecovery other = task as SyncProcessRecovery;
+			if (other == null)
 			{
-				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982376), new object[0]);
+				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982376));
 				return false;
 			}
-			if (_2.GetState() != RecoveryState.Unbinded && _2.GetState() != RecoveryState.BindedNewlyRecovered)
+			if (other.GetState() != RecoveryState.Unbinded && other.GetState() != RecoveryState.BindedNewlyRecovered)
 			{
-				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982351), new object[0]);
+				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982351));
 				return false;
 			}
-			foreach (KeyValuePair<long, FileRevision> _5 in _2.m_clientRevisions)
+			foreach (KeyValuePair<long, FileRevision> revision in other.m_clientRevisions)
 			{
-				if (m_clientRevisions.ContainsKey(_5.Key))
+				if (m_clientRevisions.ContainsKey(revision.Key))
 				{
-					int? ownRevision = m_clientRevisions[_5.Key].Revision;
-					int? otherRevision = _5.Value.Revision;
+					int? ownRevision = m_clientRevisions[revision.Key].Revision;
+					int? otherRevision = revision.Value.Revision;
 					// Two null revisions compare equal under lifted nullable equality.
 					if (ownRevision == otherRevision)
 					{
 						continue;
 					}
 				}
-				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982455), new object[]{_5.Key});
+				smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982455), revision.Key);
 				return false;
 			}
-			smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982422), new object[0]);
+			smartTraceHandle.TraceVerbose(StringLookup.Get(-1047982422));
 			return true;
 		}
 	}
@@ -133,7 +131,7 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 	/// <summary>
 	/// Ignores the given tree, so the tree from the constructor is kept.
 	/// </summary>
-	public override void SetTree(IQuickFSTree _)
+	public override void SetTree(IQuickFSTree tree)
 	{
 	}
 
