@@ -82,9 +82,9 @@ internal sealed class InitialSyncProcess : SyncProcessBase<ISynchronizationSnaps
 		return recoveryInfoFactory.CreateChangesTreeRecoveryInfo(GetLocalPath(), transferGroupId, quickFSTree, _beginTimeMoment, GetGuiContext());
 	}
 
-	public override TransferResult _StartNewTransferTask(ITransferToken token)
+	public override TransferResult StartNewTransferTask(ITransferToken token)
 	{
-		SynchronizationSession session = syncDatabase.Resolve(GetLocalPath());
+		SynchronizationSession session = sessions.Resolve(GetLocalPath());
 		// A continuous session always reports NotCompleted, so the process stays alive for later
 		// passes.
 		if (session.GetSynchronizationType() == SynchronizationType.Continuous)

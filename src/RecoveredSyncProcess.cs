@@ -45,9 +45,9 @@ internal sealed class RecoveredSyncProcess : SyncProcessBase<ISynchronizationPro
 	/// <summary>
 	/// Transfers all stored elements in one call and always reports NotCompleted.
 	/// </summary>
-	public override TransferResult _StartNewTransferTask(ITransferToken transferToken)
+	public override TransferResult StartNewTransferTask(ITransferToken transferToken)
 	{
-		bgManager.TransferElements(m_elements, syncDatabase.Resolve(GetLocalPath()), transferToken, GetTransferGroup());
+		bgManager.TransferElements(m_elements, sessions.Resolve(GetLocalPath()), transferToken, GetTransferGroup());
 		return TransferResult.NotCompleted;
 	}
 

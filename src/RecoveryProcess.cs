@@ -53,7 +53,7 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
         return this.recoveryInfoFactory.CreateProcessRecoveryInfo(this.GetLocalPath(), this.GetTransferGroup() != null ? this.GetTransferGroup().TransferGroupId : Guid.Empty, this.GetGuiContext());
     }
 
-    public override TransferResult _StartNewTransferTask(ITransferToken token)
+    public override TransferResult StartNewTransferTask(ITransferToken token)
     {
         this.bgManager.EnsureRemoteFolder(this.GetLocalPath(), this.GetTransferGroup());
         this.SetState(RecoveryState.BindedPending);
@@ -68,7 +68,7 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
             catch (Exception ex)
             {
                 context.TraceException(ex);
-                SynchronizationSession session = this.syncDatabase.Resolve(this.GetLocalPath());
+                SynchronizationSession session = this.sessions.Resolve(this.GetLocalPath());
                 session.AddTask(this.bgManager.GetProcessFactory().CreateRecoveryProcess(this.GetLocalPath(), this.GetGuiContext()));
             }
         }

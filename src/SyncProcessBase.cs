@@ -36,9 +36,9 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 	protected ITransferGroupPreparingHandle preparingHandle;
 
 	/// <summary>
-	/// База синхронизируемых элементов
+	/// Сессии синхронизации по корневым путям
 	/// </summary>
-	protected ItemResolver<SynchronizationSession> syncDatabase;
+	protected ItemResolver<SynchronizationSession> sessions;
 
 	/// <summary>
 	/// Трассировщик процесса
@@ -82,7 +82,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 	/// <summary>
 	/// Текущее состояние процесса
 	/// </summary>
-	private RecoveryState m_Objective;
+	private RecoveryState m_state;
 
 	/// <summary>
 	/// Дерево файл-системы для оптимизированной работы процесса синхронизации
@@ -106,7 +106,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 	/// </summary>
 	protected abstract T CreateRecoveryInfo();
 
-	public abstract TransferResult _StartNewTransferTask(ITransferToken token);
+	public abstract TransferResult StartNewTransferTask(ITransferToken token);
 	#endregion
 
 	#region Конструкторы
@@ -114,7 +114,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 	/// Shared by both public constructors; null recovery manager, factory or database fail here,
 	/// while the trace handle and bgManager are used without a null check.
 	/// </summary>
-	private SyncProcessBase(ItemResolver<SynchronizationSession> syncDatabase, ICrashRecoveryManager CrashRecoveryManager,
+	private SyncProcessBase(ItemResolver<SynchronizationSession> sessions, ICrashRecoveryManager CrashRecoveryManager,
 		SynchronizationProcessRecoveryInfoFactory SynchronizationProcessRecoveryInfoFactory,
 		SyncOptions bgManager, GuiProviderContext GuiProviderContext, SmartTraceHandle smartTraceHandle)
 	{
@@ -122,12 +122,12 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 			throw new ArgumentNullException("CrashRecoveryManager");
 		if (SynchronizationProcessRecoveryInfoFactory == null)
 			throw new ArgumentNullException("SynchronizationProcessRecoveryInfoFactory");
-		if (syncDatabase == null)
-			throw new ArgumentNullException("syncDatabase");
+		if (sessions == null)
+			throw new ArgumentNullException("sessions");
 
 		_CrashRecoveryManager = CrashRecoveryManager;
 		recoveryInfoFactory = SynchronizationProcessRecoveryInfoFactory;
-		this.syncDatabase = syncDatabase;
+		this.sessions = sessions;
 		_GuiProviderContext = GuiProviderContext;
 		this.bgManager = bgManager;
 		contextId = smartTraceHandle.ContextId;
@@ -141,28 +141,28 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 	/// Конструктор для создания условий для НОВОГО процесса синхронизации
 	/// </summary>
 	/// <param name="sourceItemLocalPath">Путь к корневой папке синхронизируемого элемента</param>
-	/// <param name="syncDatabase">База синхронизируемых элементов</param>
+	/// <param name="sessions">Сессии синхронизации по корневым путям</param>
 	/// <param name="CrashRecoveryManager">Менеджер recoveryable операций</param>
 	/// <param name="SynchronizationProcessRecoveryInfoFactory">Фабрика для создания чека восстановления</param>
 	/// <param name="GuiProviderContext">Объект контекст для формирования GUI</param>
 	/// <param name="bgManager">Менеджер фоновой синхронизации</param>
 	/// <param name="smartTraceHandle">Трассировщик</param>
-	protected SyncProcessBase(IBardLocalPath sourceItemLocalPath, ItemResolver<SynchronizationSession> syncDatabase,
+	protected SyncProcessBase(IBardLocalPath sourceItemLocalPath, ItemResolver<SynchronizationSession> sessions,
 		ICrashRecoveryManager CrashRecoveryManager, SynchronizationProcessRecoveryInfoFactory SynchronizationProcessRecoveryInfoFactory,
 		GuiProviderContext GuiProviderContext, SyncOptions bgManager, SmartTraceHandle smartTraceHandle)
-		: this(syncDatabase, CrashRecoveryManager, SynchronizationProcessRecoveryInfoFactory, bgManager, GuiProviderContext, smartTraceHandle)
+		: this(sessions, CrashRecoveryManager, SynchronizationProcessRecoveryInfoFactory, bgManager, GuiProviderContext, smartTraceHandle)
 	{
 		smartTraceHandle.TraceInformation("Создается новый процесс синхронизации");
 		// A new process has no recovery record and no group; Start and AttachGroup supply them
 		// later.
-		m_Objective = RecoveryState.Unbinded;
+		m_state = RecoveryState.Unbinded;
 		_localPath = sourceItemLocalPath;
 	}
 
 	/// <summary>
 	/// Конструктор для создания условий для ВОССТАНОВЛЕННОГО процесса синхронизации
 	/// </summary>
-	/// <param name="syncDatabase">База синхронизируемых элементов</param>
+	/// <param name="sessions">Сессии синхронизации по корневым путям</param>
 	/// <param name="SynchronizationProcessRecoveryInfo">Восстановленная информация о процессе</param>
 	/// <param name="SynchronizationProcessRecoveryInfoHandle">Дескриптор восстановленной информации</param>
 	/// <param name="CrashRecoveryManager">Менеджер recoveryable операций</param>
@@ -171,12 +171,12 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 	/// <param name="GuiProviderContext">Объект контекст для формирования GUI</param>
 	/// <param name="bgManager">Менеджер фоновой синхронизации</param>
 	/// <param name="smartTraceHandle">Трассировщик</param>
-	protected SyncProcessBase(ItemResolver<SynchronizationSession> syncDatabase, T SynchronizationProcessRecoveryInfo,
+	protected SyncProcessBase(ItemResolver<SynchronizationSession> sessions, T SynchronizationProcessRecoveryInfo,
 		ICrashRecoveryInfoHandle SynchronizationProcessRecoveryInfoHandle,
 		ICrashRecoveryManager CrashRecoveryManager, SynchronizationProcessRecoveryInfoFactory SynchronizationProcessRecoveryInfoFactory,
 		IUploadTasksStatistics uploadedTasksStatistics, GuiProviderContext GuiProviderContext,
 		SyncOptions bgManager, SmartTraceHandle smartTraceHandle)
-		: this(syncDatabase, CrashRecoveryManager, SynchronizationProcessRecoveryInfoFactory, bgManager, GuiProviderContext, smartTraceHandle)
+		: this(sessions, CrashRecoveryManager, SynchronizationProcessRecoveryInfoFactory, bgManager, GuiProviderContext, smartTraceHandle)
 	{
 		if (SynchronizationProcessRecoveryInfo == null)
 			throw new ArgumentNullException("SynchronizationInfo");
@@ -200,7 +200,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 			// If the session for the path no longer exists, the lookup throws
 			// ElementNotFoundException and the process stays unbound instead of failing
 			// construction.
-			long? DBID = this.syncDatabase.Resolve(GetLocalPath()).GetSynchronizationRoot().DatabaseID;
+			long? DBID = this.sessions.Resolve(GetLocalPath()).GetSynchronizationRoot().DatabaseID;
 
 			if (_id != Guid.Empty)
 			{
@@ -216,16 +216,16 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 				_TransferGroup.GroupObsoleted += OnGroupObsoleted;
 				// Marks a group rebuilt from a checkpoint, so the first CreateTransfer skips the
 				// forced start and asks IsIncomplete instead.
-				m_Objective = RecoveryState.BindedNewlyRecovered;
+				m_state = RecoveryState.BindedNewlyRecovered;
 			}
 			else
 			{
-				m_Objective = RecoveryState.Unbinded;
+				m_state = RecoveryState.Unbinded;
 			}
 		}
 		catch (ElementNotFoundException)
 		{
-			m_Objective = RecoveryState.Unbinded;
+			m_state = RecoveryState.Unbinded;
 		}
 	}
 	#endregion
@@ -233,7 +233,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 	#region Состояние процесса
 	public RecoveryState GetState()
 	{
-		return m_Objective;
+		return m_state;
 	}
 
 	/// <summary>
@@ -241,7 +241,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 	/// </summary>
 	protected void SetState(RecoveryState newState)
 	{
-		using (SmartTraceHandle TraceSorce = traceSource.CreateTraceContext(this, contextId, "Метод SetState(RecoveryState newState)", "Смена состояния с {0} на {1}", m_Objective, newState))
+		using (SmartTraceHandle TraceSorce = traceSource.CreateTraceContext(this, contextId, "Метод SetState(RecoveryState newState)", "Смена состояния с {0} на {1}", m_state, newState))
 		{
 			// Completed is never stored: the process disposes itself and its state becomes
 			// Disposed.
@@ -252,7 +252,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 			}
 			else
 			{
-				m_Objective = newState;
+				m_state = newState;
 			}
 		}
 	}
@@ -333,10 +333,10 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 				// The first pass of a fresh process always starts a transfer; a recovered one, and
 				// any later pass, starts one only while work remains.
 				if (_passesCount == 1 && previousState != RecoveryState.BindedNewlyRecovered)
-					return _StartNewTransferTask(token);
+					return StartNewTransferTask(token);
 
 				if (IsIncomplete())
-					return _StartNewTransferTask(token);
+					return StartNewTransferTask(token);
 
 				return TransferResult.Completed;
 			}
@@ -368,7 +368,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 			// process with no group.
 			_TransferGroup.GroupObsoleted -= OnGroupObsoleted;
 			_TransferGroup = null;
-			m_Objective = RecoveryState.Unbinded;
+			m_state = RecoveryState.Unbinded;
 
 			ReleasePreparingHandle();
 			// Saves the unbound state, with an empty group id, so recovery after a crash does not
@@ -461,7 +461,7 @@ internal abstract class SyncProcessBase<T> : ISynchronizationTask, IDisposable
 			if (_TransferGroup != null)
 				_TransferGroup.GroupObsoleted -= OnGroupObsoleted;
 
-			m_Objective = RecoveryState.Disposed;
+			m_state = RecoveryState.Disposed;
 			TraceSorce.TraceInformation(@"Процесс синхронизации обнуляется");
 		}
 	}

@@ -57,10 +57,10 @@ internal sealed class SyncProcessRecovery : SyncProcessBase<IRevisionRecoveryInf
 
 	#region ISynchronizationTask implementation
 
-	public override TransferResult _StartNewTransferTask(ITransferToken transferToken)
+	public override TransferResult StartNewTransferTask(ITransferToken transferToken)
 	{
 		TransferResult result;
-		SynchronizationSession session = syncDatabase.Resolve(GetLocalPath());
+		SynchronizationSession session = sessions.Resolve(GetLocalPath());
 		try
 		{
 			// The flag is set only after ApplyTree returns, so a throwing apply leaves IsCancelled

@@ -60,7 +60,7 @@ internal sealed class UploadRecoveryTask : SyncProcessBase<IBardCoreStructure.Fu
         return (IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.TransferTasksRestore.IUploadTransferTaskRecoveryInfo)recoveryInfo;
     }
 
-    public override TransferResult _StartNewTransferTask(IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.ITransferToken token)
+    public override TransferResult StartNewTransferTask(IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.ITransferToken token)
     {
         // A conflicted commit completes through its recovery handle; any other upload is re-issued
         // from the local path using the database entry for it.
@@ -71,7 +71,7 @@ internal sealed class UploadRecoveryTask : SyncProcessBase<IBardCoreStructure.Fu
         }
         else
         {
-            bgManager.UploadFile(localPath, remotePath, syncDatabase.Resolve(localPath), token, GetTransferGroup());
+            bgManager.UploadFile(localPath, remotePath, sessions.Resolve(localPath), token, GetTransferGroup());
         }
 
         return TransferResult.Completed;
