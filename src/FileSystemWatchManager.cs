@@ -380,7 +380,7 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
         {
             foreach (SynchronizationSession tempBranch in
                     from tempRoot in this.GetItems().Values
-                    where (tempRoot.HasPendingTasks() && tempRoot.IsEnabled())
+                    where (tempRoot.TryRefreshRoot() && tempRoot.IsEnabled())
                     select tempRoot)
             {
                 VisitBranch(tempBranch);
@@ -431,7 +431,7 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
 
                 foreach (SynchronizationSession cachedTempPrefix in
                     from tempWatchedPrefix in this.GetItems().Values
-                    where (tempWatchedPrefix.HasPendingTasks() && tempWatchedPrefix.IsEnabled())
+                    where (tempWatchedPrefix.TryRefreshRoot() && tempWatchedPrefix.IsEnabled())
                     where ((tempWatchedPrefix.GetLocalPath() == tempPathClosure ||
                             tempPathClosure.IsAncestorOf(tempWatchedPrefix.GetLocalPath())))
                     select tempWatchedPrefix)
@@ -466,7 +466,7 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
                 {
                     foreach (SynchronizationSession cachedTempPrefix in
                         from tempWatchedPrefix in this.GetItems().Values
-                        where (tempWatchedPrefix.HasPendingTasks() && tempWatchedPrefix.IsEnabled())
+                        where (tempWatchedPrefix.TryRefreshRoot() && tempWatchedPrefix.IsEnabled())
                         where (tempWatchedPrefix.GetLocalPath() == tempPath || tempPath.IsAncestorOf(tempWatchedPrefix.GetLocalPath()))
                         select tempWatchedPrefix)
                     {

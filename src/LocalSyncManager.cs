@@ -32,7 +32,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
         SynchronizationSession session = this.GetItems()[path];
 
         // Nothing to track yet, so no volume is opened.
-        if (!session.HasPendingTasks())
+        if (!session.TryRefreshRoot())
         {
             return ChangeMode.Watched;
         }

@@ -238,9 +238,9 @@ internal interface ISynchronizationContext
 
     void RemoveTask(ISynchronizationTask task);
 
-    bool HasPendingTasks();
+    bool TryRefreshRoot();
 
-    bool TryProcess(bool force);
+    bool TryRefresh(bool useCache);
 
     HashSet<QuickTreeAction> GetActionSet(IBardLocalPath path);
 }

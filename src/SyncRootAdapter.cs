@@ -94,14 +94,14 @@ internal class SyncRootAdapter : ISynchronizationContext
 		m_repository.RemoveTask(task);
 	}
 
-	public bool HasPendingTasks()
+	public bool TryRefreshRoot()
 	{
-		return m_repository.HasPendingTasks();
+		return m_repository.TryRefreshRoot();
 	}
 
-	public bool TryProcess(bool value)
+	public bool TryRefresh(bool useCache)
 	{
-		return m_repository.TryProcess(value);
+		return m_repository.TryRefresh(useCache);
 	}
 
 	public HashSet<QuickTreeAction> GetActionSet(IBardLocalPath path)

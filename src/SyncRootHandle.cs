@@ -42,7 +42,7 @@ internal abstract class SyncRootHandle : SyncNodeBase
     /// </summary>
     protected void VisitBranch(SynchronizationSession session)
     {
-        session.TryProcess(true);
+        session.TryRefresh(true);
     }
 
     protected void VisitBranches(IEnumerable<SynchronizationSession> sessions)

@@ -29,7 +29,7 @@ internal sealed class SynchronizationSession : ISynchronizationContext
     private IFileFilter m_parentFilter;
     private IElementsCache m_subRootChildrenCache;
     private DateTime m_lastRootUpdateTime;
-    private bool m_isChanged;
+    private bool m_isEnabled;
     private SynchronizationType m_synchronizationType;
     private readonly List<ISynchronizationTask> synchronizedPathTasks = new List<ISynchronizationTask>();
     private readonly object lockObject = new object();
@@ -110,12 +110,12 @@ internal sealed class SynchronizationSession : ISynchronizationContext
     /// </summary>
     public bool IsEnabled()
     {
-        return this.m_isChanged;
+        return this.m_isEnabled;
     }
 
     public void SetEnabled(bool value)
     {
-        this.m_isChanged = value;
+        this.m_isEnabled = value;
     }
 
     public SynchronizationType GetSynchronizationType()
@@ -137,7 +137,7 @@ internal sealed class SynchronizationSession : ISynchronizationContext
     /// The lock only guards the read of the reference. Callers get the live list, not a copy, so
     /// they must hold GetLockObject while they enumerate it.
     /// </summary>
-    public ICollection<ISynchronizationTask> GetProcessesSnapshot()
+    public ICollection<ISynchronizationTask> GetProcesses()
     {
         lock (this.lockObject)
         {
@@ -217,7 +217,7 @@ internal sealed class SynchronizationSession : ISynchronizationContext
     /// path has no parent root, when the element is not found, or on any other error, and only that
     /// last case is traced.
     /// </summary>
-    public bool HasPendingTasks()
+    public bool TryRefreshRoot()
     {
         lock (this.m_syncLock)
         {
@@ -244,18 +244,18 @@ internal sealed class SynchronizationSession : ISynchronizationContext
     }
 
     /// <summary>
-    /// The cache is loaded only after HasPendingTasks has found a root. If useCache is false, the
+    /// The cache is loaded only after TryRefreshRoot has found a root. If useCache is false, the
     /// database is asked to bypass its cache.
     /// </summary>
-    public bool TryProcess(bool useCache = true)
+    public bool TryRefresh(bool useCache = true)
     {
-        // m_syncLock is also taken inside HasPendingTasks. Monitor locks are reentrant, so taking
+        // m_syncLock is also taken inside TryRefreshRoot. Monitor locks are reentrant, so taking
         // it twice on the same thread is fine.
         lock (this.m_syncLock)
         {
             try
             {
-                if (!this.HasPendingTasks())
+                if (!this.TryRefreshRoot())
                     return false;
                 this.SetElementsCache(this.database.GetAllElementBelowCached(this.GetSynchronizationRoot().TargetRemotePath, !useCache));
                 return true;
@@ -277,7 +277,7 @@ internal sealed class SynchronizationSession : ISynchronizationContext
         HashSet<QuickTreeAction> quickTreeActionSet = new HashSet<QuickTreeAction>();
         lock (this.lockObject)
         {
-            foreach (ISynchronizationTask current in this.GetProcessesSnapshot())
+            foreach (ISynchronizationTask current in this.GetProcesses())
             {
                 if (current.GetState() == RecoveryState.Unbinded && current.GetTree().Find(path) != null)
                     quickTreeActionSet.Add(current.GetTree().Find(path).QuickAction);

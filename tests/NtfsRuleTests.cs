@@ -95,7 +95,7 @@ public class NtfsRuleTests
             Assert.Null(coordinator.GetTrackingData(h.Remote("docs")));
 
             SynchronizationSession session = new SynchronizationSession(h.Database, root, SynchronizationType.Archive, null);
-            session.HasPendingTasks();
+            session.TryRefreshRoot();
             new UsnJournalTracker(session, coordinator).UpdateJournalPosition(20, 2);
             Assert.Equal(20, coordinator.GetTrackingData(h.Remote("docs")).NextUSNRecord);
             coordinator.AddTrackingData(new USNJournalTrackingData(h.Remote("docs"), 2, 30));

@@ -54,13 +54,13 @@ public class ProcessRuleTests
             manager.AddSynchronizationRoot(root, true, SynchronizationType.Archive);
             var session = ManagerInternals.Session(manager, root);
             var factory = ManagerInternals.Field<ProcessFactory>(manager, "processFactory");
-            Assert.Single(session.GetProcessesSnapshot());
+            Assert.Single(session.GetProcesses());
 
             RecoveryProcess below = factory.CreateRecoveryProcess(root.Combine("sub"), Gui);
             session.AddTask(below);
             InitialSyncProcess empty = factory.CreateTreeProcess(root, new QuickFSTree(), DateTime.Now, Gui);
             session.AddTask(empty);
-            Assert.Single(session.GetProcessesSnapshot());
+            Assert.Single(session.GetProcesses());
             Assert.Equal(RecoveryState.Disposed, below.GetState());
             Assert.Equal(RecoveryState.Disposed, empty.GetState());
             Assert.Single(h.CrashRecovery.GetRecords());
@@ -77,7 +77,7 @@ public class ProcessRuleTests
             manager.AddSynchronizationRoot(root, false, SynchronizationType.Archive);
             var session = ManagerInternals.Session(manager, root);
             var factory = ManagerInternals.Field<ProcessFactory>(manager, "processFactory");
-            session.TryProcess(true);
+            session.TryRefresh(true);
 
             QuickFSTree tree = new QuickFSTree();
             tree.AddRootedPath(root, QuickTreeAction.Push);
@@ -227,7 +227,7 @@ public class ProcessRuleTests
             var manager = h.CreateManager();
             manager.AddSynchronizationRoot(root, false, SynchronizationType.Archive);
             var session = ManagerInternals.Session(manager, root);
-            session.TryProcess(true);
+            session.TryRefresh(true);
             var options = ManagerInternals.Field<SyncOptions>(manager, "phase1RequestsGate");
             var connection = new SourceConnection(h.Database);
             IBardLocalPath drive = root.GetRoot();
@@ -273,7 +273,7 @@ public class ProcessRuleTests
                 recovering.Start();
                 Assert.True(recovering.Join(TimeSpan.FromSeconds(5)));
             }
-            Assert.IsType<InitialSyncProcess>(Assert.Single(session.GetProcessesSnapshot()));
+            Assert.IsType<InitialSyncProcess>(Assert.Single(session.GetProcesses()));
             manager.Stop();
         }
     }

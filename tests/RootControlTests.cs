@@ -79,7 +79,7 @@ public class RootControlTests
             Harness.Sync(manager, root);
             manager.Stop();
             Assert.Equal("a", h.ArchiveText("once/a.txt"));
-            Assert.Empty(ManagerInternals.Session(manager, root).GetProcessesSnapshot());
+            Assert.Empty(ManagerInternals.Session(manager, root).GetProcesses());
         }
     }
 }

@@ -256,7 +256,7 @@ namespace JalvoMex
 				});
 				rootNode.AddItem (newSyncTask, userNewRoot);
 				// Called for the new session before the optional recovery process is queued.
-				newSyncTask.HasPendingTasks ();
+				newSyncTask.TryRefreshRoot ();
 
 				// если флаг создания новой корневой папки задания данной синхронизации установлен
 				if (userNewRoot)
@@ -300,9 +300,9 @@ namespace JalvoMex
 
 			lock (session.GetLockObject())
 			{
-				trace.TraceVerbose("(RemoveRoot) Cancel all spawned events, tree: {0}, subnodes count: {1}", localPath.FullPath, session.GetProcessesSnapshot().Count);
+				trace.TraceVerbose("(RemoveRoot) Cancel all spawned events, tree: {0}, subnodes count: {1}", localPath.FullPath, session.GetProcesses().Count);
 
-				foreach (var p in session.GetProcessesSnapshot())
+				foreach (var p in session.GetProcesses())
 				{
 					if (!types.Contains(p.GetType())) continue;
 
@@ -444,7 +444,7 @@ namespace JalvoMex
                                 // третий проход в случае TWOWAY
                                 if (transferGroup != null && session.GetSynchronizationType() == SynchronizationType.TwoWay)
                                 {
-                                    session.TryProcess(true);
+                                    session.TryRefresh(true);
                                     phase1RequestsGate.SynchronizeRemoteTree(new RemoteFSTreeNode(session.GetSynchronizationRoot().TargetRemotePath, session.GetElementsCache()), localPath, session, transferGroup, transferToken);
                                 }
                             }
@@ -508,7 +508,7 @@ namespace JalvoMex
                     }
                     // A root whose source cannot be processed is logged and skipped; the ended
                     // event still fires if the started event fired.
-                    if (!root.TryProcess(true))
+                    if (!root.TryRefresh(true))
                     {
                         trace.TraceEvent(TraceEventType.Error, "(SynchonizeNow) Invalid SRC set for the root: {0}", localPath.FullPath);
                         return;
@@ -903,7 +903,7 @@ namespace JalvoMex
             var groups = new HashSet<ITransferGroup>();
             foreach (var session in roots.Values)
             {
-                foreach (var process in session.GetProcessesSnapshot())
+                foreach (var process in session.GetProcesses())
                 {
                     if (process.GetState() == RecoveryState.BindedNewlyRecovered)
                     {
