@@ -10,10 +10,10 @@ using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
 /// </summary>
 internal sealed class FileSystemTreeNode : QuickFSTreeBase
 {
-	public FileSystemTreeNode (ISourceConnection dynamicProxy, IBardLocalPath path, object aExtra=null)
+	public FileSystemTreeNode (ISourceConnection connection, IBardLocalPath path, object aExtra=null)
 	{
 		this.path = path;
-		this.dynamicProxy = dynamicProxy;
+		this.connection = connection;
 		this.Extra = aExtra;
 	}
 
@@ -44,14 +44,14 @@ internal sealed class FileSystemTreeNode : QuickFSTreeBase
 	private IEnumerable<IQuickFSTree> lazyGetChildren ()
 	{
 		// A path that is not a directory yields an empty child list; folders come before files.
-		if (dynamicProxy.IsDirectory (path)) {
-			foreach (var subdir in dynamicProxy.GetDirectories (path)) {
-				yield return new FileSystemTreeNode (dynamicProxy, subdir.LocalPath, Extra);
+		if (connection.IsDirectory (path)) {
+			foreach (var subdir in connection.GetDirectories (path)) {
+				yield return new FileSystemTreeNode (connection, subdir.LocalPath, Extra);
 			}
 		
 
-			foreach (var file in dynamicProxy.GetFiles (path)) {
-				yield return new FileSystemTreeNode (dynamicProxy, file.LocalPath, Extra);
+			foreach (var file in connection.GetFiles (path)) {
+				yield return new FileSystemTreeNode (connection, file.LocalPath, Extra);
 			}
 		}
 	}
@@ -65,7 +65,7 @@ internal sealed class FileSystemTreeNode : QuickFSTreeBase
 	}
 
 	private readonly IBardLocalPath path;
-	private readonly ISourceConnection dynamicProxy;
+	private readonly ISourceConnection connection;
 	private IEnumerable<IQuickFSTree> children;
 	private object extra;
 }

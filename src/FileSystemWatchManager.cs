@@ -14,9 +14,9 @@ using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.Impl;
 internal sealed class FileSystemWatchManager : SyncRootHandle
 {
     /// <summary>
-    /// Field ProcessFactory changeTracking
+    /// Field ProcessFactory processFactory
     /// </summary>
-    private readonly ProcessFactory changeTracking;
+    private readonly ProcessFactory processFactory;
 
     /// <summary>
     /// Field FileSystemWatcher --> IBardLocalPath ListWatchers
@@ -51,16 +51,16 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
     /// <param name="database">The database.</param>
     /// <param name="callbackRegistry">The callback registry.</param>
     /// <param name="options">The options.</param>
-    /// <param name="repUpdater">The rep updater.</param>
-    public FileSystemWatchManager(ISynchronizationDatabase database, ICallbackRegistry callbackRegistry, SyncOptions options, ProcessFactory repUpdater)
+    /// <param name="processFactory">The process factory.</param>
+    public FileSystemWatchManager(ISynchronizationDatabase database, ICallbackRegistry callbackRegistry, SyncOptions options, ProcessFactory processFactory)
         : base(database, callbackRegistry, options)
     {
-        if (repUpdater == null)
+        if (processFactory == null)
         {
-            throw new ArgumentNullException("repUpdater");
+            throw new ArgumentNullException("processFactory");
         }
 
-        this.changeTracking = repUpdater;
+        this.processFactory = processFactory;
     }
 
     /// <summary>
@@ -156,7 +156,7 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
         }
         tempWatcher.EnableRaisingEvents = true;
 
-        this.PrivateInitializeWatcher(updatableBranches);
+        this.CaptureBranches(updatableBranches);
 
         this.UpdateCachedTreesForBranches(updatableBranches);
     }
@@ -305,7 +305,7 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
     public override void SyncNow(IBardLocalPath prefix, SyncNowMode mode, GuiProviderContext callerContext)
     {
         // Only queues a flush of all trees; prefix, mode and callerContext are not used.
-        this.GetStateStore().Enqueue(new Action(this.FlushFileSystemTrees));
+        this.GetOptions().Enqueue(new Action(this.FlushFileSystemTrees));
     }
 
     /// <summary>
@@ -472,7 +472,7 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
                     {
                         // The same tree object is given to every matching branch, so nested
                         // branches share one instance.
-                        cachedTempPrefix.AddTask(this.changeTracking.CreateTreeProcess(cachedTempPrefix.GetLocalPath(), tempTree, DateTime.Now, GuiProviderContext.InteractiveGui));
+                        cachedTempPrefix.AddTask(this.processFactory.CreateTreeProcess(cachedTempPrefix.GetLocalPath(), tempTree, DateTime.Now, GuiProviderContext.InteractiveGui));
                     }
                 }
             }

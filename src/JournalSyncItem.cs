@@ -4,7 +4,7 @@
 /// </summary>
 internal class JournalSyncItem : SyncRootAdapter
 {
-    protected UsnTrackingCoordinator remoteService;
+    protected UsnTrackingCoordinator coordinator;
     private readonly IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree quickTree = new UsnJorunalReader.Exceptions.QuickFSTree();
     private IBardCoreStructure.DataElements.USNJournalTrackingData trackingData;
 
@@ -15,7 +15,7 @@ internal class JournalSyncItem : SyncRootAdapter
             throw new System.ArgumentNullException(StringLookup.Get(-1047982838));
         }
 
-        remoteService = coordinator;
+        this.coordinator = coordinator;
     }
 
     public IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree GetQuickTree()
@@ -41,6 +41,6 @@ internal class JournalSyncItem : SyncRootAdapter
     {
         GetTrackingData().NextUSNRecord = nextUsn;
         GetTrackingData().JournalID = journalId;
-        remoteService.UpdateTrackingData(GetTrackingData());
+        coordinator.UpdateTrackingData(GetTrackingData());
     }
 }

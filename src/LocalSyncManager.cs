@@ -186,7 +186,7 @@ internal sealed class LocalSyncManager : SyncRootHandle
         catch (System.Exception exception)
         {
             // Errors are dispatched as messages instead of propagating out of the sync.
-            GetCache().Dispatch(new JournalFailure(exception));
+            GetCallbackRegistry().Dispatch(new JournalFailure(exception));
         }
         finally
         {

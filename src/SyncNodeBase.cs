@@ -72,12 +72,12 @@ internal abstract class SyncNodeBase
         return m_items;
     }
 
-    public SyncOptions GetStateStore()
+    public SyncOptions GetOptions()
     {
         return m_options;
     }
 
-    protected ICallbackRegistry GetCache()
+    protected ICallbackRegistry GetCallbackRegistry()
     {
         return m_callbackRegistry;
     }

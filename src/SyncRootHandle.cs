@@ -67,7 +67,7 @@ internal abstract class SyncRootHandle : SyncNodeBase
     /// <summary>
     /// A moved watcher now covers these branches: this node takes them over.
     /// </summary>
-    protected void PrivateInitializeWatcher(IEnumerable<SynchronizationSession> sessions)
+    protected void CaptureBranches(IEnumerable<SynchronizationSession> sessions)
     {
         EventHandler<RootEventArgs> handler = RootCaptured;
         foreach (SynchronizationSession session in sessions)

@@ -58,7 +58,7 @@ internal sealed class SynchronizationProcess : SyncNodeBase
 		{
 			foreach (ISynchronizationRoot root in GetDatabase().GetRootElements())
 			{
-				GetStateStore().AddProcess(m_processFactory.CreateRecoveryProcess(root.LocalPath, GuiProviderContext.InteractiveGui));
+				GetOptions().AddProcess(m_processFactory.CreateRecoveryProcess(root.LocalPath, GuiProviderContext.InteractiveGui));
 			}
 		}
 	}
@@ -139,13 +139,13 @@ internal sealed class SynchronizationProcess : SyncNodeBase
 			// types build only an update tree.
 			if (session.GetSynchronizationType() == SynchronizationType.Archive)
 			{
-				IQuickFSTree tree = GetStateStore().BuildSyncTree(session, localPath, null, new FileSystemTreeNode(connection, localPath, null), connection, guiContext);
+				IQuickFSTree tree = GetOptions().BuildSyncTree(session, localPath, null, new FileSystemTreeNode(connection, localPath, null), connection, guiContext);
 				session.AddTask(m_processFactory.CreateTreeProcess(localPath, tree, DateTime.Now, guiContext));
 				ProcessFailedElements(localPath, smartTraceHandle, guiContext);
 			}
 			else
 			{
-				IQuickFSTree tree = GetStateStore().BuildUpdateTree(session, localPath, null, new FileSystemTreeNode(connection, localPath, null), connection, guiContext);
+				IQuickFSTree tree = GetOptions().BuildUpdateTree(session, localPath, null, new FileSystemTreeNode(connection, localPath, null), connection, guiContext);
 				session.AddTask(m_processFactory.CreateTreeProcess(localPath, tree, DateTime.Now, guiContext));
 			}
 		}

@@ -12,6 +12,6 @@ internal sealed class UsnJournalTracker : JournalSyncItem
     public override void UpdateJournalPosition(long usn, ulong journalId)
     {
         USNJournalTrackingData trackingData = new USNJournalTrackingData(GetSynchronizationRoot().TargetRemotePath, journalId, usn);
-        remoteService.AddTrackingData(trackingData);
+        coordinator.AddTrackingData(trackingData);
     }
 }

@@ -40,9 +40,9 @@ internal sealed class UsnTrackingCoordinator
         new Dictionary<IBardVisualRemotePath, USNJournalTrackingData>();
 
     /// <summary>
-    /// Field ProcessFactory changeTracking
+    /// Field ProcessFactory processFactory
     /// </summary>
-    private readonly ProcessFactory changeTracking;
+    private readonly ProcessFactory processFactory;
 
     /// <summary>
     /// Field ILoggedUserContext loggedUser
@@ -54,7 +54,7 @@ internal sealed class UsnTrackingCoordinator
     /// <summary>
     /// Initializes a new instance of the <see cref="UsnTrackingCoordinator"/> class.
     /// </summary>
-    public UsnTrackingCoordinator(ISynchronizationDatabase database, ProcessFactory changeJournalMgmt, ILoggedUserContext logUser)
+    public UsnTrackingCoordinator(ISynchronizationDatabase database, ProcessFactory processFactory, ILoggedUserContext logUser)
     {
         if (database == null)
         {
@@ -62,7 +62,7 @@ internal sealed class UsnTrackingCoordinator
         }
 
         synchDatabase = database;
-        changeTracking = changeJournalMgmt;
+        this.processFactory = processFactory;
         loggedUser = logUser;
         RebuildCache();
     }
@@ -336,7 +336,7 @@ internal sealed class UsnTrackingCoordinator
                 if (HasFlag(x.GetReason(), JournalAccessRight.USN_REASON_RENAME_NEW_NAME))
                 {
                     tempTreeBranch.GetQuickTree().AddUnrootedPath(x.GetPathByReference(), QuickTreeAction.Update, null);
-                    tempTreeBranch.AddTask(this.changeTracking.CreateRecoveryProcess(IBardLocalPath.Wrap(x.GetPathByParent()), GuiProviderContext.InteractiveGui));
+                    tempTreeBranch.AddTask(this.processFactory.CreateRecoveryProcess(IBardLocalPath.Wrap(x.GetPathByParent()), GuiProviderContext.InteractiveGui));
                 }
             };
 
@@ -362,7 +362,7 @@ internal sealed class UsnTrackingCoordinator
             {
                 if (updatedBranch.GetQuickTree().HasAtLeast(1))
                 {
-                    updatedBranch.AddTask(this.changeTracking.CreateTreeProcess(updatedBranch.GetLocalPath(), updatedBranch.GetQuickTree(), updateTime, GuiProviderContext.InteractiveGui));
+                    updatedBranch.AddTask(this.processFactory.CreateTreeProcess(updatedBranch.GetLocalPath(), updatedBranch.GetQuickTree(), updateTime, GuiProviderContext.InteractiveGui));
                 }
             }
 
