@@ -16,25 +16,21 @@ internal sealed class EventDispatcher : ICallbackRegistry
         traceSource = Utils.Logger.GetTraceSource(JalvoMex.SynchronizationConstants.SmartTraceName, userContext);
     }
 
-    [System.Runtime.CompilerServices.SpecialName]
-    public LogLevel GetQueueHandler()
+    public LogLevel GetMinimumLevel()
     {
         return minimumLevel;
     }
 
-    [System.Runtime.CompilerServices.SpecialName]
-    public void SetQueueHandler(LogLevel level)
+    public void SetMinimumLevel(LogLevel level)
     {
         minimumLevel = level;
     }
 
-    [System.Runtime.CompilerServices.SpecialName]
     public ElementHandler<Message> GetElementHandler()
     {
         return elementHandler;
     }
 
-    [System.Runtime.CompilerServices.SpecialName]
     public void SetElementHandler(ElementHandler<Message> handler)
     {
         elementHandler = handler;
@@ -90,8 +86,7 @@ internal sealed class EventDispatcher : ICallbackRegistry
 
     public void ReplaceHandler<T>(ElementHandler<T> handler) where T : Message
     {
-        ElementHandler<T> checkedHandler = handler;
-        this.EnsureNotNull<T>(checkedHandler);
+        this.EnsureNotNull<T>(handler);
         // Overwrites any combined handlers for T instead of adding to them.
         handlers[typeof(T)] = handler;
     }
@@ -101,7 +96,7 @@ internal sealed class EventDispatcher : ICallbackRegistry
         if (handlers.ContainsKey(typeof(T)))
         {
             // Messages below the minimum level are only traced, never handed to the handler.
-            if (message.GetLevel() >= GetQueueHandler())
+            if (message.GetLevel() >= GetMinimumLevel())
             {
                 ElementHandler<T> handler = (ElementHandler<T>)handlers[typeof(T)];
                 handler(message);

@@ -20,33 +20,33 @@ internal sealed class ProcessFactory
 {
     private readonly SynchronizationProcessRecoveryInfoFactory processRecoveryInfoFactory;
     private readonly ICrashRecoveryManager m_crashRecoveryManager;
-    private SyncOptions m_constants;
+    private SyncOptions m_options;
     private readonly ItemResolver<SynchronizationSession> m_synchronizedPathsCache;
     private readonly IUploadTasksStatistics m_uploadTasksStatistics;
     private readonly ISynchronizationDatabase m_synchronizedDatabase;
     private SynchronizationProcess m_synchronizationProcess;
-    private readonly SmartTraceSource m_smartloggger;
+    private readonly SmartTraceSource m_traceSource;
     private readonly ILoggedUserContext loggedUserContext;
 
-    public ProcessFactory(SynchronizationProcessRecoveryInfoFactory processRecoveryInfoFactory, ICrashRecoveryManager crashRecoveryManager, SyncOptions constants, IUploadTasksStatistics uploadTasksStatistics, ISynchronizationDatabase synchronizedDatabase, ItemResolver<SynchronizationSession> synchronizedPathsCache, ILoggedUserContext loggedUserContext)
+    public ProcessFactory(SynchronizationProcessRecoveryInfoFactory processRecoveryInfoFactory, ICrashRecoveryManager crashRecoveryManager, SyncOptions options, IUploadTasksStatistics uploadTasksStatistics, ISynchronizationDatabase synchronizedDatabase, ItemResolver<SynchronizationSession> synchronizedPathsCache, ILoggedUserContext loggedUserContext)
     {
         this.processRecoveryInfoFactory = processRecoveryInfoFactory;
         this.m_crashRecoveryManager = crashRecoveryManager;
-        this.m_constants = constants;
+        this.m_options = options;
         this.m_synchronizedPathsCache = synchronizedPathsCache;
         this.m_uploadTasksStatistics = uploadTasksStatistics;
         this.m_synchronizedDatabase = synchronizedDatabase;
         this.loggedUserContext = loggedUserContext;
-        this.m_smartloggger = Logger.GetTraceSource((string)SynchronizationConstants.SmartTraceName, loggedUserContext);
+        this.m_traceSource = Logger.GetTraceSource(SynchronizationConstants.SmartTraceName, loggedUserContext);
     }
 
     /// <summary>
     /// The new settings only reach processes created after this call. Processes that already exist
     /// keep the options they were built with.
     /// </summary>
-    public void SetSettings(SyncOptions constants)
+    public void SetOptions(SyncOptions options)
     {
-        this.m_constants = constants;
+        this.m_options = options;
     }
 
     /// <summary>
@@ -63,9 +63,9 @@ internal sealed class ProcessFactory
         RecoveryProcess process;
         // The trace context is disposed once the constructor returns, even though the process
         // keeps a reference to it.
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)typeof(RecoveryProcess), Guid.NewGuid(), "ctor", (string)null, new object[0]))
+        using (SmartTraceHandle context = this.m_traceSource.CreateTraceContext(typeof(RecoveryProcess), Guid.NewGuid(), "ctor", null))
         {
-            process = new RecoveryProcess(path, this.m_constants, this.processRecoveryInfoFactory, this.m_crashRecoveryManager, this.m_synchronizedPathsCache, this.m_synchronizationProcess, guiContext, context);
+            process = new RecoveryProcess(path, this.m_options, this.processRecoveryInfoFactory, this.m_crashRecoveryManager, this.m_synchronizedPathsCache, this.m_synchronizationProcess, guiContext, context);
         }
         return process;
     }
@@ -78,9 +78,9 @@ internal sealed class ProcessFactory
     public RecoveryProcess CreateRecoveryProcessFromInfo(IPathRecoveryInfo recoveryInfo, ICrashRecoveryInfoHandle crashRecoveryInfoHandle)
     {
         RecoveryProcess process;
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)typeof(RecoveryProcess), Guid.NewGuid(), "ctor", (string)null, new object[0]))
+        using (SmartTraceHandle context = this.m_traceSource.CreateTraceContext(typeof(RecoveryProcess), Guid.NewGuid(), "ctor", null))
         {
-            process = new RecoveryProcess(recoveryInfo, crashRecoveryInfoHandle, this.m_synchronizationProcess, this.m_constants, this.processRecoveryInfoFactory, this.m_crashRecoveryManager, this.m_uploadTasksStatistics, this.m_synchronizedPathsCache, ((ISynchronizationProcessRecoveryInfo)recoveryInfo).GuiContext, context);
+            process = new RecoveryProcess(recoveryInfo, crashRecoveryInfoHandle, this.m_synchronizationProcess, this.m_options, this.processRecoveryInfoFactory, this.m_crashRecoveryManager, this.m_uploadTasksStatistics, this.m_synchronizedPathsCache, ((ISynchronizationProcessRecoveryInfo)recoveryInfo).GuiContext, context);
         }
         return process;
     }
@@ -88,9 +88,9 @@ internal sealed class ProcessFactory
     public InitialSyncProcess CreateTreeProcess(IBardLocalPath path, IQuickFSTree quickFSTree, DateTime lastRootUpdateTime, GuiProviderContext guiContext)
     {
         InitialSyncProcess process;
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)typeof(InitialSyncProcess), Guid.NewGuid(), "ctor", (string)null, new object[0]))
+        using (SmartTraceHandle context = this.m_traceSource.CreateTraceContext(typeof(InitialSyncProcess), Guid.NewGuid(), "ctor", null))
         {
-            process = new InitialSyncProcess(path, quickFSTree, lastRootUpdateTime, this.m_constants, this.m_synchronizedDatabase, this.m_crashRecoveryManager, this.processRecoveryInfoFactory, this.m_synchronizedPathsCache, guiContext, context);
+            process = new InitialSyncProcess(path, quickFSTree, lastRootUpdateTime, this.m_options, this.m_synchronizedDatabase, this.m_crashRecoveryManager, this.processRecoveryInfoFactory, this.m_synchronizedPathsCache, guiContext, context);
         }
         return process;
     }
@@ -98,29 +98,29 @@ internal sealed class ProcessFactory
     public InitialSyncProcess CreateRecoveryTreeProcess(ISynchronizationSnapshot recoveryInfo, ICrashRecoveryInfoHandle crashRecoveryInfoHandle)
     {
         InitialSyncProcess process;
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)typeof(InitialSyncProcess), Guid.NewGuid(), "ctor", (string)null, new object[0]))
+        using (SmartTraceHandle context = this.m_traceSource.CreateTraceContext(typeof(InitialSyncProcess), Guid.NewGuid(), "ctor", null))
         {
-            process = new InitialSyncProcess(recoveryInfo, crashRecoveryInfoHandle, this.m_constants, this.m_synchronizedDatabase, this.m_uploadTasksStatistics, this.m_crashRecoveryManager, this.processRecoveryInfoFactory, this.m_synchronizedPathsCache, context);
+            process = new InitialSyncProcess(recoveryInfo, crashRecoveryInfoHandle, this.m_options, this.m_synchronizedDatabase, this.m_uploadTasksStatistics, this.m_crashRecoveryManager, this.processRecoveryInfoFactory, this.m_synchronizedPathsCache, context);
         }
         return process;
     }
 
     public UploadRecoveryTask CreateUploadRecovery(IBardLocalPath localSynchronizedSelectionPath, IBardVisualRemotePath parentPath, IUploadTransferTaskRecoveryInfo recoveryInfo, ICrashRecoveryInfoHandle crashRecoveryInfoHandle, IBardLocalPath finalLocalPath)
     {
-        UploadRecoveryTask generationPath;
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)typeof(UploadRecoveryTask), Guid.NewGuid(), "ctor", (string)null, new object[0]))
+        UploadRecoveryTask process;
+        using (SmartTraceHandle context = this.m_traceSource.CreateTraceContext(typeof(UploadRecoveryTask), Guid.NewGuid(), "ctor", null))
         {
-            generationPath = new UploadRecoveryTask(localSynchronizedSelectionPath, parentPath, recoveryInfo, crashRecoveryInfoHandle, this.m_synchronizedPathsCache, this.m_crashRecoveryManager, this.processRecoveryInfoFactory, this.m_uploadTasksStatistics, this.m_synchronizedDatabase, this.m_constants, context);
+            process = new UploadRecoveryTask(localSynchronizedSelectionPath, parentPath, recoveryInfo, crashRecoveryInfoHandle, this.m_synchronizedPathsCache, this.m_crashRecoveryManager, this.processRecoveryInfoFactory, this.m_uploadTasksStatistics, this.m_synchronizedDatabase, this.m_options, context);
         }
-        return generationPath;
+        return process;
     }
 
     public RecoveredSyncProcess CreateSyncedElementsProcess(IBardLocalPath renameSource, IList<ISynchronizedElement> subElements, GuiProviderContext guiContext)
     {
         RecoveredSyncProcess process;
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)typeof(RecoveredSyncProcess), Guid.NewGuid(), "ctor", (string)null, new object[0]))
+        using (SmartTraceHandle context = this.m_traceSource.CreateTraceContext(typeof(RecoveredSyncProcess), Guid.NewGuid(), "ctor", null))
         {
-            process = new RecoveredSyncProcess(renameSource, subElements, this.m_constants, this.m_synchronizedPathsCache, this.m_crashRecoveryManager, this.processRecoveryInfoFactory, guiContext, context);
+            process = new RecoveredSyncProcess(renameSource, subElements, this.m_options, this.m_synchronizedPathsCache, this.m_crashRecoveryManager, this.processRecoveryInfoFactory, guiContext, context);
         }
         return process;
     }
@@ -128,9 +128,9 @@ internal sealed class ProcessFactory
     public SyncProcessRecovery CreateRevisionProcess(IBardLocalPath subPath, IQuickFSTree quickFSTree, DateTime lastRootUpdateTime, IDictionary<long, FileRevision> downloadFilters, GuiProviderContext guiContext)
     {
         SyncProcessRecovery process;
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)typeof(SyncProcessRecovery), Guid.NewGuid(), "ctor", (string)null, new object[0]))
+        using (SmartTraceHandle context = this.m_traceSource.CreateTraceContext(typeof(SyncProcessRecovery), Guid.NewGuid(), "ctor", null))
         {
-            process = new SyncProcessRecovery(subPath, m_constants, quickFSTree, lastRootUpdateTime, downloadFilters, m_synchronizedPathsCache, m_crashRecoveryManager, processRecoveryInfoFactory, guiContext, context);
+            process = new SyncProcessRecovery(subPath, m_options, quickFSTree, lastRootUpdateTime, downloadFilters, m_synchronizedPathsCache, m_crashRecoveryManager, processRecoveryInfoFactory, guiContext, context);
         }
         return process;
     }
@@ -142,9 +142,9 @@ internal sealed class ProcessFactory
     public SyncProcessRecovery CreateRevisionRecoveryProcess(IRevisionRecoveryInfo recoveryInfo, ICrashRecoveryInfoHandle crashRecoveryInfoHandle)
     {
         SyncProcessRecovery process;
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)typeof(SyncProcessRecovery), Guid.NewGuid(), "ctor", (string)null, new object[0]))
+        using (SmartTraceHandle context = this.m_traceSource.CreateTraceContext(typeof(SyncProcessRecovery), Guid.NewGuid(), "ctor", null))
         {
-            process = new SyncProcessRecovery(m_synchronizedPathsCache, recoveryInfo, crashRecoveryInfoHandle, m_crashRecoveryManager, processRecoveryInfoFactory, m_uploadTasksStatistics, m_constants, ((ISynchronizationProcessRecoveryInfo)recoveryInfo).GuiContext, context);
+            process = new SyncProcessRecovery(m_synchronizedPathsCache, recoveryInfo, crashRecoveryInfoHandle, m_crashRecoveryManager, processRecoveryInfoFactory, m_uploadTasksStatistics, m_options, ((ISynchronizationProcessRecoveryInfo)recoveryInfo).GuiContext, context);
         }
         return process;
     }
@@ -154,6 +154,6 @@ internal sealed class ProcessFactory
     /// </summary>
     public SynchronizationSession CreateSession(IBardLocalPath path, SynchronizationType synchronizationType)
     {
-        return new SynchronizationSession(this.m_synchronizedDatabase, path, synchronizationType, this.m_constants.GetUserContext());
+        return new SynchronizationSession(this.m_synchronizedDatabase, path, synchronizationType, this.m_options.GetUserContext());
     }
 }

@@ -66,9 +66,9 @@ internal interface ICallbackRegistry
 
     ElementHandler<T> GetTypedHandler<T>() where T : Message;
 
-    LogLevel GetQueueHandler();
+    LogLevel GetMinimumLevel();
 
-    void SetQueueHandler(LogLevel handler);
+    void SetMinimumLevel(LogLevel level);
 
     void RegisterHandler<T>(ElementHandler<T> handler) where T : Message;
 

@@ -137,7 +137,7 @@ public class NtfsRuleTests
         dispatcher.UnregisterHandler(second);
         dispatcher.Dispatch(new JournalFailure(new Exception("v")));
         dispatcher.RegisterHandler<Message>(m => seen.Add("typed " + m.GetText()));
-        dispatcher.SetQueueHandler(LogLevel.Error);
+        dispatcher.SetMinimumLevel(LogLevel.Error);
         dispatcher.Dispatch(new Message(LogLevel.Information, "low"));
         dispatcher.Dispatch(new Message(LogLevel.Error, "high"));
         Assert.Equal(new[] { "second x", "first x", "fallback y", "first z", "second w", "fallback v", "typed high" }, seen);

@@ -228,7 +228,7 @@ public class ProcessRuleTests
             manager.AddSynchronizationRoot(root, false, SynchronizationType.Archive);
             var session = ManagerInternals.Session(manager, root);
             session.TryRefresh(true);
-            var options = ManagerInternals.Field<SyncOptions>(manager, "phase1RequestsGate");
+            var options = ManagerInternals.Field<SyncOptions>(manager, "options");
             var connection = new SourceConnection(h.Database);
             IBardLocalPath drive = root.GetRoot();
 

@@ -40,8 +40,8 @@ namespace JalvoMex
 		readonly ISynchronizationDatabaseHandlesManager synchronizationHandlesManager;
 		readonly ICrashRecoveryManager crashRecoveryManager;
         readonly SynchronizationProcessRecoveryInfoFactory crashRecoveryFactory;
-		readonly SyncOptions phase1RequestsGate;
-		readonly ICallbackRegistry guiTransport;
+		readonly SyncOptions options;
+		readonly ICallbackRegistry callbackRegistry;
         readonly IBardCoreStructure.Configuration.ProfileConfiguration profileConfiguration;
 		readonly ItemResolver<SynchronizationSession> localPath2SynSyncTasks; // словарь сессий синхронизации по корневым путям
 		readonly ProcessFactory processFactory;
@@ -49,7 +49,7 @@ namespace JalvoMex
 		readonly ICredentialsStore credentialsStore;
 		readonly RemoteActionsStub actionsStub;
         readonly SmartTraceSource traceSource;
-        readonly IStreamDecoratorProviderFactory cryptKeyPair;
+        readonly IStreamDecoratorProviderFactory decoratorFactory;
 		readonly SynchronizationProcess synchronizationProcess;
 		readonly SyncRunner syncRunner;
 		readonly LocalSyncManager localSyncManager;
@@ -58,7 +58,7 @@ namespace JalvoMex
 		readonly ChronMaster _chronMaster;
         SynchronizationChronServant _synchronizationServant;
         readonly SynchronizationConfig synchronizationConfig;
-		private bool locked;
+		private bool started;
 		readonly List<KeyValuePair<ICrashRecoveryInfo, ICrashRecoveryInfoHandle>> recoveryInfos = new List<KeyValuePair<ICrashRecoveryInfo, ICrashRecoveryInfoHandle>>();
 		readonly object recoveryLock = new object();
 		readonly Guid handle = Guid.NewGuid();
@@ -91,10 +91,10 @@ namespace JalvoMex
 			this.sourceManager = sourceManager;
 			_chronMaster = chronMaster;
 			actionsStub=remoteActionsStub;
-            cryptKeyPair = cryptingDecorator;
+            decoratorFactory = cryptingDecorator;
 			traceSource=Logger.GetTraceSource(SynchronizationConstants.SmartTraceName, currentUser);
 
-			guiTransport = new EventDispatcher(currentUser);
+			callbackRegistry = new EventDispatcher(currentUser);
 			// получить конфигурацию синхронизации
 			var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = this.GetType().Assembly.Location + SynchronizationConstants.synchIncludeFileExtension }, ConfigurationUserLevel.None);
 			synchronizationConfig = config.GetSection(SynchronizationConstants.synchConfigSectionName) as SynchronizationConfig;
@@ -105,9 +105,7 @@ namespace JalvoMex
 			var errorHandler = new ElementHandler<Message>(message =>
 			{
 				Exception ex1;
-				// The cast goes through object so a message that is not a FailedProcessBase gives
-				// null instead of failing.
-				var ex = (object)message as FailedProcessBase;
+				var ex = message as FailedProcessBase;
 				// если есть информация о причине ошибки
 				if (ex != null)
 				{
@@ -121,26 +119,26 @@ namespace JalvoMex
 			});
 			// Combining keeps the handler already installed; this logging handler runs in addition
 			// to it.
-			guiTransport.SetElementHandler((ElementHandler<Message>)Delegate.Combine(guiTransport.GetElementHandler(), errorHandler));
+			callbackRegistry.SetElementHandler((ElementHandler<Message>)Delegate.Combine(callbackRegistry.GetElementHandler(), errorHandler));
 
-			// The factory is created before phase1RequestsGate exists and receives the options
-			// afterwards through SetSettings, because the options themselves take the factory.
-			processFactory = new ProcessFactory(crashRecoveryFactory, crashRecoveryManager, phase1RequestsGate, statistics, backupDatabase, localPath2SynSyncTasks, currentUser);
-			phase1RequestsGate = new SyncOptions(backupDatabase, tasksManager, tasksFactory, synchronizationHandlesManager, localPath2SynSyncTasks, statistics, guiTransport, processFactory, actionsStub, currentUser, cryptKeyPair);
-			processFactory.SetSettings(phase1RequestsGate);
-			phase1RequestsGate.ProcessCreated += OnProcessCreated;
-			synchronizationProcess = new SynchronizationProcess(synchronizationDatabase, guiTransport, phase1RequestsGate, processFactory, localPath2SynSyncTasks, sourceManager, credentialsStore, currentUser);
+			// The factory is created before the options exist and receives them afterwards
+			// through SetOptions, because the options themselves take the factory.
+			processFactory = new ProcessFactory(crashRecoveryFactory, crashRecoveryManager, options, statistics, backupDatabase, localPath2SynSyncTasks, currentUser);
+			options = new SyncOptions(backupDatabase, tasksManager, tasksFactory, synchronizationHandlesManager, localPath2SynSyncTasks, statistics, callbackRegistry, processFactory, actionsStub, currentUser, decoratorFactory);
+			processFactory.SetOptions(options);
+			options.ProcessCreated += OnProcessCreated;
+			synchronizationProcess = new SynchronizationProcess(synchronizationDatabase, callbackRegistry, options, processFactory, localPath2SynSyncTasks, sourceManager, credentialsStore, currentUser);
 			// The recovery context can only be set after synchronizationProcess is created, and it
 			// needs the options already set.
 			processFactory.SetRecoveryContext(synchronizationProcess);
-			localSyncManager = new LocalSyncManager(synchronizationDatabase, guiTransport, phase1RequestsGate, tasksManager, processFactory, loggedUserContext, fileSystemInfoCache);
-			fileSystemWatchManager = new FileSystemWatchManager(synchronizationDatabase, guiTransport, phase1RequestsGate, processFactory);
-			syncRunner = new SyncRunner(synchronizationDatabase, guiTransport, phase1RequestsGate, processFactory, actionsStub, localPath2SynSyncTasks, sourceManager, currentUser);
+			localSyncManager = new LocalSyncManager(synchronizationDatabase, callbackRegistry, options, tasksManager, processFactory, loggedUserContext, fileSystemInfoCache);
+			fileSystemWatchManager = new FileSystemWatchManager(synchronizationDatabase, callbackRegistry, options, processFactory);
+			syncRunner = new SyncRunner(synchronizationDatabase, callbackRegistry, options, processFactory, actionsStub, localPath2SynSyncTasks, sourceManager, currentUser);
 			initNodesChain();
 		}
 
-        bool isStarted(){ return this.locked; }
-        void setStarted(bool value) { locked = value; }
+        bool isStarted(){ return this.started; }
+        void setStarted(bool value) { started = value; }
 
         /// <summary>
         /// построение цепочки узлов обработки синхронизации
@@ -445,7 +443,7 @@ namespace JalvoMex
                                 if (transferGroup != null && session.GetSynchronizationType() == SynchronizationType.TwoWay)
                                 {
                                     session.TryRefresh(true);
-                                    phase1RequestsGate.SynchronizeRemoteTree(new RemoteFSTreeNode(session.GetSynchronizationRoot().TargetRemotePath, session.GetElementsCache()), localPath, session, transferGroup, transferToken);
+                                    options.SynchronizeRemoteTree(new RemoteFSTreeNode(session.GetSynchronizationRoot().TargetRemotePath, session.GetElementsCache()), localPath, session, transferGroup, transferToken);
                                 }
                             }
                         }
@@ -553,7 +551,7 @@ namespace JalvoMex
             traceSource.TraceInformation("(SynchronizeAllNow) Mode/taskType = {0}/{1}", mode, taskType);
             // Runs on the resolving queue and calls SynchronizeNow for each root while the
             // dictionary is held through Modify.
-            phase1RequestsGate.RunOnResolvingQueue(() => 
+            options.RunOnResolvingQueue(() => 
                 {
                     localPath2SynSyncTasks.Modify(roots =>
                     {
@@ -572,7 +570,7 @@ namespace JalvoMex
         /// </summary>
         /// <param name="crashInfo">Запись журнала восстановления</param>
         /// <returns>True - запись прочитана</returns>
-        private bool ExcavateFilterTree(ISynchronizationSnapshot crashInfo, ICrashRecoveryInfoHandle h)
+        private bool BeginRecoveringTree(ISynchronizationSnapshot crashInfo, ICrashRecoveryInfoHandle h)
         {
             if (crashInfo.GetAttemptRequests().Count > 1)
             {
@@ -705,7 +703,7 @@ namespace JalvoMex
                 ISynchronizationSnapshot deferredData = crashRecovery as ISynchronizationSnapshot;
                 if (deferredData != null)
                 {
-                    return ExcavateFilterTree(deferredData, handle);
+                    return BeginRecoveringTree(deferredData, handle);
                 }
 
 				SynchronizationProcessRecoveryInfo processData = crashRecovery as SynchronizationProcessRecoveryInfo;
@@ -754,7 +752,7 @@ namespace JalvoMex
 			}
 
 			// запуск всех потоков фоновой синхронизации
-			phase1RequestsGate.StartQueuesProcessing();
+			options.StartQueuesProcessing();
 
 			for (var node = rootNode; node != null; node = node.GetParent())
 			{
@@ -873,7 +871,7 @@ namespace JalvoMex
 				node.OnRefreshed();
 			}
 			// остановка всех потоков фоновой синхронизации
-			phase1RequestsGate.Stop();
+			options.Stop();
 		    setStarted(false);
 		}
 		#region обработка созданных процессов
