@@ -105,16 +105,11 @@ internal sealed class NativeFileRecord
     protected string ReadNativeString(System.IntPtr recordPointer, ushort nameOffset, ushort nameLength)
     {
         // адрес первого буфера с памятью получили, распарсили имя файла
-        long address = recordPointer.ToInt64();
-
-        ushort offset = nameOffset;
-        System.IntPtr offsetPointer = new System.IntPtr(address + offset);
-        System.IntPtr namePointer = offsetPointer;
-        ushort lengthInBytes = nameLength; // length in BYTEs
+        System.IntPtr namePointer = new System.IntPtr(recordPointer.ToInt64() + nameOffset);
 
         // The name length is in bytes and the string is UTF-16, so 20 bytes give 10 characters; it
         // is not null-terminated.
-        return System.Runtime.InteropServices.Marshal.PtrToStringUni(namePointer, lengthInBytes / 2);
+        return System.Runtime.InteropServices.Marshal.PtrToStringUni(namePointer, nameLength / 2);
     }
 
     private delegate void PathBuilder(ulong reference, ref System.Text.StringBuilder builder);

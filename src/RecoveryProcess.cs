@@ -24,8 +24,8 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
             throw new ArgumentNullException(StringLookup.Get(-1047982838));
         this.synchronizationProcess = synchronizationProcess;
         this.quickFSTree = new QuickFSTree();
-        this.quickFSTree.AddRootedPath(path, QuickTreeAction.Recovery, (object)null);
-        context.TraceEvent(TraceEventType.Verbose, StringLookup.Get(-1047982825), new object[] { this.quickFSTree.GetStringDescription() });
+        this.quickFSTree.AddRootedPath(path, QuickTreeAction.Recovery, null);
+        context.TraceEvent(TraceEventType.Verbose, StringLookup.Get(-1047982825), this.quickFSTree.GetStringDescription());
     }
 
     /// <summary>
@@ -41,8 +41,8 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
             throw new ArgumentNullException(StringLookup.Get(-1047984551));
         this.synchronizationProcess = synchronizationProcess;
         this.quickFSTree = new QuickFSTree();
-        this.quickFSTree.AddRootedPath(this.GetLocalPath(), QuickTreeAction.Recovery, (object)null);
-        context.TraceEvent(TraceEventType.Verbose, StringLookup.Get(-1047982825), new object[] { this.quickFSTree.GetStringDescription() });
+        this.quickFSTree.AddRootedPath(this.GetLocalPath(), QuickTreeAction.Recovery, null);
+        context.TraceEvent(TraceEventType.Verbose, StringLookup.Get(-1047982825), this.quickFSTree.GetStringDescription());
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ internal sealed class RecoveryProcess : SyncProcessBase<IPathRecoveryInfo>
         this.SetState(RecoveryState.BindedPending);
         // The state is set to BindedPending before the sync so that tasks queued while it runs are
         // judged against it.
-        using (SmartTraceHandle context = this.traceSource.CreateTraceContext((object)this, this.contextId, StringLookup.Get(-1047983571), (string)null, new object[0]))
+        using (SmartTraceHandle context = this.traceSource.CreateTraceContext(this, this.contextId, StringLookup.Get(-1047983571), null))
         {
             try
             {

@@ -13,6 +13,6 @@ internal class SynchronizationException : Exception
 
     private static string FormatMessage(int errorCode, string details, string operation)
     {
-        return string.Format(StringLookup.Get(-1047981625), (object)operation, (object)errorCode, (object)details);
+        return string.Format(StringLookup.Get(-1047981625), operation, errorCode, details);
     }
 }

@@ -37,7 +37,7 @@ internal sealed class SynchronizationProcess : SyncNodeBase
 		m_smartTraceSource = Logger.GetTraceSource(JalvoMex.SynchronizationConstants.SmartTraceName, loggedUserContext);
 		// The trace context is opened and disposed at once, so it only records construction under
 		// this instance's logging id.
-		using (SmartTraceHandle smartTraceHandle = m_smartTraceSource.CreateTraceContext((object) this, m_ulidForLogging, StringLookup.Get(-1047986038), (string) null, new object[0]))
+		using (SmartTraceHandle smartTraceHandle = m_smartTraceSource.CreateTraceContext(this, m_ulidForLogging, StringLookup.Get(-1047986038), null))
 		{
 			smartTraceHandle.StartContext();
 		}
@@ -65,7 +65,7 @@ internal sealed class SynchronizationProcess : SyncNodeBase
 
 	public override void SyncNow(IBardLocalPath localPath, SyncNowMode mode, GuiProviderContext guiContext)
 	{
-		using (SmartTraceHandle smartTraceHandle = m_smartTraceSource.CreateTraceContext((object) this, m_ulidForLogging, StringLookup.Get(-1047986026), StringLookup.Get(-1047986005), new object[] { localPath }))
+		using (SmartTraceHandle smartTraceHandle = m_smartTraceSource.CreateTraceContext(this, m_ulidForLogging, StringLookup.Get(-1047986026), StringLookup.Get(-1047986005), localPath))
 		{
 			ForEachItem(session =>
 			{
@@ -94,7 +94,7 @@ internal sealed class SynchronizationProcess : SyncNodeBase
 	/// </summary>
 	public void ProcessFailedElements(IBardLocalPath localPath, SmartTraceHandle smartTraceHandle, GuiProviderContext guiContext)
 	{
-		smartTraceHandle.TraceInformation(StringLookup.Get(-1047985995), new object[] { localPath });
+		smartTraceHandle.TraceInformation(StringLookup.Get(-1047985995), localPath);
 		SynchronizationSession session = m_itemResolver.Resolve(localPath);
 		// Files from other sessions enter the tree only when their own path equals the requested
 		// path.
@@ -105,7 +105,7 @@ internal sealed class SynchronizationProcess : SyncNodeBase
 			if (element is ISynchronizedFolder)
 			{
 				elementSession.AddTask(m_processFactory.CreateRecoveryProcess(element.LocalPath, guiContext));
-				smartTraceHandle.TraceInformation(StringLookup.Get(-1047986079), new object[] { localPath });
+				smartTraceHandle.TraceInformation(StringLookup.Get(-1047986079), localPath);
 			}
 			else if (elementSession.GetLocalPath() == localPath)
 			{

@@ -50,8 +50,8 @@ internal sealed class SynchronizationSession : ISynchronizationContext
         this.database = database;
         this.m_synchronizedPath = synchronizedPath;
         this.SetSynchronizationType(synchronizationType);
-        this.m_smartloggger = Logger.GetTraceSource((string)SynchronizationConstants.SmartTraceName, loggedUserContext);
-        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext((object)this, this.sessionId, "ctor", (string)null, new object[0]))
+        this.m_smartloggger = Logger.GetTraceSource(SynchronizationConstants.SmartTraceName, loggedUserContext);
+        using (SmartTraceHandle context = this.m_smartloggger.CreateTraceContext(this, this.sessionId, "ctor", null))
             context.StartContext();
     }
 
@@ -174,7 +174,7 @@ internal sealed class SynchronizationSession : ISynchronizationContext
     /// </summary>
     public void AddTask(ISynchronizationTask sourceTask)
     {
-        using (SmartTraceHandle smartTraceHandle = this.m_smartloggger.CreateTraceContext((object)this, this.sessionId, "AddSourceTask", (string)null, new object[0]))
+        using (SmartTraceHandle smartTraceHandle = this.m_smartloggger.CreateTraceContext(this, this.sessionId, "AddSourceTask", null))
         {
             lock (this.lockObject)
             {
@@ -185,11 +185,7 @@ internal sealed class SynchronizationSession : ISynchronizationContext
                 this.synchronizedPathTasks.ForEach(task => sourceTask.SetTree(task.GetTree()));
                 bool needsToBeQueued = this.synchronizedPathTasks.Find(task => task.IsRelatedTo(sourceTask)) == null;
                 bool could_be_used = sourceTask.GetTree().HasAtLeast(1);
-                smartTraceHandle.TraceVerbose("Try adding to queue:needsToBeQueued={0}, usefulExceptions={1}", new object[2]
-                {
-                    (object) needsToBeQueued,
-                    (object) could_be_used
-                });
+                smartTraceHandle.TraceVerbose("Try adding to queue:needsToBeQueued={0}, usefulExceptions={1}", needsToBeQueued, could_be_used);
                 if (needsToBeQueued && could_be_used)
                 {
                     sourceTask.Start();

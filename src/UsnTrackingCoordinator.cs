@@ -73,11 +73,8 @@ internal sealed class UsnTrackingCoordinator
     /// </summary>
     private void RebuildCache()
     {
-        USNJournalTrackingData trackingData = default(USNJournalTrackingData);
-        var tempAllDatas = synchDatabase.GetAllUSNTrackingData();
-        foreach (var tempData in tempAllDatas)
+        foreach (var trackingData in synchDatabase.GetAllUSNTrackingData())
         {
-            trackingData = tempData;
             pathToUSNData.Add(trackingData.SynchronizationRoot, trackingData);
         }
     }
@@ -131,8 +128,7 @@ internal sealed class UsnTrackingCoordinator
                 return null;
             }
 
-            var dataReferenceVal = this.pathToUSNData[wspath];
-            return dataReferenceVal;
+            return this.pathToUSNData[wspath];
         }
     }
 

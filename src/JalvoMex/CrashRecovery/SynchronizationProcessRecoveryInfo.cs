@@ -74,14 +74,12 @@ namespace JalvoMex.CrashRecovery
         /// <inheritdoc />
         public override bool Equals(Object obj)
         {
-            var _this = this;
-            var _obj = obj;
             return Utils.EqualityHelper<SynchronizationProcessRecoveryInfo>.Equals
-                (_this, _obj, _EqualsObj ?? (_EqualsObj = delegate(SynchronizationProcessRecoveryInfo __this, SynchronizationProcessRecoveryInfo __obj)
+                (this, obj, _EqualsObj ?? (_EqualsObj = delegate(SynchronizationProcessRecoveryInfo self, SynchronizationProcessRecoveryInfo other)
                 {
                     // Equality looks only at the path. Two records for the same folder but
                     // different transfer groups count as equal.
-                    return __this.GetElementPath() == __obj.GetElementPath();
+                    return self.GetElementPath() == other.GetElementPath();
                 }));
         }
 

@@ -115,14 +115,12 @@ namespace JalvoMex.CrashRecovery
         /// <inheritdoc />
         public override bool Equals(Object obj)
         {
-            var _this = this;
-            var _obj = obj;
             return Utils.EqualityHelper<TwoWayUpdateChangesTreeCrashRecoveryInfo>.Equals(
-                _this, _obj, _EqualsObj ?? (_EqualsObj = delegate(TwoWayUpdateChangesTreeCrashRecoveryInfo __this, TwoWayUpdateChangesTreeCrashRecoveryInfo __obj)
+                this, obj, _EqualsObj ?? (_EqualsObj = delegate(TwoWayUpdateChangesTreeCrashRecoveryInfo self, TwoWayUpdateChangesTreeCrashRecoveryInfo other)
                 {
                     // Two records for the same root path compare as equal even when their
                     // revisions differ.
-                    return __this.GetRootPath() == __obj.GetRootPath();
+                    return self.GetRootPath() == other.GetRootPath();
                 }));
         }
 

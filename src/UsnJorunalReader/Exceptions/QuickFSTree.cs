@@ -249,7 +249,7 @@ namespace UsnJorunalReader.Exceptions
                 global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree res = lt.GetChild(component);
                 if (res == null)
                 {
-                    lt = lt.AddChild(component, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.NoAction, (object)null);
+                    lt = lt.AddChild(component, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.NoAction, null);
                 }
                 else
                 {
