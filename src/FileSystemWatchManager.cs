@@ -402,11 +402,11 @@ internal sealed class FileSystemWatchManager : SyncRootHandle
 
             this.quickTreesForWatchers = new Dictionary<Object, UsnJorunalReader.Exceptions.QuickFSTree>();
 
-            foreach (Object n in dumpedCachedTrees.Keys)
+            foreach (Object watcher in dumpedCachedTrees.Keys)
             {
                 // Each known watcher gets an empty tree right away so handlers never index a
                 // missing key.
-                this.quickTreesForWatchers.Add(n, new UsnJorunalReader.Exceptions.QuickFSTree());
+                this.quickTreesForWatchers.Add(watcher, new UsnJorunalReader.Exceptions.QuickFSTree());
             }
         }
 

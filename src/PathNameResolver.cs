@@ -10,14 +10,14 @@ using System.Text;
 /// </summary>
 internal sealed class PathNameResolver : IDisposable
 {
-	public PathNameResolver (IntPtr aDeviceHandle, string tap)
+	public PathNameResolver (IntPtr aDeviceHandle, string volumeName)
 	{
 		mAttributeQueryHandle = aDeviceHandle;
 
 		//[sysInteraction]
-		mBuffer = Marshal.AllocHGlobal (napePathBufferLength);
+		mBuffer = Marshal.AllocHGlobal (nameBufferLength);
 
-		tailNapePath = tap;
+		this.volumeName = volumeName;
 	}
 
 	public void Dispose ()
@@ -108,7 +108,7 @@ internal sealed class PathNameResolver : IDisposable
 				status = NativeFiles.NtQueryInformationFileProxy (fileHandleStd,
 					ref ioStatusBlock,
 					mBuffer,
-					(uint) napePathBufferLength,
+					(uint) nameBufferLength,
 					FileNameInformation);
 
 				if (status != 0)
@@ -155,17 +155,17 @@ internal sealed class PathNameResolver : IDisposable
 	/// </summary>
 	public void AppendPrefixedName (UInt64 aFileId, ref StringBuilder aResult)
 	{
-		aResult.Append (tailNapePath);
+		aResult.Append (volumeName);
 
 		AppendName (aFileId, ref aResult);
 	}
 
-	private const int napePathBufferLength = 512;
+	private const int nameBufferLength = 512;
 	private const int FileNameInformation = 9;
 
 	private readonly IntPtr mAttributeQueryHandle;
 	private readonly IntPtr mBuffer;
-	private readonly string tailNapePath;
+	private readonly string volumeName;
 	private readonly Dictionary<UInt64, string> pathCache = new Dictionary<UInt64, string> ();
 	private readonly object pathCacheLock = new object ();
 	private readonly Dictionary<UInt64, Int32> idsWithLinks = new Dictionary<UInt64, Int32> ();

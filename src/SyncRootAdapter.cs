@@ -14,9 +14,9 @@ internal class SyncRootAdapter : ISynchronizationContext
 {
 	private readonly SynchronizationSession m_repository;
 
-	public SyncRootAdapter(SynchronizationSession _)
+	public SyncRootAdapter(SynchronizationSession session)
 	{
-		m_repository = _;
+		m_repository = session;
 	}
 
 	/// <summary>

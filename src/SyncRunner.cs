@@ -191,8 +191,8 @@ internal sealed class SyncRunner : SyncNodeBase
                     {
                         using (IFileSystemHandle folderHandle = remoteActionsStub.GetFileSystemHandle(remoteFolderPath))
                         {
-                            IDirectory d = folderHandle.GetContents(RefreshPriority.LocalOrRemote);
-                            foreach (IFile file in d.Files)
+                            IDirectory directory = folderHandle.GetContents(RefreshPriority.LocalOrRemote);
+                            foreach (IFile file in directory.Files)
                             {
                                 IBardLocalPath filePath = folderPath.Combine(file.Name);
 
@@ -226,7 +226,7 @@ internal sealed class SyncRunner : SyncNodeBase
                                 }
                             }
 
-                            foreach (IDirectory dir in d.Subdirectories)
+                            foreach (IDirectory dir in directory.Subdirectories)
                             {
                                 IBardLocalPath dirPath = folderPath.Combine(dir.Name);
                                 ISynchronizedElement elementData;
@@ -253,7 +253,7 @@ internal sealed class SyncRunner : SyncNodeBase
                                 // and once as Delete under the old one. A damaged remote file
                                 // still counts as present here, so it is neither pushed nor
                                 // deleted.
-                                if (d.Files.All((IFile f) => f.Name != fileData.Name))
+                                if (directory.Files.All((IFile f) => f.Name != fileData.Name))
                                 {
                                     //Plik bazodanowy, którego nie ma na remote, usuwamy.
                                     quickTree.AddRootedPath(filePath, QuickTreeAction.Delete, null);
@@ -267,7 +267,7 @@ internal sealed class SyncRunner : SyncNodeBase
                             {
                                 IBardLocalPath subfolderPath = folderPath.Combine(folderData.Name);
 
-                                if (d.Subdirectories.All((IDirectory dir) => dir.Name != folderData.Name))
+                                if (directory.Subdirectories.All((IDirectory dir) => dir.Name != folderData.Name))
                                 {
                                     //folder bazodanowy, którego nie ma na remote, usuwamy.
                                     quickTree.AddRootedPath(subfolderPath, QuickTreeAction.Delete, null);

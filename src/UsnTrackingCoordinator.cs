@@ -194,7 +194,7 @@ internal sealed class UsnTrackingCoordinator
 
         // Starts at long.MaxValue so the first usable branch's NextUSNRecord always replaces it as
         // the minimum.
-        long journalID = long.MaxValue;
+        long lowestUsn = long.MaxValue;
         // The upper bound of the scan, taken before reading; it becomes the saved position of
         // every branch after a successful pass.
         long newestUSNRecord = journalSnapshot.GetNextUsn();
@@ -254,9 +254,9 @@ internal sealed class UsnTrackingCoordinator
 
                 // For example, saved positions 500 and 300 give a scan start of 300, so neither
                 // branch misses records, and the first branch sees some records again.
-                if (branch.GetTrackingData().NextUSNRecord < journalID)
+                if (branch.GetTrackingData().NextUSNRecord < lowestUsn)
                 {
-                    journalID = branch.GetTrackingData().NextUSNRecord;
+                    lowestUsn = branch.GetTrackingData().NextUSNRecord;
                 }
             }
         }
@@ -267,7 +267,7 @@ internal sealed class UsnTrackingCoordinator
             branches.Remove(processedBranch);
         }
 
-        // With no branch left there is nothing to scan, and journalID would still be
+        // With no branch left there is nothing to scan, and lowestUsn would still be
         // long.MaxValue.
         if (branches.Count == 0)
         {
@@ -282,7 +282,7 @@ internal sealed class UsnTrackingCoordinator
                                           JournalAccessRight.USN_REASON_FILE_CREATE | JournalAccessRight.USN_REASON_DATA_TRUNCATION |
                                           JournalAccessRight.USN_REASON_DATA_EXTEND | JournalAccessRight.USN_REASON_DATA_OVERWRITE,
                                            null,
-                                           journalID,
+                                           lowestUsn,
                                            newestUSNRecord
                                           );
 
@@ -346,7 +346,7 @@ internal sealed class UsnTrackingCoordinator
             journalSnapshot = volume.QueryJournal();
 
             //check if changes occured
-            if (journalSnapshot.GetFirstUsn() > journalID)
+            if (journalSnapshot.GetFirstUsn() > lowestUsn)
             {
                 flushBranches();
                 disposeLocks();

@@ -19,7 +19,7 @@ namespace UsnJorunalReader.Exceptions
         string nodeName = string.Empty;
         int actionValue;
         /// <summary>
-        /// The child index and parent link are not serialized; OnDeserielize rebuilds both from
+        /// The child index and parent link are not serialized; OnDeserialized rebuilds both from
         /// childNodes after the graph is restored.
         /// </summary>
         [NonSerialized]
@@ -51,7 +51,7 @@ namespace UsnJorunalReader.Exceptions
             StreamingContext ctxt)
         {
             bool actionFound = false;
-            bool n = false;
+            bool legacyNoAction = false;
             foreach (SerializationEntry item in info)
             {
                 switch (item.Name)
@@ -70,7 +70,7 @@ namespace UsnJorunalReader.Exceptions
                         actionFound = true;
                         break;
                     case "rQ":
-                        n = (bool)item.Value;
+                        legacyNoAction = (bool)item.Value;
                         break;
                     default: break;
                 }
@@ -78,11 +78,11 @@ namespace UsnJorunalReader.Exceptions
             // Falls back to "rQ" only when no "rP" entry was read, so an explicit "rP" always wins
             // whatever order the entries arrive in.
             if (!actionFound)
-                actionValue = n ? 0 : 1;
+                actionValue = legacyNoAction ? 0 : 1;
         }
 
         public string Name { get { return nodeName; } }
-        public void SetName(string f) { nodeName = f; }
+        public void SetName(string name) { nodeName = name; }
 
         public global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction QuickAction
         {
@@ -110,16 +110,16 @@ namespace UsnJorunalReader.Exceptions
         {
             get
             {
-                int amm = 0;
+                int amount = 0;
                 BreadthFirstSearch(t =>
                 {
                     if (t.QuickAction != IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.NoAction)
                     {
-                        amm++;
+                        amount++;
                     }
                     return true;
                 });
-                return amm;
+                return amount;
             }
         }
         
@@ -136,11 +136,9 @@ namespace UsnJorunalReader.Exceptions
         public void PlainSearch(
             global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.BreakableQuickTreeSearchAction action)
         {
-            global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree lt = null;
-            foreach (QuickFSTree w in childNodes)
+            foreach (QuickFSTree child in childNodes)
             {
-                lt = w;
-                if (!action(lt))
+                if (!action(child))
                 {
                     break;
                 }
@@ -236,31 +234,31 @@ namespace UsnJorunalReader.Exceptions
             return null;
         }
         /// <summary>
-        /// Walks or creates one node per component starting at index m, then sets the action only
+        /// Walks or creates one node per component starting at index start, then sets the action only
         /// on the last node; intermediate nodes that are newly created get NoAction. Null extra
         /// leaves any existing Extra untouched.
         /// </summary>
-        private void AddPathElements(string[] pathComponents, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction action, int m, object extra)
+        private void AddPathElements(string[] pathComponents, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction action, int start, object extra)
         {
-            global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree lt = this;
-            for (int i = m; i < pathComponents.Length; i++)
+            global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree node = this;
+            for (int i = start; i < pathComponents.Length; i++)
             {
                 string component = pathComponents[i];
-                global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree res = lt.GetChild(component);
-                if (res == null)
+                global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree child = node.GetChild(component);
+                if (child == null)
                 {
-                    lt = lt.AddChild(component, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.NoAction, null);
+                    node = node.AddChild(component, IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.NoAction, null);
                 }
                 else
                 {
-                    lt = res;
+                    node = child;
                 }
             }
-            lt.QuickAction = action;
+            node.QuickAction = action;
 
             if (extra != null)
             {
-                lt.Extra = extra;
+                node.Extra = extra;
             }
         }
 
@@ -300,38 +298,38 @@ namespace UsnJorunalReader.Exceptions
         }
 
         /// <summary>
-        /// Stops the walk as soon as the count reaches am. With am of zero or less, it returns true
-        /// after checking only this node.
+        /// Stops the walk as soon as the count reaches minimum. With a minimum of zero or less, it
+        /// returns true after checking only this node.
         /// </summary>
-        public bool HasAtLeast(int am)
+        public bool HasAtLeast(int minimum)
         {
-            int p = 0;
+            int count = 0;
             this.BreadthFirstSearch(t =>
             {
                 if (t.QuickAction != IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.QuickTreeAction.NoAction)
                 {
-                    p++;
+                    count++;
                 }
-                if (p >= am)
+                if (count >= minimum)
                 {
                     return false;
                 }
                 return true;
             });
-            return p >= am;
+            return count >= minimum;
         }
 
         /// <summary>
         /// Walks up to the root, then appends names on the way back, so the order is root-first.
-        /// Unnamed nodes add no separator: a root named "" with children a and b gives proot +
+        /// Unnamed nodes add no separator: a root named "" with children a and b gives root +
         /// "\a\b".
         /// </summary>
-        public string GetFullPath(string proot = null)
+        public string GetFullPath(string root = null)
         {
             var s = new StringBuilder();
-            if (proot != null)
+            if (root != null)
             {
-                s.Append(proot);
+                s.Append(root);
             }
             Action<QuickFSTree> rec = null;
             rec = t =>
@@ -367,7 +365,7 @@ namespace UsnJorunalReader.Exceptions
         /// entry in the index, while the list still holds all of them.
         /// </summary>
         [System.Runtime.Serialization.OnDeserialized]
-        void OnDeserielize(StreamingContext context)
+        void OnDeserialized(StreamingContext context)
         {
             foreach (QuickFSTree item in childNodes)
             {
@@ -384,20 +382,20 @@ namespace UsnJorunalReader.Exceptions
         public global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree Find(global::IBardCommon.Paths.IBardPath path)
         {
             string[] parts = path.Split();
-            global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree lt = this;
+            global::IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement.IQuickFSTree node = this;
             for (int i = 0; i < parts.Length; i++)
             {
-                var child = lt.GetChild(parts[i]);
+                var child = node.GetChild(parts[i]);
                 if (child != null)
                 {
-                    lt = child;
+                    node = child;
                 }
                 else
                 {
                     return null;
                 }
             }
-            return lt;
+            return node;
         }
 
         /// <summary>
